@@ -1,0 +1,75 @@
+using System;
+
+namespace TViewService {
+    public class TViewSample : TViewDataElement {
+        public double Sample { get; set; }
+        public int Channel { get; set; }
+
+        public TViewSample() { }
+
+        public override string ToString() {
+            return this.TViewTimeStamp.ToString() + "," + this.Channel.ToString() + "," + String.Format("{0:0.00}", Sample);
+        }
+
+        public static TViewSample FromString(string input) {
+            TViewSample sample = null;
+            string[] cvs = input.Split(',');
+            int channel;
+
+            if (cvs.Length >= 3 && int.TryParse(cvs[1], out channel)) {
+                sample = new TViewSample();
+                sample.TViewTimeStamp = Convert.ToDateTime(cvs[0]);
+                sample.Channel = channel;
+                sample.Sample = Convert.ToDouble(cvs[2]);
+            }
+
+            return sample;
+        }
+    }
+
+    public class TViewTempSample : TViewSample {
+        public override string ToString() {
+            return this.TViewTimeStamp.ToString() + "," + this.Channel.ToString() + "," + String.Format("{0:0.00}", Sample);
+        }
+
+        public string FormattedSample(int index = 0) {
+            char unit = 'C';
+            if (index == 1) {
+                unit = 'F';
+            }
+            return String.Format("{0:0.00}{1}", (object)Sample, (object)unit);
+        }
+    }
+
+    public class TViewHumiditySample : TViewSample {
+
+        public override string ToString() {
+            return this.TViewTimeStamp.ToString() + "," + this.Channel.ToString() + "," + String.Format("{0:0}", Sample);
+        }
+        public string FormattedSample(int index = 0) {
+            string unit = " %";
+            return String.Format("{0:0}{1}", (object)Sample, (object)unit);
+        }
+    }
+
+    public class TViewPressureSample : TViewSample {
+        public override string ToString() {
+            return this.TViewTimeStamp.ToString() + "," + this.Channel.ToString() + "," + String.Format("{0:0.000}", Sample);
+        }
+
+        public string FormattedSample(int index = 0) {
+            string unit = " \"";
+            return String.Format("{0:0.000}{1}", (object)Sample, (object)unit);
+        }
+    }
+
+    public class TViewMissingSample : TViewAlarm {
+        public TViewMissingSample() { }
+
+        public long SampleCode { get; set; }
+
+        public override string ToString() {
+            return this.TViewTimeStamp.ToString() + ",M,Missing Sample";
+        }
+    }
+}
