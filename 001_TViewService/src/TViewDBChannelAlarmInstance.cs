@@ -40,7 +40,7 @@ namespace TViewService
 		public string ExportString(bool convertToF = false)
 		{
 			string message = String.Format("Channel {0} fired {1}",
-				channelType.ToString(), TViewService.AlarmTypeShortName.ToFriendlyString(alarmType));
+				channelType.ToString(), global::TViewService.AlarmTypeShortName.ToFriendlyString(alarmType));
 
 			// Alarms recovered from a download carry no settings or dwell text, only the short
 			// suffix.
@@ -49,7 +49,7 @@ namespace TViewService
 				message = message + " " + AlarmSettings(convertToF);
 				// High dwell applies only to a start alarm whose sample reached the max level;
 				// every other case, including stop alarms, reports the low dwell.
-				if ((sample >= maxAlarm) && ((alarmType == TViewService.AlarmType.AlarmStart0) || (alarmType == TViewService.AlarmType.AlarmStart1)))
+				if ((sample >= maxAlarm) && ((alarmType == global::TViewService.AlarmType.AlarmStart0) || (alarmType == global::TViewService.AlarmType.AlarmStart1)))
 				{
 					message = message + " " + HighDwellSettings();
 				} // if
@@ -99,7 +99,7 @@ namespace TViewService
 		{
 			// Only InputCelsius channels are converted; every other type is returned unchanged
 			// even when index is true.
-			if (!index || this.channelType != TViewDeviceChannelType.InputCelsius)
+			if (!index || this.channelType != TViewDeviceChannelType.TEMPERATURE)
 				return value;
 			return UnitConversion.CToF(value, 2);
 		}
@@ -113,7 +113,7 @@ namespace TViewService
 					deviceName,
 					sensorName,
 					channelType.ToString(),
-					TViewService.AlarmTypeLongName.ToFriendlyString(alarmType),
+					global::TViewService.AlarmTypeLongName.ToFriendlyString(alarmType),
 					FormattedReading()
 				};
 

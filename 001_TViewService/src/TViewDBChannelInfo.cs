@@ -104,7 +104,7 @@ namespace TViewService
         public string FormattedReading(bool isFarenheit = false)
         {
             double value = this.LastReading;
-            if (isFarenheit && this.ChannelType == TViewDeviceChannelType.InputCelsius) // convert to farenheit if requested
+            if (isFarenheit && this.ChannelType == TViewDeviceChannelType.TEMPERATURE) // convert to farenheit if requested
                 value = this.CToF(this.LastReading);
 
 
@@ -114,7 +114,7 @@ namespace TViewService
         public string FormattedMinAlarm(bool isFarenheit = false)
         {
             double value = this.MinAlarm;
-            if (isFarenheit && this.ChannelType == TViewDeviceChannelType.InputCelsius) // convert to farenheit if requested
+            if (isFarenheit && this.ChannelType == TViewDeviceChannelType.TEMPERATURE) // convert to farenheit if requested
                 value = this.CToF(this.MinAlarm);
 
             return String.Format(GetFormatting(), value) + getDataLabel(isFarenheit);
@@ -123,7 +123,7 @@ namespace TViewService
         public string FormattedMaxAlarm(bool isFarenheit = false)
         {
             double value = this.MaxAlarm;
-            if (isFarenheit && this.ChannelType == TViewDeviceChannelType.InputCelsius) // convert to farenheit if requested
+            if (isFarenheit && this.ChannelType == TViewDeviceChannelType.TEMPERATURE) // convert to farenheit if requested
                 value = this.CToF(this.MaxAlarm);
 
             return String.Format(GetFormatting(), value) + getDataLabel(isFarenheit);
@@ -136,7 +136,7 @@ namespace TViewService
                 return "--";
 
             double value = this.FiveMinMin;
-            if (isFarenheit && this.ChannelType == TViewDeviceChannelType.InputCelsius) // convert to farenheit if requested
+            if (isFarenheit && this.ChannelType == TViewDeviceChannelType.TEMPERATURE) // convert to farenheit if requested
                 value = this.CToF(this.FiveMinMin);
 
             return String.Format(GetFormatting(), value) + getDataLabel(isFarenheit);
@@ -149,7 +149,7 @@ namespace TViewService
                 return "--";
 
             double value = this.FiveMinMax;
-            if (isFarenheit && this.ChannelType == TViewDeviceChannelType.InputCelsius) // convert to farenheit if requested
+            if (isFarenheit && this.ChannelType == TViewDeviceChannelType.TEMPERATURE) // convert to farenheit if requested
                 value = this.CToF(this.FiveMinMax);
 
             return String.Format(GetFormatting(), value) + getDataLabel(isFarenheit);
@@ -158,7 +158,7 @@ namespace TViewService
         public string FormattedMinMeasurement(bool isFarenheit = false)
         {
             double value = this.MinMeasurement;
-            if (isFarenheit && this.ChannelType == TViewDeviceChannelType.InputCelsius) // convert to farenheit if requested
+            if (isFarenheit && this.ChannelType == TViewDeviceChannelType.TEMPERATURE) // convert to farenheit if requested
                 value = this.CToF(this.MinMeasurement);
 
             return String.Format(GetFormatting(), value) + getDataLabel(isFarenheit);
@@ -167,7 +167,7 @@ namespace TViewService
         public string FormattedMaxMeasurement(bool isFarenheit = false)
         {
             double value = this.MaxMeasurement;
-            if (isFarenheit && this.ChannelType == TViewDeviceChannelType.InputCelsius) // convert to farenheit if requested
+            if (isFarenheit && this.ChannelType == TViewDeviceChannelType.TEMPERATURE) // convert to farenheit if requested
                 value = this.CToF(this.MaxMeasurement);
 
             return String.Format(GetFormatting(), value) + getDataLabel(isFarenheit);

@@ -39,6 +39,10 @@ namespace TViewService
         }
 
         // Cache of last known thresholds per (device_serial, sensor_serial, channel_number)
+        /// <summary>
+        /// A record type so Equals compares field values; doubles compare exactly, so 0.1 and a re-read
+        /// 0.1000001 count as different.
+        /// </summary>
         private record CachedThresholds(
             double MinAlarm, double MaxAlarm,
             int MinLevelDuration, int MaxLevelDuration, bool AlarmEnabled);
@@ -364,6 +368,10 @@ namespace TViewService
         public int MinLevelDuration { get; set; }
         public int MaxLevelDuration { get; set; }
         public bool AlarmEnabled { get; set; }
+        /// <summary>
+        /// Either "device" for a detected change or "baseline" for the first seeded reading, as written
+        /// by this class.
+        /// </summary>
         public string Source { get; set; }
     }
 }

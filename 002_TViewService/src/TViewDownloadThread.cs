@@ -95,6 +95,14 @@ namespace TViewService
 		   return value > channel.RangeMax + margin || value < channel.RangeMin - margin;
 		}
 
+		// Returns true when a sample is not a finite number, or lies outside the
+		// channel's measurement range (when it has one).
+		internal static bool IsOutOfRange(TViewDBChannelInfo channel, double value)
+		{
+		   return !double.IsFinite(value)
+			  || (channel.RangeMin != channel.RangeMax && (value < channel.RangeMin || value > channel.RangeMax));
+		}
+
 		// The instrument's current reading strings carry a unit suffix
 		// (e.g. "78.7%RH"); the numeric part is parsed here and the suffix
 		// is kept as display-only metadata.
@@ -481,7 +489,7 @@ namespace TViewService
 
                             // A change of the instrument's AC adapter state is
                             // reported to the alarm notification service:
-                            // 'C' as POWER_ALARM, 'D' as DEVICE_ALARM.
+                            // 'C' as ACOn, 'D' as ACOff.
                             if (currentReadings.AC != null)
                             {
                                 // A notification is sent only when the AC code changes. Repeated
@@ -493,7 +501,7 @@ namespace TViewService
                                     {
                                         TViewDBDeviceAlarmInstance deviceAlarm = new TViewDBDeviceAlarmInstance
                                         {
-                                            alarmType = AlarmType.POWER_ALARM, alarmTime = tempDevice.LastConnection,
+                                            alarmType = AlarmType.ACOn, alarmTime = tempDevice.LastConnection,
                                             deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                                         };
                                         TViewAlarmNotifificationService.Instance.NotifyAlarm(deviceAlarm);
@@ -502,7 +510,7 @@ namespace TViewService
                                     {
                                         TViewDBDeviceAlarmInstance deviceAlarm = new TViewDBDeviceAlarmInstance
                                         {
-                                            alarmType = AlarmType.DEVICE_ALARM, alarmTime = tempDevice.LastConnection,
+                                            alarmType = AlarmType.ACOff, alarmTime = tempDevice.LastConnection,
                                             deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                                         };
                                         TViewAlarmNotifificationService.Instance.NotifyAlarm(deviceAlarm);
@@ -549,7 +557,7 @@ namespace TViewService
                                             {
                                                 TViewDBSensorAlarmInstance sensorAlarm = new TViewDBSensorAlarmInstance
                                                 {
-                                                    alarmType = AlarmType.SENSOR_CONN_ALARM, alarmTime = tempDevice.LastConnection,
+                                                    alarmType = AlarmType.SensorDisconnect, alarmTime = tempDevice.LastConnection,
                                                     deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                                                     sensorName = s.SensorName, sensorSerial = s.SerialNumber, portNumber = s.PortNumber,
                                                 };
@@ -591,40 +599,40 @@ namespace TViewService
                                                 // The log and admin event are only written on the
                                                 // transition, not on every poll while the channel
                                                 // stays implausible.
-                                                if (c.channelAlarmState != ChannelAlarmState.CHANNEL_DISCONNECTED)
+                                                if (c.channelAlarmState != ChannelAlarmState.Disconnected)
                                                 {
                                                     _log.LogInformation("Device {Serial} ({IP}) sensor {Sensor} ch{Ch} ({Type}): implausible reading {Reading} (range {Min}..{Max}); marking Disconnected",
                                                         device.SerialNumber, serverName, s.SerialNumber, channelCount, c.ChannelType, parsed, c.RangeMin, c.RangeMax);
                                                     Services.AdminEventLog.Instance.Record("implausible_reading", "warn", $"Device {device.SerialNumber} sensor {s.SerialNumber} ch{channelCount} ({c.ChannelType}): implausible reading {parsed} outside range [{c.RangeMin}..{c.RangeMax}], treating as disconnected.");
                                                 }
                                                 c.LastReading = double.NegativeInfinity;
-                                                c.channelAlarmState = ChannelAlarmState.CHANNEL_DISCONNECTED;
+                                                c.channelAlarmState = ChannelAlarmState.Disconnected;
                                                 c.ClearRecentReadings();
                                             }
                                             else
                                             {
                                                 c.LastReading = parsed;
-                                                if (c.channelAlarmState == ChannelAlarmState.CHANNEL_DISCONNECTED)
+                                                if (c.channelAlarmState == ChannelAlarmState.Disconnected)
                                                 {
                                                     _log.LogInformation("Device {Serial} ({IP}) sensor {Sensor} ch{Ch} ({Type}): current reading resumed — Disconnected -> Initializing",
                                                         device.SerialNumber, serverName, s.SerialNumber, channelCount, c.ChannelType);
                                                     // A channel that comes back is re-evaluated from
                                                     // Initializing, so the device's alarm code sets its
                                                     // state again instead of carrying over old state.
-                                                    c.channelAlarmState = ChannelAlarmState.CHANNEL_INITIALIZING;
+                                                    c.channelAlarmState = ChannelAlarmState.Initializing;
                                                 }
                                             }
                                         }
                                         else
                                         {
-                                            bool wasConnected = c.channelAlarmState != ChannelAlarmState.CHANNEL_DISCONNECTED;
+                                            bool wasConnected = c.channelAlarmState != ChannelAlarmState.Disconnected;
                                             if (wasConnected)
                                             {
                                                 _log.LogInformation("Device {Serial} ({IP}) sensor {Sensor} ch{Ch} ({Type}): no current reading — marking Disconnected, clearing recent readings",
                                                     device.SerialNumber, serverName, s.SerialNumber, channelCount, c.ChannelType);
                                             }
                                             c.LastReading = Double.NegativeInfinity;
-                                            c.channelAlarmState = ChannelAlarmState.CHANNEL_DISCONNECTED;
+                                            c.channelAlarmState = ChannelAlarmState.Disconnected;
                                             c.ClearRecentReadings();
 
                                             // Channel 0 reports one sensor disconnect
@@ -633,7 +641,7 @@ namespace TViewService
                                             {
                                                 TViewDBSensorAlarmInstance sensorAlarm = new TViewDBSensorAlarmInstance
                                                 {
-                                                    alarmType = AlarmType.SENSOR_CONN_ALARM, alarmTime = tempDevice.LastConnection,
+                                                    alarmType = AlarmType.SensorDisconnect, alarmTime = tempDevice.LastConnection,
                                                     deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                                                     sensorName = s.SensorName, sensorSerial = s.SerialNumber, portNumber = s.PortNumber,
                                                 };
@@ -677,16 +685,16 @@ namespace TViewService
 
                                         // Disconnected channels and channels on disabled sensors
                                         // skip the alarm state machine.
-                                        if (s.AlarmEnabled && c.channelAlarmState != ChannelAlarmState.CHANNEL_DISCONNECTED)
+                                        if (s.AlarmEnabled && c.channelAlarmState != ChannelAlarmState.Disconnected)
                                         {
-                                            ChannelAlarmState lastAlarmState = ChannelAlarmState.CHANNEL_NORMAL;
+                                            ChannelAlarmState lastAlarmState = ChannelAlarmState.Nominal;
                                             // Readings exactly equal to a limit count as normal.
                                             // Only values strictly above MaxAlarm or strictly
                                             // below MinAlarm count as out of range.
                                             if (c.LastReading > c.MaxAlarm)
-                                                lastAlarmState = ChannelAlarmState.CHANNEL_INALARMHIGH;
+                                                lastAlarmState = ChannelAlarmState.HighAlert;
                                             else if (c.LastReading < c.MinAlarm)
-                                                lastAlarmState = ChannelAlarmState.CHANNEL_INALARMLOW;
+                                                lastAlarmState = ChannelAlarmState.LowAlert;
 
                                               c.timeInState += deltaTime;
 
@@ -697,25 +705,25 @@ namespace TViewService
                                               if (sensorAlarmStart[sensorIndex])
                                               {
                                                 sensorAlarmStart[sensorIndex] = false;
-                                                c.channelAlarmState = ChannelAlarmState.CHANNEL_INITIALIZING;
+                                                c.channelAlarmState = ChannelAlarmState.Initializing;
                                                 if (s.Channels.Count > 1)
-                                                   s.Channels[1].channelAlarmState = ChannelAlarmState.CHANNEL_INITIALIZING;
+                                                   s.Channels[1].channelAlarmState = ChannelAlarmState.Initializing;
 
                                               }
 
                                               switch (c.channelAlarmState)
                                               {
-                                                 case ChannelAlarmState.CHANNEL_INITIALIZING:
+                                                 case ChannelAlarmState.Initializing:
                                                     {
                                                        // The device's own alarm code wins. Only an unknown
                                                        // code falls back to the state computed from the
                                                        // limits.
                                                        if (c.AlarmCode == 'L')
-                                                          c.channelAlarmState = ChannelAlarmState.CHANNEL_ALARMLOW;
+                                                          c.channelAlarmState = ChannelAlarmState.LowAlarm;
                                                        else if(c.AlarmCode=='H')
-                                                          c.channelAlarmState = ChannelAlarmState.CHANNEL_ALARMHIGH;
+                                                          c.channelAlarmState = ChannelAlarmState.HighAlarm;
                                                        else if(c.AlarmCode == 'N')
-                                                          c.channelAlarmState = ChannelAlarmState.CHANNEL_NORMAL;
+                                                          c.channelAlarmState = ChannelAlarmState.Nominal;
                                                        else
                                                           // OK Unknown alarm transition it isn't indicated
                                                           c.channelAlarmState = lastAlarmState;
@@ -726,23 +734,23 @@ namespace TViewService
                                                        break;
                                                     }
 
-                                                 case ChannelAlarmState.CHANNEL_INALARMLOW:
+                                                 case ChannelAlarmState.LowAlert:
                                                     {
                                                         // An out-of-range state that the value has left
                                                         // resets the timer and follows the value. Switching
-                                                        // straight to high raises CHANNEL_UNALARMLOW, which
+                                                        // straight to high raises AlertHigh, which
                                                         // is notified but not stored.
-                                                        if (lastAlarmState != ChannelAlarmState.CHANNEL_INALARMLOW)
+                                                        if (lastAlarmState != ChannelAlarmState.LowAlert)
                                                         {
                                                             c.timeInState = TimeSpan.Zero;
                                                             c.channelAlarmState = lastAlarmState;
 
                                                             // New Alarm - Device level - Low Cleared
-                                                            if (lastAlarmState == ChannelAlarmState.CHANNEL_INALARMHIGH)
+                                                            if (lastAlarmState == ChannelAlarmState.HighAlert)
                                                             {
                                                                 TViewDBChannelAlarmInstance newAlarm = new TViewDBChannelAlarmInstance
                                                                 {
-                                                                    alarmType = AlarmType.CHANNEL_UNALARMLOW, alarmTime = tempDevice.LastConnection,
+                                                                    alarmType = AlarmType.AlertHigh, alarmTime = tempDevice.LastConnection,
                                                                     deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                                                                     sensorName = s.SensorName, sensorSerial = s.SerialNumber, portNumber = s.PortNumber,
                                                                     channelNumber = channelCount, channelType = c.ChannelType, sample = c.LastReading,
@@ -760,14 +768,14 @@ namespace TViewService
                                                             if (c.AlarmCode == 'L')
                                                             {
                                                                 c.timeInState = TimeSpan.Zero;
-                                                                c.channelAlarmState = ChannelAlarmState.CHANNEL_ALARMLOW;
+                                                                c.channelAlarmState = ChannelAlarmState.LowAlarm;
 
                                                                 // Device confirmed the low alarm
                                                                 if (channelCount == 0)
                                                                 {
                                                                     TViewDBChannelAlarmInstance newAlarm = new TViewDBChannelAlarmInstance
                                                                     {
-                                                                        alarmType = AlarmType.T1_ALARMHIGH, alarmTime = tempDevice.LastConnection,
+                                                                        alarmType = AlarmType.AlarmStart0, alarmTime = tempDevice.LastConnection,
                                                                         deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                                                                         sensorName = s.SensorName, sensorSerial = s.SerialNumber, portNumber = s.PortNumber,
                                                                         channelNumber = channelCount, channelType = c.ChannelType, sample = c.LastReading,
@@ -781,7 +789,7 @@ namespace TViewService
                                                                 {
                                                                     TViewDBChannelAlarmInstance newAlarm = new TViewDBChannelAlarmInstance
                                                                     {
-                                                                        alarmType = AlarmType.T2_ALARMHIGH, alarmTime = tempDevice.LastConnection,
+                                                                        alarmType = AlarmType.AlarmStart1, alarmTime = tempDevice.LastConnection,
                                                                         deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                                                                         sensorName = s.SensorName, sensorSerial = s.SerialNumber, portNumber = s.PortNumber,
                                                                         channelNumber = channelCount, channelType = c.ChannelType, sample = c.LastReading,
@@ -797,19 +805,19 @@ namespace TViewService
                                                         break;
                                                     }
 
-                                                 case ChannelAlarmState.CHANNEL_INALARMHIGH:
+                                                 case ChannelAlarmState.HighAlert:
                                                     {
-                                                        if (lastAlarmState != ChannelAlarmState.CHANNEL_INALARMHIGH)
+                                                        if (lastAlarmState != ChannelAlarmState.HighAlert)
                                                         {
                                                             c.timeInState = TimeSpan.Zero;
                                                             c.channelAlarmState = lastAlarmState;
 
                                                             // New Alarm - Device level - High Cleared
-                                                            if (lastAlarmState == ChannelAlarmState.CHANNEL_INALARMLOW)
+                                                            if (lastAlarmState == ChannelAlarmState.LowAlert)
                                                             {
                                                                 TViewDBChannelAlarmInstance newAlarm = new TViewDBChannelAlarmInstance
                                                                 {
-                                                                    alarmType = AlarmType.CHANNEL_UNALARMHIGH, alarmTime = tempDevice.LastConnection,
+                                                                    alarmType = AlarmType.AlertLow, alarmTime = tempDevice.LastConnection,
                                                                     deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                                                                     sensorName = s.SensorName, sensorSerial = s.SerialNumber, portNumber = s.PortNumber,
                                                                     channelNumber = channelCount, channelType = c.ChannelType, sample = c.LastReading,
@@ -824,14 +832,14 @@ namespace TViewService
                                                             if (c.AlarmCode == 'H')
                                                             {
                                                                 c.timeInState = TimeSpan.Zero;
-                                                                c.channelAlarmState = ChannelAlarmState.CHANNEL_ALARMHIGH;
+                                                                c.channelAlarmState = ChannelAlarmState.HighAlarm;
 
                                                                 // Device confirmed the high alarm
                                                                 if (channelCount == 0)
                                                                 {
                                                                     TViewDBChannelAlarmInstance newAlarm = new TViewDBChannelAlarmInstance
                                                                     {
-                                                                        alarmType = AlarmType.T1_ALARMHIGH, alarmTime = tempDevice.LastConnection,
+                                                                        alarmType = AlarmType.AlarmStart0, alarmTime = tempDevice.LastConnection,
                                                                         deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                                                                         sensorName = s.SensorName, sensorSerial = s.SerialNumber, portNumber = s.PortNumber,
                                                                         channelNumber = channelCount, channelType = c.ChannelType, sample = c.LastReading,
@@ -845,7 +853,7 @@ namespace TViewService
                                                                 {
                                                                     TViewDBChannelAlarmInstance newAlarm = new TViewDBChannelAlarmInstance
                                                                     {
-                                                                        alarmType = AlarmType.T2_ALARMHIGH, alarmTime = tempDevice.LastConnection,
+                                                                        alarmType = AlarmType.AlarmStart1, alarmTime = tempDevice.LastConnection,
                                                                         deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                                                                         sensorName = s.SensorName, sensorSerial = s.SerialNumber, portNumber = s.PortNumber,
                                                                         channelNumber = channelCount, channelType = c.ChannelType, sample = c.LastReading,
@@ -861,19 +869,19 @@ namespace TViewService
                                                         break;
                                                     }
 
-                                                  case ChannelAlarmState.CHANNEL_ALARMLOW:
+                                                  case ChannelAlarmState.LowAlarm:
                                                     {
                                                         // A confirmed alarm only clears when the device
                                                         // reports 'N'. If the value is still out of range,
-                                                        // CHANNEL_UNDISCONNECTED is recorded and the state
+                                                        // UserEndedAlarm is recorded and the state
                                                         // goes back to waiting on the limits.
                                                         if (c.AlarmCode == 'N')
                                                         {
-                                                            if (lastAlarmState == ChannelAlarmState.CHANNEL_INALARMLOW)
+                                                            if (lastAlarmState == ChannelAlarmState.LowAlert)
                                                             {
                                                                 TViewDBChannelAlarmInstance newAlarm = new TViewDBChannelAlarmInstance
                                                                 {
-                                                                    alarmType = AlarmType.CHANNEL_UNDISCONNECTED, alarmTime = tempDevice.LastConnection,
+                                                                    alarmType = AlarmType.UserEndedAlarm, alarmTime = tempDevice.LastConnection,
                                                                     deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                                                                     sensorName = s.SensorName, sensorSerial = s.SerialNumber, portNumber = s.PortNumber,
                                                                     channelNumber = channelCount, channelType = c.ChannelType, sample = c.LastReading,
@@ -891,7 +899,7 @@ namespace TViewService
                                                                 {
                                                                     TViewDBChannelAlarmInstance newAlarm = new TViewDBChannelAlarmInstance
                                                                     {
-                                                                        alarmType = AlarmType.T1_ALARMLOW, alarmTime = tempDevice.LastConnection,
+                                                                        alarmType = AlarmType.AlarmEnd0, alarmTime = tempDevice.LastConnection,
                                                                         deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                                                                         sensorName = s.SensorName, sensorSerial = s.SerialNumber, portNumber = s.PortNumber,
                                                                         channelNumber = channelCount, channelType = c.ChannelType, sample = c.LastReading,
@@ -905,7 +913,7 @@ namespace TViewService
                                                                 {
                                                                     TViewDBChannelAlarmInstance newAlarm = new TViewDBChannelAlarmInstance
                                                                     {
-                                                                        alarmType = AlarmType.T2_ALARMLOW, alarmTime = tempDevice.LastConnection,
+                                                                        alarmType = AlarmType.AlarmEnd1, alarmTime = tempDevice.LastConnection,
                                                                         deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                                                                         sensorName = s.SensorName, sensorSerial = s.SerialNumber, portNumber = s.PortNumber,
                                                                         channelNumber = channelCount, channelType = c.ChannelType, sample = c.LastReading,
@@ -924,15 +932,15 @@ namespace TViewService
                                                         break;
                                                     }
 
-                                                  case ChannelAlarmState.CHANNEL_ALARMHIGH:
+                                                  case ChannelAlarmState.HighAlarm:
                                                     {
                                                         if (c.AlarmCode == 'N')
                                                         {
-                                                            if (lastAlarmState == ChannelAlarmState.CHANNEL_INALARMHIGH)
+                                                            if (lastAlarmState == ChannelAlarmState.HighAlert)
                                                             {
                                                                 TViewDBChannelAlarmInstance newAlarm = new TViewDBChannelAlarmInstance
                                                                 {
-                                                                    alarmType = AlarmType.CHANNEL_UNDISCONNECTED, alarmTime = tempDevice.LastConnection,
+                                                                    alarmType = AlarmType.UserEndedAlarm, alarmTime = tempDevice.LastConnection,
                                                                     deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                                                                     sensorName = s.SensorName, sensorSerial = s.SerialNumber, portNumber = s.PortNumber,
                                                                     channelNumber = channelCount, channelType = c.ChannelType, sample = c.LastReading,
@@ -950,7 +958,7 @@ namespace TViewService
                                                                 {
                                                                     TViewDBChannelAlarmInstance newAlarm = new TViewDBChannelAlarmInstance
                                                                     {
-                                                                        alarmType = AlarmType.T1_ALARMLOW, alarmTime = tempDevice.LastConnection,
+                                                                        alarmType = AlarmType.AlarmEnd0, alarmTime = tempDevice.LastConnection,
                                                                         deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                                                                         sensorName = s.SensorName, sensorSerial = s.SerialNumber, portNumber = s.PortNumber,
                                                                         channelNumber = channelCount, channelType = c.ChannelType, sample = c.LastReading,
@@ -964,7 +972,7 @@ namespace TViewService
                                                                 {
                                                                     TViewDBChannelAlarmInstance newAlarm = new TViewDBChannelAlarmInstance
                                                                     {
-                                                                        alarmType = AlarmType.T2_ALARMLOW, alarmTime = tempDevice.LastConnection,
+                                                                        alarmType = AlarmType.AlarmEnd1, alarmTime = tempDevice.LastConnection,
                                                                         deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                                                                         sensorName = s.SensorName, sensorSerial = s.SerialNumber, portNumber = s.PortNumber,
                                                                         channelNumber = channelCount, channelType = c.ChannelType, sample = c.LastReading,
@@ -983,21 +991,21 @@ namespace TViewService
                                                         break;
                                                     }
 
-                                                  case ChannelAlarmState.CHANNEL_NORMAL:
+                                                  case ChannelAlarmState.Nominal:
                                                     {
                                                         // A move from normal to out of range only starts the
                                                         // pending state and its timer. Confirmation needs a
                                                         // later device code.
-                                                        if (lastAlarmState != ChannelAlarmState.CHANNEL_NORMAL)
+                                                        if (lastAlarmState != ChannelAlarmState.Nominal)
                                                         {
                                                             c.timeInState = TimeSpan.Zero;
                                                             c.channelAlarmState = lastAlarmState;
 
-                                                            if (lastAlarmState == ChannelAlarmState.CHANNEL_INALARMHIGH)
+                                                            if (lastAlarmState == ChannelAlarmState.HighAlert)
                                                             {
                                                                 TViewDBChannelAlarmInstance newAlarm = new TViewDBChannelAlarmInstance
                                                                 {
-                                                                    alarmType = AlarmType.CHANNEL_UNALARMLOW, alarmTime = tempDevice.LastConnection,
+                                                                    alarmType = AlarmType.AlertHigh, alarmTime = tempDevice.LastConnection,
                                                                     deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                                                                     sensorName = s.SensorName, sensorSerial = s.SerialNumber, portNumber = s.PortNumber,
                                                                     channelNumber = channelCount, channelType = c.ChannelType, sample = c.LastReading,
@@ -1006,11 +1014,11 @@ namespace TViewService
                                                                 };
                                                                 TViewAlarmNotifificationService.Instance.NotifyAlarm(newAlarm);
                                                             }
-                                                            else if (lastAlarmState == ChannelAlarmState.CHANNEL_INALARMLOW)
+                                                            else if (lastAlarmState == ChannelAlarmState.LowAlert)
                                                             {
                                                                 TViewDBChannelAlarmInstance newAlarm = new TViewDBChannelAlarmInstance
                                                                 {
-                                                                    alarmType = AlarmType.CHANNEL_UNALARMHIGH, alarmTime = tempDevice.LastConnection,
+                                                                    alarmType = AlarmType.AlertLow, alarmTime = tempDevice.LastConnection,
                                                                     deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                                                                     sensorName = s.SensorName, sensorSerial = s.SerialNumber, portNumber = s.PortNumber,
                                                                     channelNumber = channelCount, channelType = c.ChannelType, sample = c.LastReading,
@@ -1029,9 +1037,9 @@ namespace TViewService
                                         {
                                             // With alarms disabled the channel is held in the
                                             // normal state unless it is disconnected.
-                                            if (c.channelAlarmState != ChannelAlarmState.CHANNEL_DISCONNECTED)
+                                            if (c.channelAlarmState != ChannelAlarmState.Disconnected)
                                             {
-                                                c.channelAlarmState = ChannelAlarmState.CHANNEL_NORMAL;
+                                                c.channelAlarmState = ChannelAlarmState.Nominal;
                                             }
                                         } // if (s.AlarmEnabled)
 
@@ -1050,8 +1058,8 @@ namespace TViewService
                                             // The alarm state goes back to Initializing until
                                             // fresh data arrives; a Disconnected channel stays
                                             // Disconnected.
-                                            if (c.channelAlarmState != ChannelAlarmState.CHANNEL_DISCONNECTED)
-                                                c.channelAlarmState = ChannelAlarmState.CHANNEL_INITIALIZING;
+                                            if (c.channelAlarmState != ChannelAlarmState.Disconnected)
+                                                c.channelAlarmState = ChannelAlarmState.Initializing;
                                             c.timeInState = TimeSpan.Zero;
                                             // -999.0 is the reset value for the five-minute min
                                             // and max.
@@ -1325,18 +1333,18 @@ namespace TViewService
 
         /// <summary>
         /// Only these alarm types are summarised when they are missed. Clear-type alarms other than
-        /// CHANNEL_UNDISCONNECTED, sensor connection alarms and minor device alarms are never
+        /// UserEndedAlarm, sensor connection alarms and minor device alarms are never
         /// emailed as missed.
         /// </summary>
         static bool IsReportedWhenMissed(AlarmType type)
         {
-            return type == AlarmType.T1_ALARMHIGH
-                   || type == AlarmType.T2_ALARMHIGH
-                   || type == AlarmType.T1_ALARMLOW
-                   || type == AlarmType.T2_ALARMLOW
-                   || type == AlarmType.DEVICE_ALARM
-                   || type == AlarmType.POWER_ALARM
-                   || type == AlarmType.CHANNEL_UNDISCONNECTED;
+            return type == AlarmType.AlarmStart0
+                   || type == AlarmType.AlarmStart1
+                   || type == AlarmType.AlarmEnd0
+                   || type == AlarmType.AlarmEnd1
+                   || type == AlarmType.ACOff
+                   || type == AlarmType.ACOn
+                   || type == AlarmType.UserEndedAlarm;
         }
 
         /// <summary>
@@ -1638,7 +1646,7 @@ namespace TViewService
             double rh = 0.0;
 
             TViewDeviceChannelType channel0Type = sensor.Channels[0].ChannelType;
-            TViewDeviceChannelType channel1Type = TViewDeviceChannelType.NONE;
+            TViewDeviceChannelType channel1Type = TViewDeviceChannelType.UNKNOWN;
             if (sensor.Channels.Count == 2) channel1Type = sensor.Channels[1].ChannelType;
             
             foreach (TViewDBChannelInfo channel in sensor.Channels)
@@ -1756,13 +1764,13 @@ namespace TViewService
                        // sample. That value is temp or rh from an earlier row, or 0.0 if no row
                        // has been decoded yet. The alarm time is the current row time, before any
                        // advance.
-                       if (value == (int)AlarmType.T1_ALARMHIGH /* -32766 */ && channel0 != null)
+                       if (value == (int)AlarmType.AlarmStart0 /* -32766 */ && channel0 != null)
                        {
                           skipped = true;
                           sendError = true;
                           TViewDBChannelAlarmInstance newAlarm = new TViewDBChannelAlarmInstance
                           {
-                             alarmType = AlarmType.T1_ALARMHIGH, alarmTime = lastSampleTime, fromDownload = true,
+                             alarmType = AlarmType.AlarmStart0, alarmTime = lastSampleTime, fromDownload = true,
                              deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                              sensorName = sensor.SensorName, sensorSerial = sensor.SerialNumber, portNumber = sensor.PortNumber,
                              channelType = channel0Type, channelNumber = 0, sample = temp,
@@ -1774,13 +1782,13 @@ namespace TViewService
                           sensor.PushAlert(alarms[alarms.Count - 1].ToString());
                        }
 
-                       if (value == (int)AlarmType.T2_ALARMHIGH /* -32765 */ && channel1 != null)
+                       if (value == (int)AlarmType.AlarmStart1 /* -32765 */ && channel1 != null)
                        {
                           skipped = true;
                           sendError = true;
                           TViewDBChannelAlarmInstance newAlarm = new TViewDBChannelAlarmInstance
                           {
-                             alarmType = AlarmType.T2_ALARMHIGH, alarmTime = lastSampleTime, fromDownload = true,
+                             alarmType = AlarmType.AlarmStart1, alarmTime = lastSampleTime, fromDownload = true,
                              deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                              sensorName = sensor.SensorName, sensorSerial = sensor.SerialNumber, portNumber = sensor.PortNumber,
                              channelType = channel1Type, channelNumber = 1, sample = rh,
@@ -1792,13 +1800,13 @@ namespace TViewService
                           sensor.PushAlert(alarms[alarms.Count - 1].ToString());
                        }
 
-                       if (value == (int)AlarmType.T1_ALARMLOW /* -32764 */ && channel0 != null)
+                       if (value == (int)AlarmType.AlarmEnd0 /* -32764 */ && channel0 != null)
                        {
                           skipped = true;
                           sendError = true;
                           TViewDBChannelAlarmInstance newAlarm = new TViewDBChannelAlarmInstance
                           {
-                             alarmType = AlarmType.T1_ALARMLOW, alarmTime = lastSampleTime, fromDownload = true,
+                             alarmType = AlarmType.AlarmEnd0, alarmTime = lastSampleTime, fromDownload = true,
                              deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                              sensorName = sensor.SensorName, sensorSerial = sensor.SerialNumber, portNumber = sensor.PortNumber,
                              channelType = channel0Type, channelNumber = 0, sample = temp,
@@ -1811,13 +1819,13 @@ namespace TViewService
                           alarms.Add(newAlarm);
                        }
 
-                       if (value == (int)AlarmType.T2_ALARMLOW /* -32763 */ && channel1 != null)
+                       if (value == (int)AlarmType.AlarmEnd1 /* -32763 */ && channel1 != null)
                        {
                           skipped = true;
                           sendError = true;
                           TViewDBChannelAlarmInstance newAlarm = new TViewDBChannelAlarmInstance
                           {
-                             alarmType = AlarmType.T2_ALARMLOW, alarmTime = lastSampleTime, fromDownload = true,
+                             alarmType = AlarmType.AlarmEnd1, alarmTime = lastSampleTime, fromDownload = true,
                              deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                              sensorName = sensor.SensorName, sensorSerial = sensor.SerialNumber, portNumber = sensor.PortNumber,
                              channelType = channel1Type, channelNumber = 1, sample = rh,
@@ -1828,13 +1836,13 @@ namespace TViewService
                           alarms.Add(newAlarm);
                        }
 
-                       if (value == (int)AlarmType.SENSOR_CONN_ALARM /* -32762 */)
+                       if (value == (int)AlarmType.SensorDisconnect /* -32762 */)
                        {
                           skipped = true;
                           sendError = true;
                           TViewDBSensorAlarmInstance newAlarm = new TViewDBSensorAlarmInstance
                           {
-                             alarmType = AlarmType.SENSOR_CONN_ALARM, alarmTime = lastSampleTime, fromDownload = true,
+                             alarmType = AlarmType.SensorDisconnect, alarmTime = lastSampleTime, fromDownload = true,
                              deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                              sensorName = sensor.SensorName, sensorSerial = sensor.SerialNumber, portNumber = sensor.PortNumber,
                           };
@@ -1845,25 +1853,25 @@ namespace TViewService
 
                         // This block does not set sendError. So after a minor device alarm, the
                         // row time still advances unless something else in the row sets sendError.
-                        if (value == (int)AlarmType.DEVICE_MINOR_ALARM /* -32761 */)
+                        if (value == (int)AlarmType.LastReview /* -32761 */)
                         {
                             skipped = true;
                             TViewDBDeviceAlarmInstance newAlarm = new TViewDBDeviceAlarmInstance
                             {
-                               alarmType = AlarmType.DEVICE_MINOR_ALARM, alarmTime = lastSampleTime, fromDownload = true,
+                               alarmType = AlarmType.LastReview, alarmTime = lastSampleTime, fromDownload = true,
                                deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                             };
                             alarms.Add(newAlarm);
                             sensor.PushAlert(alarms[alarms.Count - 1].ToString());
                         }
 
-                       if (value == (int)AlarmType.DEVICE_ALARM /* -32760 */)
+                       if (value == (int)AlarmType.ACOff /* -32760 */)
                        {
                           skipped = true;
                           sendError = true;
                           TViewDBDeviceAlarmInstance newAlarm = new TViewDBDeviceAlarmInstance
                           {
-                             alarmType = AlarmType.DEVICE_ALARM, alarmTime = lastSampleTime, fromDownload = true,
+                             alarmType = AlarmType.ACOff, alarmTime = lastSampleTime, fromDownload = true,
                              deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                           };
                           alarms.Add(newAlarm);
@@ -1872,13 +1880,13 @@ namespace TViewService
                        // -32759 is also the lowest missing-sample code. The skipped flag set here
                        // keeps the missing-sample block below from recording the same row a second
                        // time.
-                       if (value == (int)AlarmType.POWER_ALARM /* -32759 */)
+                       if (value == (int)AlarmType.ACOn /* -32759 */)
                        {
                           skipped = true;
                           sendError = true;
                           TViewDBDeviceAlarmInstance newAlarm = new TViewDBDeviceAlarmInstance
                           {
-                             alarmType = AlarmType.POWER_ALARM, alarmTime = lastSampleTime, fromDownload = true,
+                             alarmType = AlarmType.ACOn, alarmTime = lastSampleTime, fromDownload = true,
                              deviceName = device.DeviceName, deviceSerial = device.SerialNumber,
                           };
                           alarms.Add(newAlarm);
@@ -1969,7 +1977,7 @@ namespace TViewService
                    // full range and RangeMin/RangeMax of -40..85, the code 0 gives 32768 / 65535 *
                    // 125 - 40, about 22.5.
                    rawValue = (value - channelMin) / codeSpan * measSpan + channel.RangeMin;
-                   valueType = TViewDeviceChannelType.NONE;
+                   valueType = TViewDeviceChannelType.UNKNOWN;
 
                    // Only channels 0 and 1 are distinguished here. Every channel after 0 writes
                    // into rh and takes channel1Type.

@@ -2,7 +2,6 @@ using MailKit.Net.Smtp;
 using MailKit.Security;
 using Microsoft.Extensions.Logging;
 using MimeKit;
-using TViewCommon.Models;
 using TViewService.Logging;
 
 namespace TViewService

@@ -1,4 +1,3 @@
-using TViewCommon;
 
 namespace TViewService
 {

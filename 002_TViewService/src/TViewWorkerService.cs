@@ -1,4 +1,3 @@
-using TViewCommon;
 using TViewService.Services;
 
 namespace TViewService;

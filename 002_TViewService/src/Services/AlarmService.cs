@@ -11,8 +11,8 @@ namespace TViewService.Services
         /// channel alarms merged into one list, newest first by AlarmTime.
         /// </summary>
         public List<AlarmViewItem> GetAlarms(string deviceSerial,
-            TempUnit userTempUnit = TempUnit.Fahrenheit,
-            PressureUnit userPressureUnit = PressureUnit.Psi)
+            TempUnit userTempUnit = TempUnit.F,
+            PressureUnit userPressureUnit = PressureUnit.inH2O)
         {
             var items = new List<AlarmViewItem>();
             var device = TViewAlarmDatabase.Instance.GetDevice(deviceSerial);
@@ -36,7 +36,7 @@ namespace TViewService.Services
                 // global preference.
                 var resolved = UnitConversion.ResolveTempUnit(userTempUnit,
                     ch?.DisplayUnitSuffix);
-                return resolved == TempUnit.Fahrenheit;
+                return resolved == TempUnit.F;
             }
 
             // Device alarms
@@ -185,8 +185,8 @@ namespace TViewService.Services
                 if (string.IsNullOrEmpty(row.CycleId)) continue;
                 // Only the two start types can own a cycle. Any other row with a CycleId is
                 // considered only as a possible stop in the next loop.
-                if (row.AlarmType != AlarmType.CandyAboveD2ThresholdStarted &&
-                    row.AlarmType != AlarmType.PowerOffStarted)
+                if (row.AlarmType != AlarmType.AlarmStart0 &&
+                    row.AlarmType != AlarmType.AlarmStart1)
                     continue;
                 // First (CycleId) entry wins — there should only be one
                 // entry per cycle, but if a duplicate slips in (replay?),
@@ -206,10 +206,10 @@ namespace TViewService.Services
             {
                 if (string.IsNullOrEmpty(row.CycleId)) continue;
                 bool isStop =
-                    row.AlarmType == AlarmType.PowerOnForCandyMinutes ||
-                    row.AlarmType == AlarmType.PowerOnForNonCandyMinutes ||
-                    // A97 — AlarmType.Run also closes a cycle.
-                    row.AlarmType == AlarmType.Run;
+                    row.AlarmType == AlarmType.AlarmEnd0 ||
+                    row.AlarmType == AlarmType.AlarmEnd1 ||
+                    // A97 — AlarmType.UserEndedAlarm also closes a cycle.
+                    row.AlarmType == AlarmType.UserEndedAlarm;
                 // A stop whose CycleId has no entry in the input stays in the list as its own row.
                 if (isStop && entriesByCycle.TryGetValue(row.CycleId, out var entry))
                 {
@@ -230,12 +230,12 @@ namespace TViewService.Services
                 // no partner in pass 1.
                 if (!string.IsNullOrEmpty(row.CycleId)) continue;
                 bool isEntry =
-                    row.AlarmType == AlarmType.CandyAboveD2ThresholdStarted ||
-                    row.AlarmType == AlarmType.PowerOffStarted;
+                    row.AlarmType == AlarmType.AlarmStart0 ||
+                    row.AlarmType == AlarmType.AlarmStart1;
                 bool isStop =
-                    row.AlarmType == AlarmType.PowerOnForCandyMinutes ||
-                    row.AlarmType == AlarmType.PowerOnForNonCandyMinutes ||
-                    row.AlarmType == AlarmType.Run;
+                    row.AlarmType == AlarmType.AlarmEnd0 ||
+                    row.AlarmType == AlarmType.AlarmEnd1 ||
+                    row.AlarmType == AlarmType.UserEndedAlarm;
                 if (!isEntry && !isStop) continue;
                 // Null serials become "", so a row with a null serial and one with an empty serial
                 // share a tuple.
@@ -276,8 +276,8 @@ namespace TViewService.Services
                     // checked against the device's live state.
                     if (entry.EndTime.HasValue || entry.Superseded) continue;
                     bool isCycleEntry =
-                        entry.AlarmType == AlarmType.CandyAboveD2ThresholdStarted ||
-                        entry.AlarmType == AlarmType.PowerOffStarted;
+                        entry.AlarmType == AlarmType.AlarmStart0 ||
+                        entry.AlarmType == AlarmType.AlarmStart1;
                     if (!isCycleEntry) continue;
                     var key = (entry.DeviceSerial ?? "", entry.SensorSerial ?? "", entry.ChannelNumber);
                     // An empty but non-null set marks every open entry superseded, which differs
@@ -377,8 +377,8 @@ namespace TViewService.Services
         /// has been received yet and it hasn't been superseded.
         /// </summary>
         public bool InProgress =>
-            (AlarmType == AlarmType.CandyAboveD2ThresholdStarted
-             || AlarmType == AlarmType.PowerOffStarted)
+            (AlarmType == AlarmType.AlarmStart0
+             || AlarmType == AlarmType.AlarmStart1)
             && !EndTime.HasValue
             && !Superseded;
 

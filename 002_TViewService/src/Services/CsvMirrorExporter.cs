@@ -1,7 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using TViewCommon;
 using TViewService.Logging;
 
 namespace TViewService.Services

@@ -4,7 +4,7 @@ namespace TViewService.Services;
 
 public class DataExportService
 {
-    private static readonly Microsoft.Extensions.Logging.ILogger _log = TViewService.Logging.TViewLog.CreateLogger<DataExportService>();
+    private static readonly Microsoft.Extensions.Logging.ILogger _log = global::TViewService.Logging.TViewLog.CreateLogger<DataExportService>();
 
     public List<TViewSample> ReadSamples(string deviceSerial, string sensorSerial,
         DateTime startTime, DateTime endTime)
@@ -117,11 +117,11 @@ public class DataExportService
                     var ch = sensorInfo.Channels[i];
                     var resolvedUnit = UnitConversion.ResolveTempUnit(userTempUnit, ch);
                     var header = ch.ChannelType.ToString();
-                    if (ch.ChannelType == TViewDeviceChannelType.Temp)
+                    if (ch.ChannelType == TViewDeviceChannelType.TEMPERATURE)
                         header = resolvedUnit == TempUnit.F ? "Temperature (F)" : "Temperature (C)";
-                    else if (ch.ChannelType == TViewDeviceChannelType.RH)
+                    else if (ch.ChannelType == TViewDeviceChannelType.HUMIDITY)
                         header = "Humidity (%)";
-                    else if (ch.ChannelType == TViewDeviceChannelType.Pressure)
+                    else if (ch.ChannelType == TViewDeviceChannelType.PRESSURE)
                         header = "Pressure (inH2O)";
                     // Metadata headers are keyed by list index and overwrite the "Ch n" defaults
                     // for the same index. An index with no samples still gets a column.
@@ -155,8 +155,8 @@ public class DataExportService
                 // It falls through to 2 decimals and no unit conversion.
                 var ch = sensorInfo?.Channels != null && s.Channel < sensorInfo.Channels.Count
                     ? sensorInfo.Channels[s.Channel] : null;
-                var channelType = ch?.ChannelType ?? TViewDeviceChannelType.InvalidSample;
-                if (channelType == TViewDeviceChannelType.Temp)
+                var channelType = ch?.ChannelType ?? TViewDeviceChannelType.UNKNOWN;
+                if (channelType == TViewDeviceChannelType.TEMPERATURE)
                 {
                     var resolvedUnit = UnitConversion.ResolveTempUnit(userTempUnit, ch);
                     if (resolvedUnit == TempUnit.F && ch != null)
@@ -165,9 +165,9 @@ public class DataExportService
 
                 int decimals = channelType switch
                 {
-                    TViewDeviceChannelType.Temp => 2,
-                    TViewDeviceChannelType.RH => 0,
-                    TViewDeviceChannelType.Pressure => 3,
+                    TViewDeviceChannelType.TEMPERATURE => 2,
+                    TViewDeviceChannelType.HUMIDITY => 0,
+                    TViewDeviceChannelType.PRESSURE => 3,
                     _ => 2,
                 };
                 // Rounding happens after conversion, so for example 37.0 °C becomes 98.6 °F at 2
@@ -419,7 +419,7 @@ public class DataExportService
         // its own.
         foreach (var t in sortedEvents)
         {
-            bool isTV1 = t.Alarm.alarmType == AlarmType.AlarmActive || t.Alarm.alarmType == AlarmType.AlarmsActive;
+            bool isTV1 = t.Alarm.alarmType == AlarmType.AlarmStart0 || t.Alarm.alarmType == AlarmType.AlarmStart1;
             if (isTV1 && t.Alarm is TViewDBChannelAlarmInstance tClaim &&
                 !string.IsNullOrEmpty(tClaim.cycleId))
             {
@@ -437,8 +437,8 @@ public class DataExportService
             // Only channel alarms take part in pairing. Device-level and sensor-level rows are
             // always written on their own.
             if (!(alarm is TViewDBChannelAlarmInstance ch)) continue;
-            var isTV1 = alarm.alarmType == AlarmType.AlarmActive || alarm.alarmType == AlarmType.AlarmsActive;
-            var isTV2 = alarm.alarmType == AlarmType.AlarmAcknowledged || alarm.alarmType == AlarmType.UnknownAcknowledged || alarm.alarmType == AlarmType.AlarmClear;
+            var isTV1 = alarm.alarmType == AlarmType.AlarmStart0 || alarm.alarmType == AlarmType.AlarmStart1;
+            var isTV2 = alarm.alarmType == AlarmType.AlarmEnd0 || alarm.alarmType == AlarmType.AlarmEnd1 || alarm.alarmType == AlarmType.UserEndedAlarm;
             if (!isTV1 && !isTV2) continue;
 
             if (!string.IsNullOrEmpty(ch.cycleId))
@@ -493,8 +493,8 @@ public class DataExportService
                 var (sen, chNum) = paired;
                 var sensorState = dev.Sensors.FirstOrDefault(s => s.SerialNumber == sen)
                                              ?.Channels?.ElementAtOrDefault(chNum)?.channelAlarmState;
-                // 4 = ActiveAlarm, 3 = ActiveWarning
-                if (sensorState != ChannelAlarmState.ActiveAlarm && sensorState != ChannelAlarmState.ActiveWarning)
+                // 4 = LowAlarm, 3 = HighAlarm
+                if (sensorState != ChannelAlarmState.LowAlarm && sensorState != ChannelAlarmState.HighAlarm)
                     endedUnknownIds.Add(id);
             }
         }
@@ -507,7 +507,7 @@ public class DataExportService
             // be in both sets when a later TV2 paired it after it was stranded.
             var (ackAt, ackAlarmType) = ackAtByUniqueId.TryGetValue(t.Alarm.uniqueID, out var a) ? ((DateTime?)a.Item1, (AlarmType?)a.Item2) : (null, null);
             bool endedUnknown = endedUnknownIds.Contains(t.Alarm.uniqueID);
-            bool isTV1End = t.Alarm.alarmType == AlarmType.AlarmActive || t.Alarm.alarmType == AlarmType.AlarmsActive;
+            bool isTV1End = t.Alarm.alarmType == AlarmType.AlarmStart0 || t.Alarm.alarmType == AlarmType.AlarmStart1;
 
             int col = 1;
             ws.Cell(evRow, col).Value = t.Time.ToString("MM-dd-yyyy HH:mm:ss"); col++;
@@ -515,9 +515,9 @@ public class DataExportService
             // onward stay aligned with the headers.
             if (ackAt != null)
             {
-                var isTV2Clear = ackAlarmType == AlarmType.AlarmClear;
-                // The " (TV2 ack)" suffix is added only when the end came from an AlarmClear. Ends
-                // from AlarmAcknowledged or UnknownAcknowledged show just the time.
+                var isTV2Clear = ackAlarmType == AlarmType.UserEndedAlarm;
+                // The " (TV2 ack)" suffix is added only when the end came from a UserEndedAlarm. Ends
+                // from AlarmEnd0 or AlarmEnd1 show just the time.
                 ws.Cell(evRow, col).Value = ackAt.Value.ToString("MM-dd-yyyy HH:mm:ss") + (isTV2Clear ? " (TV2 ack)" : ""); col++;
                 ws.Cell(evRow, col).Value = FormatCycleDuration(t.Time, ackAt.Value); col++;
             }

@@ -14,7 +14,7 @@ namespace TViewService.Services;
 public class DeviceManagementService
 {
 
-    private static readonly ILogger _log = TViewService.Logging.TViewLog.CreateLogger<DeviceManagementService>();
+    private static readonly ILogger _log = global::TViewService.Logging.TViewLog.CreateLogger<DeviceManagementService>();
 
     /// <summary>
     /// Probe a device by IP and port. Runs the full data sequence:
@@ -248,7 +248,7 @@ public class DeviceManagementService
 
                     // Map current readings to this channel (from cmd 12)
                     // Current.Readings is indexed [sensor, analogChannel] — E/D channels have no readings entry
-                    if (ch.ChannelType == 'E' || ch.ChannelType == 'D')
+                    if (ch.ChannelType == TViewDeviceChannelType.UNKNOWN)
                     {
                         // E and D channels take no reading from cmd 12. Negative infinity marks
                         // "no value" in both fields, the same marker used for an empty analog

@@ -139,7 +139,7 @@ namespace TViewService.Services
                             RecentReadingTimes = channel.recentReadingTimes?.ToList() ?? new(),
                             TimeInState = channel.timeInState,
                             FormattedReading = isConnected ? channel.FormattedReading() : "Disconnected",
-                            FormattedReadingF = isConnected ? channel.FormattedReading(useFahrenheit: true) : "Disconnected",
+                            FormattedReadingF = isConnected ? channel.FormattedReading(isFarenheit: true) : "Disconnected",
                             FormattedMinAlarm = channel.FormattedMinAlarm(false),
                             FormattedMaxAlarm = channel.FormattedMaxAlarm(false),
                             FormattedFiveMinMax = channel.FormattedFiveMinMax(false),
@@ -161,14 +161,14 @@ namespace TViewService.Services
                         {
                             // Checks the high limit first, so a value outside both limits (when
                             // min > max) shows as WarningHigh.
-                            snap.FiveMinMaxColor = channel.FiveMinMax > channel.MaxAlarm ? ChannelAlarmState.WarningHigh
-                                : channel.FiveMinMax < channel.MinAlarm ? ChannelAlarmState.WarningLow
-                                : ChannelAlarmState.Normal;
+                            snap.FiveMinMaxColor = channel.FiveMinMax > channel.MaxAlarm ? ChannelAlarmState.HighAlert
+                                : channel.FiveMinMax < channel.MinAlarm ? ChannelAlarmState.LowAlert
+                                : ChannelAlarmState.Nominal;
                             // Checks the low limit first, the mirror of the line above; the same
                             // out-of-range value can colour the two cells differently.
-                            snap.FiveMinMinColor = channel.FiveMinMin < channel.MinAlarm ? ChannelAlarmState.WarningLow
-                                : channel.FiveMinMin > channel.MaxAlarm ? ChannelAlarmState.WarningHigh
-                                : ChannelAlarmState.Normal;
+                            snap.FiveMinMinColor = channel.FiveMinMin < channel.MinAlarm ? ChannelAlarmState.LowAlert
+                                : channel.FiveMinMin > channel.MaxAlarm ? ChannelAlarmState.HighAlert
+                                : ChannelAlarmState.Nominal;
                             // AlarmsPlottable is only computed in this branch; otherwise it keeps
                             // its default of false.
                             snap.AlarmsConfigured = true;
@@ -183,8 +183,8 @@ namespace TViewService.Services
                         {
                             // Without configured limits both five-minute cells stay Normal, so no
                             // colour flags appear.
-                            snap.FiveMinMaxColor = ChannelAlarmState.Normal;
-                            snap.FiveMinMinColor = ChannelAlarmState.Normal;
+                            snap.FiveMinMaxColor = ChannelAlarmState.Nominal;
+                            snap.FiveMinMinColor = ChannelAlarmState.Nominal;
                             snap.AlarmsConfigured = false;
                         }
 

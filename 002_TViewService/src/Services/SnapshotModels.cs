@@ -111,63 +111,63 @@ namespace TViewService.Services
             // Only the reading is hidden when disconnected; the other getters still return their
             // stored limits and extremes.
             if (!IsConnected) return "Disconnected";
-            if (ChannelType == TViewDeviceChannelType.tViewDeviceTempChannel)
-                return ResolveTemp(tu) == TempUnit.Fahrenheit ? FormattedReadingF : FormattedReading;
-            if (ChannelType == TViewDeviceChannelType.tViewDevicePressureChannel)
+            if (ChannelType == TViewDeviceChannelType.TEMPERATURE)
+                return ResolveTemp(tu) == TempUnit.F ? FormattedReadingF : FormattedReading;
+            if (ChannelType == TViewDeviceChannelType.PRESSURE)
                 return FormatPressure(LastReading, ResolvePressure(pu));
             return FormattedReading; // other channel types are not unit-convertible
         }
 
         public string GetMinAlarm(TempUnit tu, PressureUnit pu)
         {
-            if (ChannelType == TViewDeviceChannelType.tViewDeviceTempChannel)
-                return ResolveTemp(tu) == TempUnit.Fahrenheit ? FormattedMinAlarmF : FormattedMinAlarm;
-            if (ChannelType == TViewDeviceChannelType.tViewDevicePressureChannel)
+            if (ChannelType == TViewDeviceChannelType.TEMPERATURE)
+                return ResolveTemp(tu) == TempUnit.F ? FormattedMinAlarmF : FormattedMinAlarm;
+            if (ChannelType == TViewDeviceChannelType.PRESSURE)
                 return FormatPressure(MinAlarm, ResolvePressure(pu));
             return FormattedMinAlarm;
         }
 
         public string GetMaxAlarm(TempUnit tu, PressureUnit pu)
         {
-            if (ChannelType == TViewDeviceChannelType.tViewDeviceTempChannel)
-                return ResolveTemp(tu) == TempUnit.Fahrenheit ? FormattedMaxAlarmF : FormattedMaxAlarm;
-            if (ChannelType == TViewDeviceChannelType.tViewDevicePressureChannel)
+            if (ChannelType == TViewDeviceChannelType.TEMPERATURE)
+                return ResolveTemp(tu) == TempUnit.F ? FormattedMaxAlarmF : FormattedMaxAlarm;
+            if (ChannelType == TViewDeviceChannelType.PRESSURE)
                 return FormatPressure(MaxAlarm, ResolvePressure(pu));
             return FormattedMaxAlarm;
         }
 
         public string GetFiveMinMax(TempUnit tu, PressureUnit pu)
         {
-            if (ChannelType == TViewDeviceChannelType.tViewDeviceTempChannel)
-                return ResolveTemp(tu) == TempUnit.Fahrenheit ? FormattedFiveMinMaxF : FormattedFiveMinMax;
-            if (ChannelType == TViewDeviceChannelType.tViewDevicePressureChannel)
+            if (ChannelType == TViewDeviceChannelType.TEMPERATURE)
+                return ResolveTemp(tu) == TempUnit.F ? FormattedFiveMinMaxF : FormattedFiveMinMax;
+            if (ChannelType == TViewDeviceChannelType.PRESSURE)
                 return FormatPressure(FiveMinMax, ResolvePressure(pu));
             return FormattedFiveMinMax;
         }
 
         public string GetFiveMinMin(TempUnit tu, PressureUnit pu)
         {
-            if (ChannelType == TViewDeviceChannelType.tViewDeviceTempChannel)
-                return ResolveTemp(tu) == TempUnit.Fahrenheit ? FormattedFiveMinMinF : FormattedFiveMinMin;
-            if (ChannelType == TViewDeviceChannelType.tViewDevicePressureChannel)
+            if (ChannelType == TViewDeviceChannelType.TEMPERATURE)
+                return ResolveTemp(tu) == TempUnit.F ? FormattedFiveMinMinF : FormattedFiveMinMin;
+            if (ChannelType == TViewDeviceChannelType.PRESSURE)
                 return FormatPressure(FiveMinMin, ResolvePressure(pu));
             return FormattedFiveMinMin;
         }
 
         public string GetMaxMeasurement(TempUnit tu, PressureUnit pu)
         {
-            if (ChannelType == TViewDeviceChannelType.tViewDeviceTempChannel)
-                return ResolveTemp(tu) == TempUnit.Fahrenheit ? FormattedMaxMeasurementF : FormattedMaxMeasurement;
-            if (ChannelType == TViewDeviceChannelType.tViewDevicePressureChannel)
+            if (ChannelType == TViewDeviceChannelType.TEMPERATURE)
+                return ResolveTemp(tu) == TempUnit.F ? FormattedMaxMeasurementF : FormattedMaxMeasurement;
+            if (ChannelType == TViewDeviceChannelType.PRESSURE)
                 return FormatPressure(MaxMeasurement, ResolvePressure(pu));
             return FormattedMaxMeasurement;
         }
 
         public string GetMinMeasurement(TempUnit tu, PressureUnit pu)
         {
-            if (ChannelType == TViewDeviceChannelType.tViewDeviceTempChannel)
-                return ResolveTemp(tu) == TempUnit.Fahrenheit ? FormattedMinMeasurementF : FormattedMinMeasurement;
-            if (ChannelType == TViewDeviceChannelType.tViewDevicePressureChannel)
+            if (ChannelType == TViewDeviceChannelType.TEMPERATURE)
+                return ResolveTemp(tu) == TempUnit.F ? FormattedMinMeasurementF : FormattedMinMeasurement;
+            if (ChannelType == TViewDeviceChannelType.PRESSURE)
                 return FormatPressure(MinMeasurement, ResolvePressure(pu));
             return FormattedMinMeasurement;
         }
@@ -188,13 +188,13 @@ namespace TViewService.Services
 
             return AlarmState switch
             {
-                ChannelAlarmState.Normal => "Nominal",
-                ChannelAlarmState.WarningHigh => $"Warning > {max}",
-                ChannelAlarmState.WarningLow => $"Warning < {min}",
-                ChannelAlarmState.AlarmHigh => $"ALARM > {max}",
-                ChannelAlarmState.AlarmLow => $"ALARM < {min}",
+                ChannelAlarmState.Nominal => "Nominal",
+                ChannelAlarmState.HighAlert => $"Warning > {max}",
+                ChannelAlarmState.LowAlert => $"Warning < {min}",
+                ChannelAlarmState.HighAlarm => $"ALARM > {max}",
+                ChannelAlarmState.LowAlarm => $"ALARM < {min}",
                 ChannelAlarmState.Initializing => "Initializing...",
-                ChannelAlarmState.ZeroMinMaxConfiguration => "No alarms set",
+                ChannelAlarmState.NoAlarmSet => "No alarms set",
                 _ => AlarmState.ToString()
             };
         }
@@ -209,13 +209,13 @@ namespace TViewService.Services
 
             return AlarmState switch
             {
-                ChannelAlarmState.Normal => "Nominal",
-                ChannelAlarmState.WarningHigh => $"Warning > {max}",
-                ChannelAlarmState.WarningLow => $"Warning < {min}",
-                ChannelAlarmState.AlarmHigh => $"ALARM > {max}",
-                ChannelAlarmState.AlarmLow => $"ALARM < {min}",
+                ChannelAlarmState.Nominal => "Nominal",
+                ChannelAlarmState.HighAlert => $"Warning > {max}",
+                ChannelAlarmState.LowAlert => $"Warning < {min}",
+                ChannelAlarmState.HighAlarm => $"ALARM > {max}",
+                ChannelAlarmState.LowAlarm => $"ALARM < {min}",
                 ChannelAlarmState.Initializing => "Initializing...",
-                ChannelAlarmState.ZeroMinMaxConfiguration => "No alarms set",
+                ChannelAlarmState.NoAlarmSet => "No alarms set",
                 _ => AlarmState.ToString()
             };
         }
@@ -228,8 +228,8 @@ namespace TViewService.Services
         {
             double value = UnitConversion.ConvertPressure(inH2O, pu);
             string fmt = UnitConversion.GetPressureFormatString(pu);
-            // Add space before symbol for psi (US convention: "21.06 psi")
-            string space = pu == PressureUnit.psi ? " " : "";
+            // Add space before the hPa symbol ("5.230 hPa")
+            string space = pu == PressureUnit.hPa ? " " : "";
             return string.Format(fmt, value) + space + UnitConversion.GetPressureUnitLabel(pu);
         }
 

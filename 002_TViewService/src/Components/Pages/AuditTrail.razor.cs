@@ -270,7 +270,7 @@ public class AuditTrail : ComponentBase
         // any user.
         entries = AuditLog.Instance.Recent(
             Limit,
-            group:  string.IsNullOrEmpty(filterGroup) ? null : filterGroup,
+            actionGroup:  string.IsNullOrEmpty(filterGroup) ? null : filterGroup,
             userId: string.IsNullOrWhiteSpace(filterUser) ? null : filterUser.Trim(),
             from:   filterFrom,
             to:     filterTo);

@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using TViewService.Auth;
 using TViewService.Services;
-using TViewService.Services.Alarms;
 
 namespace TViewService.Components.Pages;
 

@@ -121,7 +121,7 @@ public class SensorChart : ComponentBase, IDisposable
     /// HandleSyncStateChange compares against it to spot a catch-up ending.
     /// </summary>
     private bool deviceSyncing;
-    private TempUnit userTempUnit = TempUnit.Fahrenheit;
+    private TempUnit userTempUnit = TempUnit.F;
     /// <summary>
     /// True while LoadChartData runs. The render stops after the header while it is set, and
     /// OnAfterRenderAsync sends nothing to the script.
@@ -936,7 +936,7 @@ public class SensorChart : ComponentBase, IDisposable
                     // conversion.
                     var tempUnit = UnitConversion.ResolveTempUnit(userTempUnit, chInfo);
                     var resolvedPressureUnit = UnitConversion.ResolvePressureUnit(userPressureUnit, chInfo);
-                    bool chanFahrenheit = tempUnit == TempUnit.Fahrenheit;
+                    bool chanFahrenheit = tempUnit == TempUnit.F;
 
                     // The label falls back to "Ch n" without a channel description, and to the
                     // channel type's name for types other than the three named below.
@@ -944,11 +944,11 @@ public class SensorChart : ComponentBase, IDisposable
                     if (chInfo != null)
                     {
                         label = chInfo.ChannelType.ToString();
-                        if (chInfo.ChannelType == TViewDeviceChannelType.Temperature)
+                        if (chInfo.ChannelType == TViewDeviceChannelType.TEMPERATURE)
                             label = chanFahrenheit ? "Temp (°F)" : "Temp (°C)";
-                        else if (chInfo.ChannelType == TViewDeviceChannelType.Humidity)
+                        else if (chInfo.ChannelType == TViewDeviceChannelType.HUMIDITY)
                             label = "Humidity (%)";
-                        else if (chInfo.ChannelType == TViewDeviceChannelType.Pressure)
+                        else if (chInfo.ChannelType == TViewDeviceChannelType.PRESSURE)
                             label = $"Pressure ({GetPressureUnitLabel(resolvedPressureUnit)})";
                     }
 
@@ -974,9 +974,9 @@ public class SensorChart : ComponentBase, IDisposable
                     // and plotting. For example, 71.236 °F becomes 71.24 and 45.6 % becomes 46.
                     int decimals = chInfo?.ChannelType switch
                     {
-                        TViewDeviceChannelType.Temperature => 2,
-                        TViewDeviceChannelType.Humidity => 0,
-                        TViewDeviceChannelType.Pressure => 3,
+                        TViewDeviceChannelType.TEMPERATURE => 2,
+                        TViewDeviceChannelType.HUMIDITY => 0,
+                        TViewDeviceChannelType.PRESSURE => 3,
                         _ => 2
                     };
                     // vals stays index-aligned with pts because Select keeps order; the point loop
@@ -986,9 +986,9 @@ public class SensorChart : ComponentBase, IDisposable
                         double val = s.Sample;
                         if (chInfo != null)
                         {
-                            if (chanFahrenheit && chInfo.ChannelType == TViewDeviceChannelType.Temperature)
+                            if (chanFahrenheit && chInfo.ChannelType == TViewDeviceChannelType.TEMPERATURE)
                                 val = chInfo.CToF(val);
-                            else if (chInfo.ChannelType == TViewDeviceChannelType.Pressure)
+                            else if (chInfo.ChannelType == TViewDeviceChannelType.PRESSURE)
                                 val = ConvertPressure(val, resolvedPressureUnit);
                         }
                         return Math.Round(val, decimals);
@@ -1004,10 +1004,10 @@ public class SensorChart : ComponentBase, IDisposable
                     // and the unit label.
                     bool isTemp = sensor.Channels is not null
                         && group.Key < sensor.Channels.Count
-                        && sensor.Channels[group.Key].ChannelType == TViewDeviceChannelType.Temperature;
+                        && sensor.Channels[group.Key].ChannelType == TViewDeviceChannelType.TEMPERATURE;
                     bool isPressure = sensor.Channels is not null
                         && group.Key < sensor.Channels.Count
-                        && sensor.Channels[group.Key].ChannelType == TViewDeviceChannelType.Pressure;
+                        && sensor.Channels[group.Key].ChannelType == TViewDeviceChannelType.PRESSURE;
 
                     // "Near the plot range", in the displayed unit: a limit within half
                     // the data span of the curves is taken into the plot range.
@@ -1024,7 +1024,7 @@ public class SensorChart : ComponentBase, IDisposable
                     // admin log text.
                     string yUnitLabel = isTemp ? (chanFahrenheit ? "°F" : "°C")
                         : isPressure ? $" {GetPressureUnitLabel(resolvedPressureUnit)}"
-                        : chInfo?.ChannelType == TViewDeviceChannelType.Humidity ? "%" : "";
+                        : chInfo?.ChannelType == TViewDeviceChannelType.HUMIDITY ? "%" : "";
 
                     // The plot range grows to take in near alarm limits (a limit far
                     // outside it is pinned to the edge instead)
@@ -1202,7 +1202,7 @@ public class SensorChart : ComponentBase, IDisposable
                         // The displayed unit -> native (stored) units
                         ToNative = isTemp && chanFahrenheit
                             ? (double v) => (v - 32) * 5 / 9
-                            : isPressure && resolvedPressureUnit == PressureUnit.kPa
+                            : isPressure && resolvedPressureUnit == PressureUnit.hPa
                                 ? (double v) => v / 2.49089
                                 : (double v) => v
                     });
@@ -1361,7 +1361,7 @@ public class SensorChart : ComponentBase, IDisposable
                                     || (int)alarm.alarmType == -32765;
                                 bool isEnd = (int)alarm.alarmType == -32764
                                     || (int)alarm.alarmType == -32763
-                                    || alarm.alarmType == AlarmType.SensorLost;
+                                    || alarm.alarmType == AlarmType.SensorDisconnect;
                                 // Every other alarm type is left off the chart.
                                 if (!isStart && !isEnd) continue;
 

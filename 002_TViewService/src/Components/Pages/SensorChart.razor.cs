@@ -52,7 +52,7 @@ public partial class SensorChart : ComponentBase, IDisposable
     [Inject] private DataExportService ExportSvc { get; set; } = default!;
 
     private string deviceLocation = "";
-    private TempUnit userTempUnit = TempUnit.Fahrenheit;
+    private TempUnit userTempUnit = TempUnit.F;
     private PressureUnit userPressureUnit;
     private bool isLoading = true;
     private List<ChartSensorData> chartSensors = new();
@@ -241,17 +241,17 @@ public partial class SensorChart : ComponentBase, IDisposable
                         ? sensorInfo.Channels[group.Key] : null;
                     var resolvedTempUnit = UnitConversion.ResolveTempUnit(userTempUnit, chInfo);
                     var resolvedPressureUnit = UnitConversion.ResolvePressureUnit(userPressureUnit, chInfo);
-                    var chanFahrenheit = resolvedTempUnit == TempUnit.Fahrenheit;
+                    var chanFahrenheit = resolvedTempUnit == TempUnit.F;
 
                     var label = $"Ch {group.Key}";
                     if (chInfo != null)
                     {
                         label = chInfo.ChannelType.ToString();
-                        if (chInfo.ChannelType == TViewDeviceChannelType.Temperature)
+                        if (chInfo.ChannelType == TViewDeviceChannelType.TEMPERATURE)
                             label = chanFahrenheit ? "Temp (°F)" : "Temp (°C)";
-                        else if (chInfo.ChannelType == TViewDeviceChannelType.Humidity)
+                        else if (chInfo.ChannelType == TViewDeviceChannelType.HUMIDITY)
                             label = "Humidity (%)";
-                        else if (chInfo.ChannelType == TViewDeviceChannelType.Pressure)
+                        else if (chInfo.ChannelType == TViewDeviceChannelType.PRESSURE)
                             label = $"Pressure ({GetPressureUnitLabel(resolvedPressureUnit)})";
                     }
 
@@ -283,9 +283,9 @@ public partial class SensorChart : ComponentBase, IDisposable
 
                     var decimals = chInfo?.ChannelType switch
                     {
-                        TViewDeviceChannelType.Temperature => 2,
-                        TViewDeviceChannelType.Humidity => 0,
-                        TViewDeviceChannelType.Pressure => 3,
+                        TViewDeviceChannelType.TEMPERATURE => 2,
+                        TViewDeviceChannelType.HUMIDITY => 0,
+                        TViewDeviceChannelType.PRESSURE => 3,
                         _ => 2
                     };
 
@@ -296,9 +296,9 @@ public partial class SensorChart : ComponentBase, IDisposable
                         var v = s.Sample;
                         if (chInfo != null)
                         {
-                            if (chanFahrenheit && chInfo.ChannelType == TViewDeviceChannelType.Temperature)
+                            if (chanFahrenheit && chInfo.ChannelType == TViewDeviceChannelType.TEMPERATURE)
                                 v = chInfo.CToF(v);
-                            else if (chInfo.ChannelType == TViewDeviceChannelType.Pressure)
+                            else if (chInfo.ChannelType == TViewDeviceChannelType.PRESSURE)
                                 v = ConvertPressure(v, resolvedPressureUnit);
                         }
                         return Math.Round(v, decimals);
@@ -317,10 +317,10 @@ public partial class SensorChart : ComponentBase, IDisposable
 
                     var isTemp = sensorInfo.Channels != null
                         && group.Key < sensorInfo.Channels.Count
-                        && sensorInfo.Channels[group.Key].ChannelType == TViewDeviceChannelType.Temperature;
+                        && sensorInfo.Channels[group.Key].ChannelType == TViewDeviceChannelType.TEMPERATURE;
                     var isPressure = sensorInfo.Channels != null
                         && group.Key < sensorInfo.Channels.Count
-                        && sensorInfo.Channels[group.Key].ChannelType == TViewDeviceChannelType.Pressure;
+                        && sensorInfo.Channels[group.Key].ChannelType == TViewDeviceChannelType.PRESSURE;
 
                     // Limits are stored in the channel's native units, like the
                     // samples; convert them to display units before placing them.
@@ -339,7 +339,7 @@ public partial class SensorChart : ComponentBase, IDisposable
 
                     var unit = isTemp ? (chanFahrenheit ? "°F" : "°C") :
                                isPressure ? " " + GetPressureUnitLabel(resolvedPressureUnit) :
-                               chInfo?.ChannelType == TViewDeviceChannelType.Humidity ? "%" : "";
+                               chInfo?.ChannelType == TViewDeviceChannelType.HUMIDITY ? "%" : "";
 
                     foreach (var limit in limits)
                     {
@@ -519,11 +519,11 @@ public partial class SensorChart : ComponentBase, IDisposable
                             var chAlarms = chList.CurateAlarms(startTime, endTime);
                             foreach (var alarm in chAlarms)
                             {
-                                bool isStart = alarm.alarmType == AlarmType.Above_High ||
-                                               alarm.alarmType == AlarmType.Below_Low;
-                                bool isEnd = alarm.alarmType == AlarmType.Above_Normal ||
-                                             alarm.alarmType == AlarmType.Below_Normal ||
-                                             alarm.alarmType == AlarmType.Sensor_Power_Off;
+                                bool isStart = alarm.alarmType == AlarmType.AlarmStart0 ||
+                                               alarm.alarmType == AlarmType.AlarmStart1;
+                                bool isEnd = alarm.alarmType == AlarmType.AlarmEnd0 ||
+                                             alarm.alarmType == AlarmType.AlarmEnd1 ||
+                                             alarm.alarmType == AlarmType.SensorDisconnect;
                                 if (!isStart && !isEnd) continue;
 
                                 var alarmX = PlotLeft + (alarm.alarmTime.Ticks - eventAxisStart) / eventAxisSpan * PlotWidth;

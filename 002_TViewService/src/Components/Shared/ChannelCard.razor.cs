@@ -51,7 +51,7 @@ namespace TViewService.Components.Shared
         /// through UnitConversion when sparkline labels are built.
         /// </summary>
         [Parameter]
-        public Components.PressureUnit PressureUnit { get; set; }
+        public PressureUnit PressureUnit { get; set; }
 
         // ── Sparkline data types & helpers ──────────────────────
 
@@ -166,8 +166,8 @@ namespace TViewService.Components.Shared
                     builder.OpenElement(16, "span");
                     builder.AddAttribute(17, "class", "card-minmax-vals");
                     builder.OpenElement(18, "span");
-                    // The class comes from the snapshot's five-minute color state: Alert gives
-                    // stat-high, Caution gives stat-low, and anything else gives no class.
+                    // The class comes from the snapshot's five-minute color state: HighAlert gives
+                    // stat-high, LowAlert gives stat-low, and anything else gives no class.
                     builder.AddAttribute(19, "class", GetFiveMinClass(Channel.FiveMinMaxColor));
                     builder.AddContent(20, Channel.GetFiveMinMax(TempUnit, PressureUnit));
                     builder.CloseElement();
@@ -705,8 +705,8 @@ namespace TViewService.Components.Shared
         // Convert a reading's class to the same color the sparkline line uses.
         private string LineColor(ChannelSnapshot c, string measurementColor)
         {
-            // Maps the reading class to a stroke color. An Init channel yields class alarm and
-            // therefore the red AlarmColor, a Caution channel yields amber, and a nominal one
+            // Maps the reading class to a stroke color. A LowAlarm channel yields class alarm and
+            // therefore the red AlarmColor, a LowAlert channel yields amber, and a nominal one
             // keeps the series color passed in.
             return GetReadingClass(c) switch
             {
@@ -738,8 +738,8 @@ namespace TViewService.Components.Shared
             !c.IsConnected ? "card-disconnected" :
             c.AlarmState switch
             {
-                ChannelAlarmState.Alarm or ChannelAlarmState.Init => "card-alarm",
-                ChannelAlarmState.Alert or ChannelAlarmState.Caution => "card-alert",
+                ChannelAlarmState.HighAlarm or ChannelAlarmState.LowAlarm => "card-alarm",
+                ChannelAlarmState.HighAlert or ChannelAlarmState.LowAlert => "card-alert",
                 _ => "card-nominal"
             };
 
@@ -751,28 +751,28 @@ namespace TViewService.Components.Shared
             !bothConnected ? "card-disconnected" :
             s switch
             {
-                ChannelAlarmState.Alarm or ChannelAlarmState.Init => "card-alarm",
-                ChannelAlarmState.Alert or ChannelAlarmState.Caution => "card-alert",
+                ChannelAlarmState.HighAlarm or ChannelAlarmState.LowAlarm => "card-alarm",
+                ChannelAlarmState.HighAlert or ChannelAlarmState.LowAlert => "card-alert",
                 _ => "card-nominal"
             };
 
         /// <summary>
-        /// Picks the more severe of two states by score: Alarm and Init score 4, Alert and Caution
-        /// 3, Nominal 2, Disconnected 1, and any other value 0.
+        /// Picks the more severe of two states by score: HighAlarm and LowAlarm score 4, HighAlert
+        /// and LowAlert 3, Disconnected 2, Nominal 1, and any other value 0.
         /// </summary>
         private static ChannelAlarmState WorseState(ChannelAlarmState a, ChannelAlarmState b)
         {
-            // Severity: Alarm > Init > Alert > Caution > Nominal
+            // Severity: alarm > alert > disconnected > nominal
             int Score(ChannelAlarmState s) => s switch
             {
-                ChannelAlarmState.Alarm or ChannelAlarmState.Init => 4,
-                ChannelAlarmState.Alert or ChannelAlarmState.Caution => 3,
-                ChannelAlarmState.Nominal => 2,
-                ChannelAlarmState.Disconnected => 1,
+                ChannelAlarmState.HighAlarm or ChannelAlarmState.LowAlarm => 4,
+                ChannelAlarmState.HighAlert or ChannelAlarmState.LowAlert => 3,
+                ChannelAlarmState.Disconnected => 2,
+                ChannelAlarmState.Nominal => 1,
                 _ => 0
             };
-            // On a tie the first argument wins. Alert against Caution returns Alert, Caution
-            // against Alert returns Caution, and Caution against Alarm returns Alarm.
+            // On a tie the first argument wins. HighAlert against LowAlert returns HighAlert, LowAlert
+            // against HighAlert returns LowAlert, and LowAlert against HighAlarm returns HighAlarm.
             return Score(a) >= Score(b) ? a : b;
         }
 
@@ -785,8 +785,8 @@ namespace TViewService.Components.Shared
             !c.IsConnected ? "disconnected" :
             c.AlarmState switch
             {
-                ChannelAlarmState.Alarm or ChannelAlarmState.Init => "alarm",
-                ChannelAlarmState.Alert or ChannelAlarmState.Caution => "alert",
+                ChannelAlarmState.HighAlarm or ChannelAlarmState.LowAlarm => "alarm",
+                ChannelAlarmState.HighAlert or ChannelAlarmState.LowAlert => "alert",
                 _ => "nominal"
             };
 
@@ -797,42 +797,42 @@ namespace TViewService.Components.Shared
             !c.IsConnected ? "alarm-bar-disconnected" :
             c.AlarmState switch
             {
-                ChannelAlarmState.Alarm or ChannelAlarmState.Init => "alarm-bar-alarm",
-                ChannelAlarmState.Alert or ChannelAlarmState.Caution => "alarm-bar-alert",
+                ChannelAlarmState.HighAlarm or ChannelAlarmState.LowAlarm => "alarm-bar-alarm",
+                ChannelAlarmState.HighAlert or ChannelAlarmState.LowAlert => "alarm-bar-alert",
                 _ => "alarm-bar-nominal"
             };
 
         /// <summary>
-        /// Called only when alarms are configured. Alert and Alarm share the up arrow, and Caution
-        /// and Init share the down arrow.
+        /// Called only when alarms are configured. HighAlert and HighAlarm share the up arrow, and
+        /// LowAlert and LowAlarm share the down arrow.
         /// </summary>
         private string GetAlarmIndicator(ChannelSnapshot c) =>
             c.AlarmState switch
             {
-                ChannelAlarmState.Alert or ChannelAlarmState.Alarm => "▲",
-                ChannelAlarmState.Caution or ChannelAlarmState.Init => "▼",
-                ChannelAlarmState.Disconnected => "◆",
+                ChannelAlarmState.HighAlert or ChannelAlarmState.HighAlarm => "▲",
+                ChannelAlarmState.LowAlert or ChannelAlarmState.LowAlarm => "▼",
+                ChannelAlarmState.Nominal => "◆",
                 _ => "●"
             };
 
         private string GetAlarmIndicatorClass(ChannelSnapshot c) =>
             c.AlarmState switch
             {
-                ChannelAlarmState.Alarm or ChannelAlarmState.Init => "indicator-alarm",
-                ChannelAlarmState.Alert or ChannelAlarmState.Caution => "indicator-alert",
-                ChannelAlarmState.Disconnected => "indicator-nominal",
+                ChannelAlarmState.HighAlarm or ChannelAlarmState.LowAlarm => "indicator-alarm",
+                ChannelAlarmState.HighAlert or ChannelAlarmState.LowAlert => "indicator-alert",
+                ChannelAlarmState.Nominal => "indicator-nominal",
                 _ => "indicator-init"
             };
 
         /// <summary>
-        /// The five-minute max and min colors reuse the alarm state type as a flag, and only Alert
-        /// and Caution produce a class.
+        /// The five-minute max and min colors reuse the alarm state type as a flag, and only HighAlert
+        /// and LowAlert produce a class.
         /// </summary>
         private string GetFiveMinClass(ChannelAlarmState color) =>
             color switch
             {
-                ChannelAlarmState.Alert => "stat-high",
-                ChannelAlarmState.Caution => "stat-low",
+                ChannelAlarmState.HighAlert => "stat-high",
+                ChannelAlarmState.LowAlert => "stat-low",
                 _ => ""
             };
 
@@ -934,9 +934,9 @@ namespace TViewService.Components.Shared
             // pass through unchanged.
             double DisplayVal(double native) => ch.ChannelType switch
             {
-                Constants.TViewDeviceChannelType.TViewDeviceChannelTemperature =>
+                TViewDeviceChannelType.TEMPERATURE =>
                     resolvedTemp == TempUnit.F ? UnitConversion.CToF(native) : native,
-                Constants.TViewDeviceChannelType.TViewDeviceChannelPressure =>
+                TViewDeviceChannelType.PRESSURE =>
                     UnitConversion.ConvertPressure(native, resolvedPress),
                 _ => native
             };
@@ -953,8 +953,8 @@ namespace TViewService.Components.Shared
             // whole numbers otherwise.
             var fmt = ch.ChannelType switch
             {
-                Constants.TViewDeviceChannelType.TViewDeviceChannelTemperature => "F1",
-                Constants.TViewDeviceChannelType.TViewDeviceChannelPressure => "F3",
+                TViewDeviceChannelType.TEMPERATURE => "F1",
+                TViewDeviceChannelType.PRESSURE => "F3",
                 _ => "F0"
             };
 
@@ -1091,14 +1091,14 @@ namespace TViewService.Components.Shared
 
             foreach (var alarm in curated)
             {
-                // Minimum and suspected-minimum alarms are drawn red and solid. Maximum,
-                // suspected-maximum and Good records are drawn green and dashed, and every other
+                // Alarm starts (AlarmStart0, AlarmStart1) are drawn red and solid. Alarm ends
+                // (AlarmEnd0, AlarmEnd1, UserEndedAlarm) are drawn green and dashed, and every other
                 // alarm type is skipped.
-                var isMin = (int)alarm.alarmType == (int)Constants.TViewDBAlarmType.TViewDBAlarmTypeMinimum ||
-                            (int)alarm.alarmType == (int)Constants.TViewDBAlarmType.TViewDBAlarmTypeMinimumSuspected;
-                var isMax = (int)alarm.alarmType == (int)Constants.TViewDBAlarmType.TViewDBAlarmTypeMaximum ||
-                            (int)alarm.alarmType == (int)Constants.TViewDBAlarmType.TViewDBAlarmTypeMaximumSuspected ||
-                            alarm.alarmType == AlarmType.Good;
+                var isMin = (int)alarm.alarmType == (int)AlarmType.AlarmStart0 ||
+                            (int)alarm.alarmType == (int)AlarmType.AlarmStart1;
+                var isMax = (int)alarm.alarmType == (int)AlarmType.AlarmEnd0 ||
+                            (int)alarm.alarmType == (int)AlarmType.AlarmEnd1 ||
+                            alarm.alarmType == AlarmType.UserEndedAlarm;
                 if (!(isMin || isMax)) continue;
 
                 // Position is linear in time: an alarm halfway between start and now on the 30 to
