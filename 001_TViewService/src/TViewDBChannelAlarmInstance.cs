@@ -68,7 +68,7 @@ namespace TViewService
 
 		public string FormattedReading(bool index = false)
 		{
-			// When index is true an InputCelsius value is converted and the label switched to
+			// When index is true a TEMPERATURE value is converted and the label switched to
 			// match, so both must take the same flag.
 			return String.Format(GetFormatting(), ConvertCurrentReadingToF(sample, index)) + getDataLabel(index);
 		}
@@ -97,7 +97,7 @@ namespace TViewService
 
 		private double ConvertCurrentReadingToF(double value, bool index = false)
 		{
-			// Only InputCelsius channels are converted; every other type is returned unchanged
+			// Only TEMPERATURE channels are converted; every other type is returned unchanged
 			// even when index is true.
 			if (!index || this.channelType != TViewDeviceChannelType.TEMPERATURE)
 				return value;

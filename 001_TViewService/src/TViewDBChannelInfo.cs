@@ -98,7 +98,7 @@ namespace TViewService
         }
 
         /// <summary>
-        /// isFarenheit converts InputCelsius values only but is also passed to getDataLabel, so the
+        /// isFarenheit converts TEMPERATURE values only but is also passed to getDataLabel, so the
         /// unit label follows the same flag.
         /// </summary>
         public string FormattedReading(bool isFarenheit = false)

@@ -22,6 +22,13 @@ if (!string.IsNullOrEmpty(configRoot))
 
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddSingleton<ServiceRestartService>();
+builder.Services.AddSingleton<DeviceMonitorService>();
+builder.Services.AddSingleton<DeviceManagementService>();
+builder.Services.AddSingleton<NotificationService>();
+builder.Services.AddSingleton<AlarmService>();
+builder.Services.AddSingleton<DataExportService>();
+builder.Services.AddHostedService<TViewWorkerService>();
+builder.Services.AddHostedService<CsvMirrorExporter>();
 
 var app = builder.Build();
 
@@ -34,6 +41,15 @@ TaskScheduler.UnobservedTaskException += (_, e) => CrashLogger.LogCrash(e.Except
 LogService.Instance.LogEvent(0, "TViewService starting, configuration in {0}", TViewServerConfigurationSys.GetConfigRoot());
 _ = TViewServerConfigurationSys.Instance;
 using (SqliteDatabase.Instance.GetConnection()) { }
+
+// A sample store that failed its nightly integrity check is set aside and rebuilt before the
+// download threads start.
+foreach (var device in TViewDeviceDatabase.Instance.GetRegisteredTV2sFullInfo())
+    if (!SampleDatabase.Instance.IntegrityCheck(device.SerialNumber))
+        SampleDatabase.Instance.RecoverOrRecreate(device.SerialNumber);
+
+app.Services.GetRequiredService<DeviceMonitorService>();
+DataFolderReport.Start();
 
 app.UseAntiforgery();
 app.MapStaticAssets();

@@ -4,7 +4,7 @@ namespace TViewService
 {
     /// <summary>
     /// The configuration database, TViewService.db in the configuration root: audit trail, admin
-    /// events, chart axis ranges and alarm settings history. Every caller disposes the
+    /// events, chart axis ranges, alarm settings history and the alarms. Every caller disposes the
     /// connection it gets.
     /// </summary>
     public class SqliteDatabase
@@ -86,7 +86,46 @@ CREATE TABLE IF NOT EXISTS alarm_settings_history (
     source             TEXT    NOT NULL
 );
 CREATE INDEX IF NOT EXISTS ix_alarm_settings_history
-    ON alarm_settings_history (device_serial, sensor_serial, channel_number, changed_at);";
+    ON alarm_settings_history (device_serial, sensor_serial, channel_number, changed_at);
+CREATE TABLE IF NOT EXISTS alarms (
+    id                 INTEGER PRIMARY KEY AUTOINCREMENT,
+    unique_id          TEXT    NOT NULL UNIQUE,
+    kind               TEXT    NOT NULL,          -- device | sensor | channel
+    device_serial      TEXT    NOT NULL,
+    device_name        TEXT    NOT NULL,
+    sensor_serial      TEXT,
+    sensor_name        TEXT,
+    port_number        INTEGER,
+    channel_number     INTEGER,
+    channel_type       TEXT,
+    alarm_type         INTEGER NOT NULL,
+    alarm_time         INTEGER NOT NULL,          -- DateTime.Ticks, device clock
+    from_download      INTEGER NOT NULL,
+    sample             REAL,
+    min_alarm          REAL,
+    max_alarm          REAL,
+    min_level_duration INTEGER,
+    max_level_duration INTEGER,
+    relay_duration     INTEGER,
+    acknowledged       INTEGER NOT NULL DEFAULT 0,
+    acknowledged_time  INTEGER NOT NULL DEFAULT 0,
+    hidden             INTEGER NOT NULL DEFAULT 0,
+    comment            TEXT    NOT NULL DEFAULT '',
+    last_reviewed_at   INTEGER NOT NULL DEFAULT 0,
+    last_reviewed_by   TEXT    NOT NULL DEFAULT '',
+    cycle_id           TEXT,
+    download_key       TEXT    UNIQUE,            -- downloaded alarms: one row per stored event
+    archived_at        TEXT,
+    archived_by        TEXT
+);
+CREATE INDEX IF NOT EXISTS ix_alarms_device ON alarms (device_serial, alarm_time);
+CREATE TABLE IF NOT EXISTS alarm_comments (
+    alarm_unique_id TEXT    NOT NULL,
+    set_at          INTEGER NOT NULL,
+    comment         TEXT    NOT NULL,
+    set_by          TEXT    NOT NULL
+);
+CREATE INDEX IF NOT EXISTS ix_alarm_comments ON alarm_comments (alarm_unique_id);";
             create.ExecuteNonQuery();
         }
     }

@@ -147,16 +147,21 @@ namespace TViewService
                 }
                 catch (Exception ex)
                 {
-                    // A connect or login failure lands here with zero sent and zero failed, so the
-                    // summary below still reports success.
+                    // A connect or login failure lands here; every recipient not yet sent to
+                    // counts as failed.
+                    failed = mailboxes.Count - sent;
                     _log.LogWarning(ex, "Failed to send alarm email batch: {Subject}", subject);
                 }
 
                 if (failed == 0)
                     _log.LogInformation("Alarm email sent to {Count} recipients: {Subject}", sent, subject);
                 else
+                {
                     _log.LogWarning("Alarm email partial send: {Sent} ok, {Failed} failed of {Total}: {Subject}",
                         sent, failed, sent + failed, subject);
+                    Services.AdminEventLog.Instance.Record("email", "error",
+                        $"Alarm email not delivered to {failed} of {sent + failed} recipients: {subject}");
+                }
             });
         }
 
