@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Hosting.WindowsServices;
 using TViewService;
+using TViewService.Auth;
 using TViewService.Components;
 using TViewService.Logging;
 using TViewService.Services;
@@ -21,6 +22,8 @@ if (!string.IsNullOrEmpty(configRoot))
     TViewServerConfigurationSys.ConfigRoot = configRoot;
 
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+builder.Services.AddTViewAuth();
+builder.Services.AddSingleton<UserManagementService>();
 builder.Services.AddSingleton<ServiceRestartService>();
 
 var app = builder.Build();
@@ -35,9 +38,12 @@ LogService.Instance.LogEvent(0, "TViewService starting, configuration in {0}", T
 _ = TViewServerConfigurationSys.Instance;
 using (SqliteDatabase.Instance.GetConnection()) { }
 
+app.UseAuthentication();
+app.UseAuthorization();
 app.UseAntiforgery();
 app.MapStaticAssets();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
+app.MapTViewAuthEndpoints();
 
 app.Run();
 
