@@ -1,11 +1,14 @@
 using System.Net;
+using System.Security.Claims;
 using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using TViewService.Auth;
 using TViewService.Components.Pages;
+using TViewService.Logging;
 using TViewService.Services;
 
 namespace TViewService.Tests;
@@ -27,6 +30,13 @@ public class AuthHost : WebApplicationFactory<Program>
     protected override void ConfigureWebHost(IWebHostBuilder builder) =>
         builder.ConfigureTestServices(s => s.PostConfigure<CookieAuthenticationOptions>(
             CookieAuthenticationDefaults.AuthenticationScheme, o => o.TimeProvider = Clock));
+
+    // The program hands its logger factory to TViewLog; the tests after this host's go back to none.
+    public override async ValueTask DisposeAsync()
+    {
+        await base.DisposeAsync();
+        TViewLog.Initialize(null);
+    }
 }
 
 /// <summary>First-run setup, sign-in, lockout, sign-out and keepalive.</summary>
@@ -143,6 +153,22 @@ public class AuthTests : IClassFixture<AuthHost>
         Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync("/api/auth/keepalive")).StatusCode);
         _host.Clock.Offset = idle * 2.6; // no ping for longer than the idle timeout
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/auth/keepalive")).StatusCode);
+    }
+
+    [Fact]
+    public async Task TheProgramsAuthStateProviderGivesTheSignedInUserAndAnonymousAnEmptyId()
+    {
+        using var scope = _host.Services.CreateScope();
+        var provider = Assert.IsType<TViewAuthStateProvider>(scope.ServiceProvider.GetRequiredService<AuthenticationStateProvider>());
+        provider.SetAuthenticationState(Task.FromResult(new AuthenticationState(new ClaimsPrincipal(new ClaimsIdentity()))));
+        Assert.Equal("", await provider.GetUniqueIdAsync());
+        Assert.Equal(new TViewUserEntry().PressureUnit, await provider.GetPressureUnitAsync());
+
+        var user = new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "admin1") }, CookieAuthenticationDefaults.AuthenticationScheme);
+        provider.SetAuthenticationState(Task.FromResult(new AuthenticationState(new ClaimsPrincipal(user))));
+        Assert.Equal(Admin.UniqueID, await provider.GetUniqueIdAsync());
+        provider.SetUnits(TempUnit.C, PressureUnit.hPa); // applies to this circuit at once
+        Assert.Equal(TempUnit.C, await provider.GetTempUnitAsync());
     }
 
     [Fact]
