@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Hosting.WindowsServices;
 using TViewService;
+using TViewService.Auth;
 using TViewService.Components;
 using TViewService.Logging;
 using TViewService.Services;
@@ -21,6 +22,8 @@ if (!string.IsNullOrEmpty(configRoot))
     TViewServerConfigurationSys.ConfigRoot = configRoot;
 
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+builder.Services.AddTViewAuth();
+builder.Services.AddSingleton<UserManagementService>();
 builder.Services.AddSingleton<ServiceRestartService>();
 builder.Services.AddSingleton<DeviceMonitorService>();
 builder.Services.AddSingleton<DeviceManagementService>();
@@ -51,9 +54,12 @@ foreach (var device in TViewDeviceDatabase.Instance.GetRegisteredTV2sFullInfo())
 app.Services.GetRequiredService<DeviceMonitorService>();
 DataFolderReport.Start();
 
+app.UseAuthentication();
+app.UseAuthorization();
 app.UseAntiforgery();
 app.MapStaticAssets();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
+app.MapTViewAuthEndpoints();
 
 app.Run();
 

@@ -53,8 +53,8 @@ namespace TViewService
 
         /// <summary>
         /// Sends a request and returns the whole raw reply, headers included, or null when the
-        /// device cannot be reached or does not answer within timeoutMs (each for the connect and
-        /// for the reply).
+        /// device does not answer within timeoutMs (each for the connect and for the reply). A
+        /// refused connection throws a SocketException.
         /// </summary>
         public byte[]? SendRecieve(string serverName, byte[] request, int timeoutMs) =>
             SendReceiveAsync(serverName, request, timeoutMs, timeoutMs, CancellationToken.None).GetAwaiter().GetResult();
@@ -65,8 +65,9 @@ namespace TViewService
 
         /// <summary>
         /// Connects to serverName ("ip:port"), writes the request and reads until the device closes
-        /// the connection or the chunked body has ended. Returns the raw reply, or null on a connect
-        /// failure, a timeout or an empty reply. Cancelling ct throws.
+        /// the connection or the chunked body has ended. Returns the raw reply, or null on a
+        /// timeout, a broken connection or an empty reply. A refused connection throws a
+        /// SocketException, as does cancelling ct an OperationCanceledException.
         /// </summary>
         public async Task<byte[]?> SendReceiveAsync(string serverName, byte[] request, int connectTimeoutMs, int receiveTimeoutMs, CancellationToken ct)
         {
@@ -79,7 +80,15 @@ namespace TViewService
                     connectCts.CancelAfter(connectTimeoutMs);
                     await client.ConnectAsync(host, port, connectCts.Token).ConfigureAwait(false);
                 }
+            }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+            {
+                _log.LogDebug("TV2 {Server}: no connection within the timeout", serverName);
+                return null;
+            }
 
+            try
+            {
                 using var receiveCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 receiveCts.CancelAfter(receiveTimeoutMs);
                 var stream = client.GetStream();
@@ -148,9 +157,11 @@ namespace TViewService
         }
 
         /// <summary>
-        /// The device check: asks for the device info (cmd 0) and the sensor info (cmd 11) and
-        /// returns them as a device record with its sensors and their channel scaling. Null when
-        /// the device does not answer or a reply does not parse.
+        /// The device check: asks for the device info (cmd 0) and the sensor info (cmd 11). For a
+        /// registered device it returns the registered record, refreshed in place with the sensors
+        /// and their channel scaling, so the download progress, readings and states kept on it
+        /// carry on; otherwise a new record. Null when the device does not answer, a reply does not
+        /// parse, or another device answers at the registered address.
         /// </summary>
         public TViewDBDeviceInfo? RequestDBDeviceInfo(string serverName, int timeoutMs)
         {
@@ -169,7 +180,17 @@ namespace TViewService
                     _log.LogDebug("TV2 {Server}: sensor info not understood: {Error} ({Diagnostics})", serverName, detail.ParseError, detail.ParseDiagnostics);
                     return null;
                 }
-                return BuildDeviceInfo(serverName, header, detail);
+                var reported = BuildDeviceInfo(serverName, header, detail);
+                var registered = TViewDeviceDatabase.Instance.RetreiveDeviceInfoByIP(reported.IPAddress, reported.IPPort);
+                if (registered == null)
+                    return reported;
+                if (registered.SerialNumber != reported.SerialNumber)
+                {
+                    _log.LogWarning("TV2 {Server}: device {Found} answers where {Registered} is registered", serverName, reported.SerialNumber, registered.SerialNumber);
+                    return null;
+                }
+                TViewDeviceDatabase.MergeFromDevice(registered, reported, keepNames: true);
+                return registered;
             }
             catch (Exception ex)
             {

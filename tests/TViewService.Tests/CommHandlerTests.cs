@@ -135,7 +135,7 @@ public class CommHandlerTests
     }
 
     [Fact]
-    public void ASendToAClosedLoopbackPortReturnsNullAtOnce()
+    public void ASendToAClosedLoopbackPortFailsAtOnce()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -143,7 +143,7 @@ public class CommHandlerTests
         listener.Stop();
 
         var watch = Stopwatch.StartNew();
-        Assert.Null(Comm.SendRecieve(server, Comm.BuildHTTPRequest(Comm.BuildDeviceInfoRequest()), 3000));
+        Assert.Throws<SocketException>(() => Comm.SendRecieve(server, Comm.BuildHTTPRequest(Comm.BuildDeviceInfoRequest()), 3000));
         Assert.Null(Comm.RequestDBDeviceInfo(server, 3000));
         Assert.InRange(watch.ElapsedMilliseconds, 0, 1000);
     }
