@@ -23,13 +23,7 @@ if (!string.IsNullOrEmpty(configRoot))
 
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddTViewAuth();
-builder.Services.AddSingleton<UserManagementService>();
-builder.Services.AddSingleton<ServiceRestartService>();
-builder.Services.AddSingleton<DeviceMonitorService>();
-builder.Services.AddSingleton<DeviceManagementService>();
-builder.Services.AddSingleton<NotificationService>();
-builder.Services.AddSingleton<AlarmService>();
-builder.Services.AddSingleton<DataExportService>();
+builder.Services.AddTViewServices();
 builder.Services.AddHostedService<TViewWorkerService>();
 builder.Services.AddHostedService<CsvMirrorExporter>();
 
