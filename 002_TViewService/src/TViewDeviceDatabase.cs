@@ -39,7 +39,6 @@ namespace TViewService
         private readonly List<TViewDBDeviceInfo> _devices;
         private readonly Dictionary<string, (Thread Thread, CancellationTokenSource Cts)> _downloadThreads = new();
         private readonly Dictionary<string, (Thread Thread, CancellationTokenSource Cts)> _refreshThreads = new();
-        private bool _dirty;
         private DateTime _lastSave = DateTime.MinValue;
 
         private TViewDeviceDatabase()
@@ -52,12 +51,14 @@ namespace TViewService
 
         private static string FilePath => Path.Combine(TViewServerConfigurationSys.GetConfigRoot(), FileName);
 
-        /// <summary>Marks the records changed and writes them when the last write is old enough.</summary>
+        /// <summary>
+        /// Writes the records when the last write is old enough; the threads call it after every
+        /// poll, and stopping them writes the last changes.
+        /// </summary>
         public void UpdateDatabase()
         {
             lock (_lock)
             {
-                _dirty = true;
                 if (DateTime.Now - _lastSave >= SaveInterval)
                     Save();
             }
@@ -71,7 +72,6 @@ namespace TViewService
                 string json = JsonSerializer.Serialize(_devices, _json);
                 File.WriteAllText(FilePath + ".tmp", json);
                 File.Move(FilePath + ".tmp", FilePath, true);
-                _dirty = false;
                 _lastSave = DateTime.Now;
             }
             catch (InvalidOperationException ex)

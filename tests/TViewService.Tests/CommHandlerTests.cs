@@ -18,48 +18,8 @@ public class CommHandlerTests
         return tok;
     }
 
-    /// <summary>
-    /// Decodes a download block by the rule of TViewDownloadThread.ProcessDataDownload (not in the
-    /// build yet): rows of Σbits/8 bytes, each channel big-endian and two's complement when signed,
-    /// scaled from MinCode..MaxCode onto RangeMin..RangeMax, one store period apart from start; an
-    /// alarm marker (-32766 .. -32744) in channel 0 takes no time slot; the block's last 3 + row
-    /// bytes are never read as a row.
-    /// </summary>
-    private static (List<(DateTime Time, int Channel, double Value)> Samples, List<(DateTime Time, int Code)> Markers)
-        Decode(byte[] block, TViewDBSensorInfo sensor, DateTime start)
-    {
-        var samples = new List<(DateTime, int, double)>();
-        var markers = new List<(DateTime, int)>();
-        int rowBytes = sensor.Channels.Sum(c => c.Bits) / 8;
-        DateTime t = start;
-        for (int j = 0; j < block.Length - (3 + rowBytes); j += rowBytes)
-        {
-            int i = j;
-            var row = new List<(DateTime, int, double)>();
-            for (int c = 0; c < sensor.Channels.Count; c++)
-            {
-                var ch = sensor.Channels[c];
-                int v = 0;
-                for (int k = 0; k < ch.Bits / 8; k++)
-                    v = v * 256 + block[i++];
-                if (ch.Signed && (v & (1 << (ch.Bits - 1))) != 0)
-                    v -= 1 << ch.Bits;
-                if (c == 0 && v > -32767 && v < -32743)
-                {
-                    markers.Add((t, v));
-                    break;
-                }
-                row.Add((t, c, (v - ch.MinCode) / (double)(ch.MaxCode - ch.MinCode) * (ch.RangeMax - ch.RangeMin) + ch.RangeMin));
-            }
-            if (row.Count == 0) continue;
-            samples.AddRange(row);
-            t = t.AddSeconds(sensor.StorePeriod);
-        }
-        return (samples, markers);
-    }
-
     [Fact]
-    public async Task DeviceRepliesParseAndADownloadDecodesOnTheStoreGrid()
+    public async Task DeviceRepliesParseAndTheDeviceCheckGivesScaledChannels()
     {
         using var stub = new Tv2Stub("TV2T1");
         stub.Start("127.0.0.1", 0);
@@ -102,36 +62,6 @@ public class CommHandlerTests
                       (TViewDeviceChannelType.HUMIDITY, 16, false, 0, 10000, 0.0, 100.0)],
             sensor.Channels.Select(c => (c.ChannelType, c.Bits, c.Signed, c.MinCode, c.MaxCode, c.RangeMin, c.RangeMax)));
 
-        DateTime start = sensor.LastStored.AddSeconds(-10 * sensor.StorePeriod);
-        var (samples, markers) = Decode(Ask(server, Comm.BuildDownloadRequest(sensor.PortNumber, start, 10)).Block, sensor, start);
-        Assert.Empty(markers);
-        Assert.Equal(Enumerable.Range(0, 10).SelectMany(k => new[] { (start.AddMinutes(k), 0), (start.AddMinutes(k), 1) }),
-            samples.Select(s => (s.Time, s.Channel)));
-        foreach (var s in samples)
-            Assert.InRange(s.Value - stub.ValueAt(1, s.Channel, s.Time), -0.006, 0.006);
-    }
-
-    [Fact]
-    public void AlarmsInStoredDataComeAsMarkerRowsThatTakeNoTimeSlot()
-    {
-        using var stub = new Tv2Stub(history: TimeSpan.FromHours(1));
-        stub.Start("127.0.0.1", 0);
-        string server = "127.0.0.1:" + stub.Port;
-        DateTime end = stub.LastStored;
-        // Port 1 limits: temperature above 40, humidity above 90, each for 60 s.
-        stub.SetOffset(1, 0, 30, end.AddMinutes(-30));
-        stub.SetOffset(1, 1, 60, end.AddMinutes(-25));
-        stub.SetOffset(1, 1, 0, end.AddMinutes(-22));
-        stub.SetOffset(1, 0, 0, end.AddMinutes(-20));
-
-        var sensor = Comm.RequestDBDeviceInfo(server, 3000)!.Sensors[0];
-        DateTime start = end.AddMinutes(-40);
-        var (samples, markers) = Decode(Ask(server, Comm.BuildDownloadRequest(1, start, 40)).Block, sensor, start);
-
-        Assert.Equal(Enumerable.Range(0, 40).Select(k => start.AddMinutes(k)), samples.Where(s => s.Channel == 0).Select(s => s.Time));
-        Assert.Equal([(end.AddMinutes(-29), -32766), (end.AddMinutes(-24), -32765), (end.AddMinutes(-22), -32763), (end.AddMinutes(-20), -32764)],
-            markers);
-        Assert.True(samples.Single(s => s.Time == end.AddMinutes(-29) && s.Channel == 0).Value > 40);
     }
 
     [Fact]

@@ -194,4 +194,40 @@ public class PipelineTests
             stub.Dispose();
         }
     }
+
+    [Fact]
+    public void AlarmsInStoredDataAreDownloadedAsAlarmCycles()
+    {
+        var stub = new Tv2Stub("TV2MARK1", TimeSpan.FromHours(1));
+        DateTime end = stub.LastStored;
+        // Port 1 limits: temperature above 40, humidity above 90, each for 60 s.
+        stub.SetOffset(1, 0, 30, end.AddMinutes(-30));
+        stub.SetOffset(1, 1, 60, end.AddMinutes(-25));
+        stub.SetOffset(1, 1, 0, end.AddMinutes(-22));
+        stub.SetOffset(1, 0, 0, end.AddMinutes(-20));
+        stub.Start("127.0.0.1", 0);
+        var probe = _devices.ProbeDevice("127.0.0.1", stub.Port);
+        Assert.Null(_devices.RegisterDevice(probe.Device!));
+        try
+        {
+            List<TViewDBChannelAlarmInstance> Downloaded() => TViewAlarmDatabase.Instance.GetDevice("TV2MARK1")?.sensorList
+                .SelectMany(s => s.channelList).SelectMany(c => c.alarmList).Where(a => a.fromDownload).ToList() ?? new();
+            WaitUntil(() => Downloaded().Count >= 4, 60, "the downloaded alarms");
+            var alarms = Downloaded();
+            // Markers take no time slot: each is stamped with the row that follows it.
+            Assert.Equal([(end.AddMinutes(-29), AlarmType.AlarmStart0), (end.AddMinutes(-24), AlarmType.AlarmStart1),
+                          (end.AddMinutes(-22), AlarmType.AlarmEnd1), (end.AddMinutes(-20), AlarmType.AlarmEnd0)],
+                alarms.OrderBy(a => a.alarmTime).Select(a => (a.alarmTime, a.alarmType)));
+            Assert.Equal(alarms.Single(a => a.alarmType == AlarmType.AlarmStart0).cycleId, alarms.Single(a => a.alarmType == AlarmType.AlarmEnd0).cycleId);
+            Assert.Equal(alarms.Single(a => a.alarmType == AlarmType.AlarmStart1).cycleId, alarms.Single(a => a.alarmType == AlarmType.AlarmEnd1).cycleId);
+            // The samples between the markers are on the grid, the high one included.
+            var high = SampleStore.Instance.Read("TV2MARK1", "TV2MARK1S1", end.AddMinutes(-30), end.AddMinutes(-29));
+            Assert.True(high.Single(s => s.Channel == 0).Sample > 40);
+        }
+        finally
+        {
+            _devices.DeleteDevice("TV2MARK1", removeData: false, "test");
+            stub.Dispose();
+        }
+    }
 }
