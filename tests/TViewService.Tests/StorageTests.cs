@@ -50,11 +50,12 @@ public class StorageTests
     public void AdminEventsFilterByCategoryAndSeverityNewestFirst()
     {
         AdminEventLog.Instance.Record("device_offline", "warn", "TV2 1 offline");
-        AdminEventLog.Instance.Record("email", "error", "send failed");
+        AdminEventLog.Instance.Record("security", "error", "storage test");
         AdminEventLog.Instance.Record("device_offline", "info", "TV2 1 back");
 
         var offline = AdminEventLog.Instance.Recent(category: "device_offline");
         Assert.Equal(["TV2 1 back", "TV2 1 offline"], offline.Take(2).Select(e => e.Message));
-        Assert.Equal("send failed", Assert.Single(AdminEventLog.Instance.Recent(category: "email", severity: "error")).Message);
+        Assert.Equal("storage test", AdminEventLog.Instance.Recent(category: "security", severity: "error")[0].Message);
+        Assert.DoesNotContain(AdminEventLog.Instance.Recent(category: "security", severity: "warn"), e => e.Message == "storage test");
     }
 }

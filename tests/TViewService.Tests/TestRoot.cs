@@ -1,6 +1,8 @@
 using System.Runtime.CompilerServices;
+using Xunit.Abstractions;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+[assembly: Xunit.TestCollectionOrderer("TViewService.Tests.FirstRunFirst", "TViewService.Tests")]
 
 namespace TViewService.Tests;
 
@@ -19,4 +21,14 @@ internal static class TestRoot
         Directory.CreateDirectory(Path);
         TViewServerConfigurationSys.ConfigRoot = Path;
     }
+}
+
+/// <summary>
+/// Runs the sign-in tests first: their first-run setup needs a user store that no other test has
+/// added to yet.
+/// </summary>
+public class FirstRunFirst : ITestCollectionOrderer
+{
+    public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections)
+        => collections.OrderBy(c => c.DisplayName.Contains(nameof(AuthTests)) ? 0 : 1).ThenBy(c => c.DisplayName);
 }
