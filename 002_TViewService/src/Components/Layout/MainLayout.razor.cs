@@ -108,11 +108,11 @@ public class MainLayout : LayoutComponentBase, IDisposable
     // identical rebuilds.
     private static string AssetVersion => StaticAssets.Version;
 
-    // Visible version chip in the sidebar footer. Strips the "+<meta>" suffix
+    // Visible version chip in the sidebar footer and on System Status. Strips the "+<meta>" suffix
     // so "1.0.0-dev+local" / "1.0.0-dev+ci" collapse to the dev label we display
     // for all dev branches; CI release builds keep just the bare X.Y.Z.
     // Display form: "1.2.3-beta" -> "1.2.3 - beta"; "1.2.3" (release) unchanged.
-    private static string GetDisplayVersion()
+    internal static string GetDisplayVersion()
     {
         // Reads the build's informational version, for example "1.2.3-beta+abc". The "+" metadata
         // part is removed below.
