@@ -269,7 +269,8 @@ namespace TViewService
 
         /// <summary>
         /// Applies acknowledge, hide, unhide and comment edits; a changed comment is also added to
-        /// the alarm's comment history. Returns how many edits found their alarm.
+        /// the alarm's comment history. Returns how many edits found their alarm (archived alarms
+        /// are not edited).
         /// </summary>
         public (int Succeeded, int Total) UpdateAlarmLists(List<AlarmEditItem> edits)
         {
@@ -290,7 +291,7 @@ namespace TViewService
                                 hidden = CASE WHEN @hide THEN 1 WHEN @unhide THEN 0 ELSE hidden END,
                                 comment = CASE WHEN @commentChanged THEN @comment ELSE comment END,
                                 last_reviewed_at = @now, last_reviewed_by = @by
-                            WHERE unique_id = @uid AND device_serial = @dev";
+                            WHERE unique_id = @uid AND device_serial = @dev AND archived_at IS NULL";
                         DateTime now = DateTime.Now;
                         cmd.Parameters.AddWithValue("@ack", edit.acknowledge);
                         cmd.Parameters.AddWithValue("@ackTime", (edit.ackTime == default ? now : edit.ackTime).Ticks);
