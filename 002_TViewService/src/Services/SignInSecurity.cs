@@ -79,6 +79,12 @@ namespace TViewService.Services
             lock (_lock) _attempts.Remove(userId ?? "");
         }
 
+        /// <summary>Lifts the id's lockout and forgets its failures (an administrator's password reset).</summary>
+        public void ResetLockout(string userId)
+        {
+            lock (_lock) _attempts.Remove(userId ?? "");
+        }
+
         /// <summary>Notes whether the password a user just signed in with meets the current rule.</summary>
         public void RecordPasswordCompliance(string uniqueId, string password)
         {
