@@ -216,6 +216,7 @@ public class AdminUsersSettingsTests : IDisposable
             Cfg.dataPath = old;
             Cfg.Save();
             Directory.Delete(Path.GetDirectoryName(marker)!, true);
+            if (Directory.Exists(to)) Directory.Delete(to, true);
         }
     }
 
