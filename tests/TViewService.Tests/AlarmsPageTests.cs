@@ -1,4 +1,3 @@
-using System.Reflection;
 using Bunit;
 using TViewService.Components.Pages;
 using TViewService.Services;
@@ -171,9 +170,7 @@ public class AlarmsPageTests
         try
         {
             TViewAlarmDatabase.Instance.AddAlarm(Channel("7VIS2", "7VIS2S1", -5));
-            // The user store has no setter for this yet; the Users page adds one.
-            var data = typeof(TViewUserDatabase).GetField("_data", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(TViewUserDatabase.Instance)!;
-            ((Dictionary<string, HashSet<string>>)data.GetType().GetProperty("VisibleDevices")!.GetValue(data)!)[user.UniqueID] = ["7VIS1"];
+            TViewUserDatabase.Instance.SetVisibleDevices(user.UniqueID, ["7VIS1"]);
 
             using var ctx = Ui.Context(user);
             var page = Open(ctx, "7VIS2");

@@ -1,4 +1,3 @@
-using System.Reflection;
 using AngleSharp.Dom;
 using Bunit;
 using Microsoft.AspNetCore.Components;
@@ -145,10 +144,7 @@ public class DevicePagesTests : IDisposable
         var viewer = Ui.User("i5-viewer", "User");
         using var mine = PipelineTests.Register(_devices, "I5SEEN", TimeSpan.FromMinutes(10));
         using var other = PipelineTests.Register(_devices, "I5HIDDEN", TimeSpan.FromMinutes(10));
-        // The users page sets the scope; the store has no setter of its own yet.
-        var data = typeof(TViewUserDatabase).GetField("_data", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(TViewUserDatabase.Instance)!;
-        var scopes = (Dictionary<string, HashSet<string>>)data.GetType().GetProperty("VisibleDevices")!.GetValue(data)!;
-        scopes[viewer.UniqueID] = new() { "I5SEEN" };
+        TViewUserDatabase.Instance.SetVisibleDevices(viewer.UniqueID, ["I5SEEN"]);
         try
         {
             using var ctx = Ui.Context(viewer);

@@ -119,7 +119,8 @@ public class PipelineTests
         {
             DateTime end = stub.LastStored;
             int minutes = (int)(end - stub.FirstStored).TotalMinutes;
-            WaitUntil(() => Stored("TV2RSYNC", "TV2RSYNCS1", stub.FirstStored.AddSeconds(-1), end) >= 2 * minutes, 60, "the backlog");
+            WaitUntil(() => Stored("TV2RSYNC", "TV2RSYNCS1", stub.FirstStored.AddSeconds(-1), end) >= 2 * minutes
+                         && Stored("TV2RSYNC", "TV2RSYNCS2", stub.FirstStored.AddSeconds(-1), end) >= minutes, 60, "the backlog");
 
             DateTime from = stub.FirstStored.AddMinutes(10), to = stub.FirstStored.AddMinutes(30);
             using (var conn = SampleDatabase.Instance.GetConnection("TV2RSYNC"))
