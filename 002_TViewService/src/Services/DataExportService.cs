@@ -122,7 +122,7 @@ public class DataExportService
                     else if (ch.ChannelType == TViewDeviceChannelType.HUMIDITY)
                         header = "Humidity (%)";
                     else if (ch.ChannelType == TViewDeviceChannelType.PRESSURE)
-                        header = "Pressure (inH2O)";
+                        header = UnitConversion.ResolvePressureUnit(userPressureUnit, ch) == PressureUnit.hPa ? "Pressure (hPa)" : "Pressure (inH2O)";
                     // Metadata headers are keyed by list index and overwrite the "Ch n" defaults
                     // for the same index. An index with no samples still gets a column.
                     channelCols[i] = header;
@@ -162,6 +162,8 @@ public class DataExportService
                     if (resolvedUnit == TempUnit.F && ch != null)
                         rawValue = ch.CToF(rawValue);
                 }
+                else if (channelType == TViewDeviceChannelType.PRESSURE)
+                    rawValue = UnitConversion.ConvertPressure(rawValue, UnitConversion.ResolvePressureUnit(userPressureUnit, ch));
 
                 int decimals = channelType switch
                 {

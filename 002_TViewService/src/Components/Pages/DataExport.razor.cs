@@ -527,8 +527,9 @@ public class DataExport : ComponentBase
         var serial = selectedDevice!.SerialNumber;
         var sensorParam = string.Join(",", selectedSensors.Select(s => s.SensorSerial));
         // The "o" format writes an offset only for Local or Utc kinds, so the chart receives the
-        // device-clock times exactly as the form holds them.
-        var url = $"/chart/{serial}?sensors={sensorParam}&start={startTime:o}&end={endTime:o}&from=export";
+        // device-clock times exactly as the form holds them. Escaped, since a query decodes an
+        // offset's "+" as a space.
+        var url = $"/chart/{serial}?sensors={sensorParam}&start={Uri.EscapeDataString(startTime.ToString("o"))}&end={Uri.EscapeDataString(endTime.ToString("o"))}&from=export";
 
         NavigationManager.NavigateTo(url);
     }
