@@ -10,10 +10,18 @@ using TViewService.Services;
 namespace TViewService.Tests;
 
 /// <summary>The chart, data export, preferences and audit trail pages, rendered with the program's services.</summary>
-public class ReportPagesTests
+public class ReportPagesTests : IDisposable
 {
     private readonly DeviceManagementService _devices = new();
     private static TViewUserEntry Admin => Ui.User("i6-admin", "Admin");
+
+    // The user store is shared: the users a test adds leave with it (the first-run setup test needs none,
+    // and alarm e-mails in later tests would go to them).
+    public void Dispose()
+    {
+        foreach (var user in TViewUserDatabase.Instance.GetAllUsers().Where(u => u.UserId!.StartsWith("i6-")))
+            TViewUserDatabase.Instance.RemoveUser(user.UniqueID);
+    }
 
     /// <summary>Registers a stand-in with two hours of samples and waits until they are stored.</summary>
     private Tv2Stub Registered(string serial)
@@ -226,7 +234,6 @@ public class ReportPagesTests
         finally
         {
             _devices.DeleteDevice("I6PREF1", false, "test");
-            TViewUserDatabase.Instance.RemoveUser(user.UniqueID);
         }
     }
 
@@ -264,7 +271,6 @@ public class ReportPagesTests
         finally
         {
             _devices.DeleteDevice("I6PREF2", false, "test");
-            TViewUserDatabase.Instance.RemoveUser(user.UniqueID);
         }
     }
 
