@@ -38,6 +38,8 @@ TaskScheduler.UnobservedTaskException += (_, e) => CrashLogger.LogCrash(e.Except
 LogService.Instance.LogEvent(0, "TViewService starting, configuration in {0}", TViewServerConfigurationSys.GetConfigRoot());
 _ = TViewServerConfigurationSys.Instance;
 using (SqliteDatabase.Instance.GetConnection()) { }
+// The limits history compares each reading with the newest stored limits, not with none.
+AlarmSettingsHistoryDatabase.Instance.Instantiate();
 
 // A sample store that failed its nightly integrity check is set aside and rebuilt before the
 // download threads start.
