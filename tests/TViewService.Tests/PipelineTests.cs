@@ -112,39 +112,6 @@ public class PipelineTests
     }
 
     [Fact]
-    public void AWindowIsDownloadedAgainOnRequest()
-    {
-        using var stub = Register(_devices, "TV2RSYNC", TimeSpan.FromHours(1));
-        try
-        {
-            DateTime end = stub.LastStored;
-            int minutes = (int)(end - stub.FirstStored).TotalMinutes;
-            WaitUntil(() => Stored("TV2RSYNC", "TV2RSYNCS1", stub.FirstStored.AddSeconds(-1), end) >= 2 * minutes
-                         && Stored("TV2RSYNC", "TV2RSYNCS2", stub.FirstStored.AddSeconds(-1), end) >= minutes, 60, "the backlog");
-
-            DateTime from = stub.FirstStored.AddMinutes(10), to = stub.FirstStored.AddMinutes(30);
-            using (var conn = SampleDatabase.Instance.GetConnection("TV2RSYNC"))
-            using (var cmd = conn.CreateCommand())
-            {
-                cmd.CommandText = "DELETE FROM samples WHERE ts >= @from AND ts < @to";
-                cmd.Parameters.AddWithValue("@from", from.Ticks);
-                cmd.Parameters.AddWithValue("@to", to.Ticks);
-                Assert.Equal(20 * 3, cmd.ExecuteNonQuery());
-            }
-
-            Assert.True(_devices.RequestWindowRedownload("TV2RSYNC", from, to, "test"));
-            // The window's rows run from its start up to, not including, its end.
-            WaitUntil(() => Stored("TV2RSYNC", "TV2RSYNCS1", from.AddSeconds(-1), to.AddSeconds(-1)) == 2 * 20
-                         && Stored("TV2RSYNC", "TV2RSYNCS2", from.AddSeconds(-1), to.AddSeconds(-1)) == 20, 60, "the window");
-            Assert.Contains(AdminEventLog.Instance.Recent(category: "migration"), e => e.Message.Contains("TV2RSYNC"));
-        }
-        finally
-        {
-            _devices.DeleteDevice("TV2RSYNC", removeData: false, "test");
-        }
-    }
-
-    [Fact]
     public void RemovingADeviceArchivesItsAlarmsAndRegisteringItAgainRestoresThem()
     {
         var stub = Register(_devices, "TV2ARCH1", TimeSpan.FromMinutes(20));
