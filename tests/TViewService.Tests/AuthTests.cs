@@ -132,7 +132,9 @@ public class AuthTests : IClassFixture<AuthHost>
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/auth/keepalive")).StatusCode);
         Assert.Equal("auth.logout", LastAuthAction());
 
+        // The browser's idle timer fires when the cookie, which slides over the same idle time, has just expired.
         client = await SignedInClient();
+        _host.Clock.Offset = TimeSpan.FromMinutes(TViewServerConfigurationSys.Instance.IdleTimeoutMinutes + 1);
         logout = await client.GetAsync("/api/auth/logout?reason=idle");
         Assert.Equal("/login?reason=idle", logout.Headers.Location?.OriginalString);
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/auth/keepalive")).StatusCode);

@@ -1,6 +1,7 @@
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.Extensions.Options;
 using TViewService.Services;
 
 namespace TViewService.Auth
@@ -36,7 +37,7 @@ namespace TViewService.Auth
             endpoints.MapGet("/api/auth/logout", async (HttpContext http, string? reason) =>
             {
                 bool idle = reason == "idle";
-                string? userId = http.User.Identity?.IsAuthenticated == true ? http.User.Identity.Name : null;
+                string? userId = http.User.Identity?.IsAuthenticated == true ? http.User.Identity.Name : CookieUser(http);
                 await http.SignOutAsync(Scheme);
                 if (userId != null)
                     AuditLog.Instance.Record(userId, idle ? AuditLog.Action.IdleLogout : AuditLog.Action.Logout, "Web UI",
@@ -50,6 +51,18 @@ namespace TViewService.Auth
                 http.User.Identity?.IsAuthenticated == true ? Results.NoContent() : Results.Unauthorized());
 
             return endpoints;
+        }
+
+        /// <summary>
+        /// The user named in the request's sign-in cookie even when it has expired: the cookie
+        /// expires after the same idle time as the browser's idle timer, so an idle sign-out
+        /// usually arrives just after it.
+        /// </summary>
+        private static string? CookieUser(HttpContext http)
+        {
+            var options = http.RequestServices.GetRequiredService<IOptionsMonitor<CookieAuthenticationOptions>>().Get(Scheme);
+            var cookie = options.CookieManager.GetRequestCookie(http, options.Cookie.Name!);
+            return cookie == null ? null : options.TicketDataFormat.Unprotect(cookie)?.Principal.Identity?.Name;
         }
     }
 }
