@@ -201,7 +201,7 @@ namespace TViewService
         /// </summary>
         public void ActivateDataRefresh(TViewDBRefreshItem item)
         {
-            var copy = JsonSerializer.Deserialize<TViewDBDeviceInfo>(JsonSerializer.Serialize(item.device, _json), _json);
+            var copy = Copy(item.device);
             var refresh = new TViewDBRefreshItem { device = copy, startTime = item.startTime, endTime = item.endTime };
             Thread previous;
             lock (_lock)
@@ -225,6 +225,10 @@ namespace TViewService
             if (thread != null && thread != Thread.CurrentThread)
                 thread.Join(StopWait);
         }
+
+        /// <summary>A copy of a device record, detached from the live one.</summary>
+        public static TViewDBDeviceInfo Copy(TViewDBDeviceInfo device)
+            => JsonSerializer.Deserialize<TViewDBDeviceInfo>(JsonSerializer.Serialize(device, _json), _json);
 
         /// <summary>Starts a download thread for every registered device that has none running.</summary>
         public void ActivateDownloadThreads()

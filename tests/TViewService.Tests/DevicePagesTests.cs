@@ -122,6 +122,10 @@ public class DevicePagesTests : IDisposable
             Assert.NotNull(TViewAlarmDatabase.Instance.GetDevice("I5REG"));
             Assert.Contains("1 archived alarms restored", AuditLog.Instance.Recent(actionGroup: "device").First(e => e.Action == AuditLog.Action.DeviceRegistered).Details);
 
+            // An edit left without saving does not reach the running device.
+            ctx.Render<RegisterDevice>(p => p.Add(x => x.SerialNumber, "I5REG")).FindAll("input.form-input")[0].Change("Abandoned");
+            Assert.Equal("Walk-in", _devices.GetDevice("I5REG").DeviceName);
+
             // Edit: the names are kept and a sensor renamed; a refresh from the device keeps them too.
             var edit = ctx.Render<RegisterDevice>(p => p.Add(x => x.SerialNumber, "I5REG"));
             Press(edit, "Refresh from Device");

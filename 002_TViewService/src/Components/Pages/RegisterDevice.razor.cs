@@ -576,7 +576,8 @@ namespace TViewService.Components.Pages
             {
                 // An unknown serial leaves device null and step at 1. The edit page then shows the
                 // address form, with nothing to edit and no error.
-                device = DeviceMgr.GetDevice(SerialNumber!);
+                // The form edits a copy, so what is typed reaches the running device only on Save.
+                device = DeviceMgr.GetDevice(SerialNumber!) is { } live ? TViewDeviceDatabase.Copy(live) : null;
                 if (device != null)
                 {
                     ipAddress = device.IPAddress;
