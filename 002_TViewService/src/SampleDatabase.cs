@@ -576,6 +576,9 @@ FROM samples GROUP BY sensor_serial, channel";
             _log.LogError( "Device {Serial}: recovering corrupt sensors.db; moving aside to {Corrupt}",
                 deviceSerial, Path.GetFileName( corruptPath ) );
 
+            // The integrity check's pooled connection would otherwise keep the moved file open and
+            // be handed to the fresh sensors.db below.
+            SqliteConnection.ClearPool( new SqliteConnection( ConnectionString( deviceSerial ) ) );
             // WAL was enabled, so -wal/-shm sidecars may exist; delete them if they do.
             File.Move( dbPath, corruptPath );
             // The sidecars are deleted after the move, so the new sensors.db never opens alongside

@@ -158,6 +158,27 @@ public class AuthTests : IClassFixture<AuthHost>
     }
 
     [Fact]
+    public async Task EachRequestChecksTheCookieAgainstTheUserStoreAndViewOnlyHasNoIdleTimeout()
+    {
+        _ = Admin;
+        var bob = new TViewUserEntry { UserId = "bob", Role = "User" };
+        Assert.True(Users.AddUser(bob, "bobs password"));
+        var client = NewClient();
+        await client.GetAsync(LoginUrl(TViewAuthLogin.CreateToken("bob", "User")));
+        Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync("/api/auth/keepalive")).StatusCode);
+
+        bob.Role = "ViewOnly"; // changed by an admin: signs in again with the new role
+        Assert.True(Users.UpdateUser(bob));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/auth/keepalive")).StatusCode);
+        await client.GetAsync(LoginUrl(TViewAuthLogin.CreateToken("bob", "ViewOnly")));
+        _host.Clock.Offset = TimeSpan.FromMinutes(TViewServerConfigurationSys.Instance.IdleTimeoutMinutes * 3);
+        Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync("/api/auth/keepalive")).StatusCode);
+
+        Assert.True(Users.RemoveUser(bob.UniqueID));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/auth/keepalive")).StatusCode);
+    }
+
+    [Fact]
     public async Task TheProgramsAuthStateProviderGivesTheSignedInUserAndAnonymousAnEmptyId()
     {
         using var scope = _host.Services.CreateScope();

@@ -22,9 +22,16 @@ public class MaintenanceTests
         devices.RegisterDevice(Record("MAINT2"));
         var t = new DateTime(2025, 5, 4, 3, 2, 0);
         SampleStore.Instance.AppendBatch("MAINT1", "MAINT1S1", [new TViewTempSample { TViewTimeStamp = t, Channel = 0, Sample = 21.5 }]);
+        // A real store of some pages, closed as at a stop, then pages 4 to 6 overwritten.
+        SampleStore.Instance.AppendBatch("MAINT2", "MAINT2S1", Enumerable.Range(0, 2000)
+            .Select(i => new TViewTempSample { TViewTimeStamp = t.AddMinutes(i), Channel = 0, Sample = i }));
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         string corrupt = SampleDatabase.Instance.DbPath("MAINT2");
-        Directory.CreateDirectory(Path.GetDirectoryName(corrupt)!);
-        File.WriteAllText(corrupt, "not a database");
+        using (var file = File.OpenWrite(corrupt))
+        {
+            file.Position = 3 * 4096;
+            file.Write(Enumerable.Repeat((byte)0xFF, 3 * 4096).ToArray());
+        }
         try
         {
             await using (var host = new WebApplicationFactory<Program>())
@@ -36,8 +43,12 @@ public class MaintenanceTests
             }
             TViewLog.Initialize(null);
 
-            Assert.Single(Directory.GetFiles(Path.GetDirectoryName(corrupt)!, "sensors.db.corrupt-*"));
+            Assert.Single(Directory.GetFiles(Path.GetDirectoryName(corrupt)!, "sensors.db.corrupt-*"), f => !f.EndsWith("-wal") && !f.EndsWith("-shm"));
+            var later = new DateTime(2025, 6, 1);
+            SampleStore.Instance.AppendBatch("MAINT2", "MAINT2S1", [new TViewTempSample { TViewTimeStamp = later, Channel = 0, Sample = 7 }]);
+            Assert.True(File.Exists(corrupt));
             Assert.True(SampleDatabase.Instance.IntegrityCheck("MAINT2"));
+            Assert.Contains(SampleStore.Instance.Read("MAINT2", "MAINT2S1", later.AddDays(-1), later), s => s.Sample == 7);
         }
         finally
         {
