@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace TViewService {
     public class TViewSample : TViewDataElement {
@@ -8,7 +9,7 @@ namespace TViewService {
         public TViewSample() { }
 
         public override string ToString() {
-            return this.TViewTimeStamp.ToString() + "," + this.Channel.ToString() + "," + String.Format("{0:0.00}", Sample);
+            return this.TViewTimeStamp.ToString() + "," + this.Channel.ToString() + "," + String.Format(CultureInfo.InvariantCulture, "{0:0.00}", Sample);
         }
 
         public static TViewSample FromString(string input) {
@@ -20,7 +21,7 @@ namespace TViewService {
                 sample = new TViewSample();
                 sample.TViewTimeStamp = Convert.ToDateTime(cvs[0]);
                 sample.Channel = channel;
-                sample.Sample = Convert.ToDouble(cvs[2]);
+                sample.Sample = Convert.ToDouble(cvs[2], CultureInfo.InvariantCulture);
             }
 
             return sample;
@@ -29,7 +30,7 @@ namespace TViewService {
 
     public class TViewTempSample : TViewSample {
         public override string ToString() {
-            return this.TViewTimeStamp.ToString() + "," + this.Channel.ToString() + "," + String.Format("{0:0.00}", Sample);
+            return this.TViewTimeStamp.ToString() + "," + this.Channel.ToString() + "," + String.Format(CultureInfo.InvariantCulture, "{0:0.00}", Sample);
         }
 
         public string FormattedSample(int index = 0) {
@@ -44,7 +45,7 @@ namespace TViewService {
     public class TViewHumiditySample : TViewSample {
 
         public override string ToString() {
-            return this.TViewTimeStamp.ToString() + "," + this.Channel.ToString() + "," + String.Format("{0:0}", Sample);
+            return this.TViewTimeStamp.ToString() + "," + this.Channel.ToString() + "," + String.Format(CultureInfo.InvariantCulture, "{0:0}", Sample);
         }
         public string FormattedSample(int index = 0) {
             string unit = " %";
@@ -54,7 +55,7 @@ namespace TViewService {
 
     public class TViewPressureSample : TViewSample {
         public override string ToString() {
-            return this.TViewTimeStamp.ToString() + "," + this.Channel.ToString() + "," + String.Format("{0:0.000}", Sample);
+            return this.TViewTimeStamp.ToString() + "," + this.Channel.ToString() + "," + String.Format(CultureInfo.InvariantCulture, "{0:0.000}", Sample);
         }
 
         public string FormattedSample(int index = 0) {

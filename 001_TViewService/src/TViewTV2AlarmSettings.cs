@@ -122,7 +122,7 @@ public class TViewTV2AlarmSettings
 
                     if (match.Success)
                     {
-                        double.TryParse(match.Value, out MinLevel[port, 0]);
+                        double.TryParse(match.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out MinLevel[port, 0]);
                     }
                     if (match1.Success)
                     {
@@ -141,7 +141,7 @@ public class TViewTV2AlarmSettings
 
                     if (match2.Success)
                     {
-                        double.TryParse(match2.Value, out MaxLevel[port, 0]);
+                        double.TryParse(match2.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out MaxLevel[port, 0]);
                     }
                     if (match3.Success)
                     {
@@ -161,7 +161,7 @@ public class TViewTV2AlarmSettings
                         match1 = match.NextMatch();
                         if (match.Success)
                         {
-                            double.TryParse(match.Value, out MinLevel[port, 1]);
+                            double.TryParse(match.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out MinLevel[port, 1]);
                         }
                         if (match1.Success)
                         {
@@ -177,7 +177,7 @@ public class TViewTV2AlarmSettings
                         match3 = match2.NextMatch();
                         if (match2.Success)
                         {
-                            double.TryParse(match2.Value, out MaxLevel[port, 1]);
+                            double.TryParse(match2.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out MaxLevel[port, 1]);
                         }
                         if (match3.Success)
                         {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace TViewService;
 
@@ -27,9 +28,8 @@ public class TViewTV2CalibrationPoint
         var fields = tokenLine.Split(' ');
         if (fields.Length == 2 && fields[0] == "Measured")
         {
-            // Parsed with the current culture, so a comma decimal separator is accepted only where
-            // the culture uses one.
-            if (double.TryParse(fields[1], out var dblMeas))
+            // The device writes a period decimal point, whatever the service's culture.
+            if (double.TryParse(fields[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var dblMeas))
             {
                 Measured = dblMeas;
                 return true;
@@ -44,7 +44,7 @@ public class TViewTV2CalibrationPoint
         var fields = tokenLine.Split(' ');
         if (fields.Length == 2 && fields[0] == "Actual")
         {
-            if (double.TryParse(fields[1], out var dblActual))
+            if (double.TryParse(fields[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var dblActual))
             {
                 Actual = dblActual;
                 return true;

@@ -148,7 +148,7 @@ public class TViewTV2DeviceHeader
     public void SetAlertEmails(string emails)
     {
         AlertEmails.Clear();
-        string[] addresses = emails.Split(';');
+        string[] addresses = emails.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         foreach (string addr in addresses)
         {
             AlertEmails.Add(addr);

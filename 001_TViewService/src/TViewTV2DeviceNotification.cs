@@ -24,8 +24,7 @@ namespace TViewService
         }
 
         /// <summary>
-        /// True if any contact or any of its sensors reports a change. Channel-level flags are not
-        /// checked here.
+        /// True if any contact, or any of its sensors or their channels, reports a change.
         /// </summary>
         public bool HasChanged()
         {
@@ -38,7 +37,7 @@ namespace TViewService
         }
 
         /// <summary>
-        /// Clears the flags HasChanged reads; channel flags are left set.
+        /// Clears the flags HasChanged reads.
         /// </summary>
         public void ChangeAccepted()
         {  
@@ -82,7 +81,7 @@ namespace TViewService
         }
 
         /// <summary>
-        /// Reads sensor flags directly; channel hasChanged flags are not consulted.
+        /// Reads the sensor and channel flags directly.
         /// </summary>
         public bool HasChanged()
         {
@@ -91,7 +90,7 @@ namespace TViewService
 
             foreach (var item in this.sensorNofificationList)
             {
-                if (item.hasChanged == true)
+                if (item.hasChanged == true || item.channelNofificationList.Exists(c => c.hasChanged))
                 {
                     return true;
                 }
@@ -101,7 +100,7 @@ namespace TViewService
         }
 
         /// <summary>
-        /// Resets contact and sensor flags only, so a channel flag set earlier stays true.
+        /// Resets the contact, sensor and channel flags.
         /// </summary>
         public void ChangeAccepted()
         {
@@ -110,6 +109,7 @@ namespace TViewService
             foreach (var item in this.sensorNofificationList)
             {
                 item.hasChanged = false;
+                item.channelNofificationList.ForEach(c => c.hasChanged = false);
             }
         }
 
@@ -646,8 +646,7 @@ namespace TViewService
 
         private void NotifyPropertyChanged([CallerMemberName] String propertyName = "")
         {
-            // Marks the channel changed; neither HasChanged nor ChangeAccepted on the owners reads
-            // or clears this flag.
+            // Marks the channel changed; the contact's HasChanged reads it and ChangeAccepted clears it.
             this.hasChanged = true;
             if (PropertyChanged != null)
             {

@@ -119,7 +119,7 @@ public class TViewTV2SensorChannelInfo
             // Codes are hex; with 12 signed bits, "FFF" is 4095, its top bit is set, and 4095 -
             // 4096 gives -1.
             if (int.TryParse(fields[0], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int tempMaxCode)
-                && double.TryParse(fields[1], out var maxRange))
+                && double.TryParse(fields[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var maxRange))
             {
                 MaxCode = tempMaxCode;
                 if (Signed && (MaxCode & (1 << (Bits - 1))) != 0)
@@ -142,7 +142,7 @@ public class TViewTV2SensorChannelInfo
         if (fields.Length == 2)   // 2 tokens
         {
             if (int.TryParse(fields[0], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int tempMinCode)
-                && double.TryParse(fields[1], out var minRange))
+                && double.TryParse(fields[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var minRange))
             {
                 MinCode = tempMinCode;
                 // Same sign handling as MaxCode; unsigned channels keep the raw hex value.

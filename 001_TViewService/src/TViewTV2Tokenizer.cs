@@ -44,6 +44,7 @@ namespace TViewService {
             }
 
             string data = null;
+            var utf8 = System.Text.Encoding.UTF8.GetDecoder();   // carries a character split across chunks
 
             while (!bDone && (cursor + 2) <= byteStream.Length) {
                 while ((cursor + 2) <= byteStream.Length && (byteStream[cursor] == (byte)'\r' && byteStream[cursor + 1] == (byte)'\n')) {
@@ -59,6 +60,8 @@ namespace TViewService {
                         blockLength += byteStream[cursor] - (byte)'0';
                     } else if (byteStream[cursor] >= (byte)'a' && byteStream[cursor] <= (byte)'f') {
                         blockLength += byteStream[cursor] - (byte)'a' + 10;
+                    } else if (byteStream[cursor] >= (byte)'A' && byteStream[cursor] <= (byte)'F') {
+                        blockLength += byteStream[cursor] - (byte)'A' + 10;
                     } else {
                         string c = System.Text.Encoding.UTF8.GetString(byteStream, 0, byteStream.Length);
                         ParseError = String.Format("Tokenizer error: format error expected token length at {0} in {1}", cursor, c);
@@ -84,7 +87,8 @@ namespace TViewService {
 
                     System.Array.Copy(blockBit, 0, Block, cursor2, blockLength);
 
-                    data += System.Text.Encoding.UTF8.GetString(blockBit, 0, blockLength);
+                    char[] chars = new char[utf8.GetCharCount(blockBit, 0, blockLength)];
+                    data += new string(chars, 0, utf8.GetChars(blockBit, 0, blockLength, chars, 0));
 
                     cursor += blockLength;
                 }

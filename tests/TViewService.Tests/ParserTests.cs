@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 
 namespace TViewService.Tests;
@@ -84,11 +85,54 @@ public class ParserTests
     {
         Assert.Contains("no HTTP header terminator", new TViewTV2Tokenizer(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\n5\r\nhello")).ParseError);
         Assert.Contains("too short", new TViewTV2Tokenizer(null).ParseError);
-        // Chunk sizes are lower-case hex only.
+        // Chunk sizes may be upper-case hex; anything else is refused.
         byte[] upper = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\n\r\n1A\r\n" + new string('x', 26) + "\r\n0\r\n\r\n");
-        Assert.Contains("expected token length", new TViewTV2Tokenizer(upper).ParseError);
+        Assert.Equal(new string('x', 26), new TViewTV2Tokenizer(upper).RawText);
+        byte[] bad = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\n\r\n1G\r\n" + new string('x', 26) + "\r\n0\r\n\r\n");
+        Assert.Contains("expected token length", new TViewTV2Tokenizer(bad).ParseError);
         byte[] overrun = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\n\r\nff\r\nshort\r\n0\r\n\r\n");
         Assert.Contains("exceeds remaining data", new TViewTV2Tokenizer(overrun).ParseError);
+    }
+
+    [Fact]
+    public void DeviceNumbersAndStoredSamplesReadTheSameUnderACommaDecimalCulture()
+    {
+        var saved = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var detail = new TViewTV2DeviceDetail(new List<string>
+            {
+                "1", "Serial S1", "1 channels", "Sampled every 10 seconds", "Stored every 60 seconds",
+                "03/14/25", "10:15:00", "03/01/25", "00:00:00", "T", "Model X", "16 bits signed", "7fff 85.5", "8000 -40.5", "C", "Probe",
+            });
+            Assert.False(detail.HasError, detail.ParseError);
+            var channel = Assert.Single(detail.Sensors).ChannelInfo[0];
+            Assert.Equal((-40.5, 85.5), (channel.MinRange, channel.MaxRange));
+
+            var alarms = new TViewTV2AlarmSettings(new List<string> { "AC alarm enabled", "Port 1 ( 30 s)", "Channel 0 Low 10.5 60 s", "High 30.5 90 s", "No data", "No data", "No data" });
+            Assert.Equal((10.5, 30.5), (alarms.MinLevel[0, 0], alarms.MaxLevel[0, 0]));
+
+            var sample = new TViewTempSample { TViewTimeStamp = new DateTime(2025, 3, 14, 10, 15, 0), Channel = 1, Sample = 21.25 };
+            var back = TViewSample.FromString(sample.ToString());
+            Assert.Equal((sample.TViewTimeStamp, 1, 21.25), (back.TViewTimeStamp, back.Channel, back.Sample));
+        }
+        finally { CultureInfo.CurrentCulture = saved; }
+    }
+
+    [Fact]
+    public void AChannelEditMarksTheContactChangedUntilAccepted()
+    {
+        var sensor = new SensorNotificationSettings();
+        sensor.channelNofificationList.Add(new ChannelNotificationSettings());
+        var device = new TViewTV2DeviceNotification();
+        device.contactList.Add(new TV2ContactNotificationSettings("C1"));
+        device.contactList[0].sensorNofificationList.Add(sensor);
+
+        sensor.channelNofificationList[0].AlertHigh = true;
+        Assert.True(device.HasChanged());
+        device.ChangeAccepted();
+        Assert.False(device.HasChanged());
     }
 
     [Fact]
