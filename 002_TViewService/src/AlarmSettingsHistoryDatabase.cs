@@ -132,12 +132,13 @@ namespace TViewService
             var current = new CachedThresholds(
                 minAlarm, maxAlarm, minLevelDuration, maxLevelDuration, alarmEnabled);
 
+            CachedThresholds previous;
             lock (_lock)
             {
                 // Record equality compares all five fields by value, so (10, 50, 5, 5, true)
                 // against the same values returns here, while any single field that differs
                 // carries on.
-                if (_cache.TryGetValue(key, out var previous) && previous.Equals(current))
+                if (_cache.TryGetValue(key, out previous) && previous.Equals(current))
                 {
                     // A repeat of the stored setting cancels a held (0, 0); with 10/50 cached, the
                     // sequence 0/0, 10/50, 0/0 holds back both zeros.
@@ -204,6 +205,14 @@ namespace TViewService
                 _log.LogWarning(e,
                     "Failed to record alarm settings change for {Device}/{Sensor} ch{Channel}",
                     deviceSerial, sensorSerial, channelNumber);
+                // The cache goes back to what it held, so the next reading records the change.
+                lock (_lock)
+                {
+                    if (_cache.TryGetValue(key, out var cached) && ReferenceEquals(cached, current))
+                    {
+                        if (previous == null) _cache.Remove(key); else _cache[key] = previous;
+                    }
+                }
             }
         }
 
@@ -248,11 +257,11 @@ namespace TViewService
                 }
 
                 // The cache is filled only after the insert succeeds, so a failed seed leaves the
-                // key absent and a later call tries again.
+                // key absent and a later call tries again; a setting recorded meanwhile is kept.
                 lock (_lock)
                 {
-                    _cache[key] = new CachedThresholds(
-                        minAlarm, maxAlarm, minLevelDuration, maxLevelDuration, alarmEnabled);
+                    _cache.TryAdd(key, new CachedThresholds(
+                        minAlarm, maxAlarm, minLevelDuration, maxLevelDuration, alarmEnabled));
                 }
 
                 _log.LogDebug("Seeded alarm settings baseline for {Device}/{Sensor} ch{Channel}",

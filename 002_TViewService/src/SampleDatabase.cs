@@ -14,7 +14,7 @@ public class SampleDatabase
     /// <summary>How many recent daily backup copies to keep per device.</summary>
     public const int BackupsKept = 1;
 
-    public static SampleDatabase Instance => _instance ?? ( _instance = new SampleDatabase() );
+    public static SampleDatabase Instance => LazyInitializer.EnsureInitialized( ref _instance, () => new SampleDatabase() );
     /// <summary>
     /// Holds the serials whose folder and schema were set up during this process. Only
     /// MoveDeviceAside and RecoverOrRecreate remove entries, so a folder deleted by other means is
@@ -51,12 +51,20 @@ public class SampleDatabase
         // missing directory fails.
         EnsureInitialized( deviceSerial );
         SqliteConnection conn = new SqliteConnection( ConnectionString( deviceSerial ) );
-        conn.Open();
-        using SqliteCommand pragma = conn.CreateCommand();
-        // The journal mode is stored in the file, but synchronous is set per connection, so every
-        // connection runs both.
-        pragma.CommandText = "PRAGMA journal_mode=WAL; PRAGMA synchronous=NORMAL;";
-        pragma.ExecuteNonQuery();
+        try
+        {
+            conn.Open();
+            using SqliteCommand pragma = conn.CreateCommand();
+            // The journal mode is stored in the file, but synchronous is set per connection, so every
+            // connection runs both.
+            pragma.CommandText = "PRAGMA journal_mode=WAL; PRAGMA synchronous=NORMAL;";
+            pragma.ExecuteNonQuery();
+        }
+        catch
+        {
+            conn.Dispose();
+            throw;
+        }
         return conn;
     }
 

@@ -296,8 +296,9 @@ namespace TViewService
                             {
                                 foreach (TViewDBSensorInfo s in tempDevice.Sensors)
                                 {
-                                    // Removed sensors are not filtered out here, unlike the other
-                                    // backlog checks.
+                                    // Removed sensors and those with no store period are skipped,
+                                    // as in the other backlog checks.
+                                    if (s.RemovedAt.HasValue || s.StorePeriod <= 0) continue;
                                     int thisSBacklog = SamplesToGet(s);
                                     if (thisSBacklog > 15)
                                     {
@@ -1505,9 +1506,9 @@ namespace TViewService
                         int offsetInMiutes = (int)offset.TotalMinutes % periodInMinutes;
                         // This lines the start up with the sensor's sampling grid. Example: a
                         // 10-minute period with a 27-minute offset gives 27 % 10 = 7, so the
-                        // download starts at startTime + 3 minutes.
+                        // download starts at startTime + 7 minutes.
                         if (periodInMinutes != 1)
-                            s.LastDownload = startTime.AddMinutes(periodInMinutes - offsetInMiutes);
+                            s.LastDownload = startTime.AddMinutes(offsetInMiutes);
                         else
                             s.LastDownload = startTime;
 
@@ -1571,8 +1572,8 @@ namespace TViewService
 
                             // Progress is counted in store periods from startTime for each sensor.
                             // Example: a 2-hour window at 600 s per sample counts 12 expected
-                            // samples, and the redownload ends when every sensor's received count
-                            // equals its expected count.
+                            // samples, and the redownload ends when the received counts reach the
+                            // expected counts.
                             totalSamples += (int)total.TotalSeconds / s.StorePeriod;
                             samplesReceived += (int)got.TotalSeconds / s.StorePeriod;
                         }
@@ -1580,7 +1581,7 @@ namespace TViewService
 
                     int remaining = totalSamples - samplesReceived;
 
-                    if (remaining == 0)
+                    if (remaining <= 0)
                     {
                         device.ActiveDownload = false;
                         break;

@@ -167,11 +167,10 @@ namespace TViewService
 
         private async Task ConnectAsync(SmtpClient client, SMTPEmailConfig cfg)
         {
-            // Defaults to 587. When EmailPort holds text that isn't a number, TryParse sets port
-            // to 0, not 587.
+            // Defaults to 587, also when EmailPort holds text that isn't a number.
             int port = 587;
-            if (!string.IsNullOrWhiteSpace(cfg.EmailPort))
-                int.TryParse(cfg.EmailPort, out port);
+            if (!string.IsNullOrWhiteSpace(cfg.EmailPort) && int.TryParse(cfg.EmailPort, out int configured))
+                port = configured;
 
             // With TLS on, 587 upgrades through STARTTLS and 465 encrypts from the first byte;
             // with it off, MailKit chooses.

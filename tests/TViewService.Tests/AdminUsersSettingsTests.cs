@@ -210,6 +210,11 @@ public class AdminUsersSettingsTests : IDisposable
             TViewServerConfigurationSys.Reload();
             Assert.Equal(to, Cfg.dataPath);
             Assert.Equal(AuditLog.Action.DataPathChanged, LastAudit("settings"));
+
+            // A new folder inside the old Downloads keeps its copy when the old folder is to be deleted.
+            string inner = Path.Combine(to, "Downloads", "inner");
+            Assert.Equal(MigrationResult.Success, DataPathMigrationService.MigrateAsync(to, inner, true, null).Result);
+            Assert.True(File.Exists(Path.Combine(inner, "Downloads", "TV28AMOVE", "marker.txt")));
         }
         finally
         {

@@ -78,6 +78,27 @@ public class AlarmRulesTests
     }
 
     [Fact]
+    public void ALimitChangeWhoseInsertFailedIsRecordedByTheNextReading()
+    {
+        var history = AlarmSettingsHistoryDatabase.Instance;
+        DateTime from = DateTime.Now.AddMinutes(-1);
+        history.RecordIfChanged("RULES5", "RULES5S1", 0, 10, 50, 60, 60, true);
+        void Sql(string text)
+        {
+            using var conn = SqliteDatabase.Instance.GetConnection();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = text;
+            cmd.ExecuteNonQuery();
+        }
+        Sql("ALTER TABLE alarm_settings_history RENAME TO alarm_settings_history_away");
+        try { history.RecordIfChanged("RULES5", "RULES5S1", 0, 12, 50, 60, 60, true); } // the table is missing: not recorded
+        finally { Sql("ALTER TABLE alarm_settings_history_away RENAME TO alarm_settings_history"); }
+
+        history.RecordIfChanged("RULES5", "RULES5S1", 0, 12, 50, 60, 60, true);
+        Assert.Equal([10.0, 12.0], history.GetHistory("RULES5", "RULES5S1", 0, from, DateTime.Now.AddMinutes(1)).Select(r => r.MinAlarm));
+    }
+
+    [Fact]
     public void AnAlarmStartIsNotMailedAgainWithinTheDedupWindow()
     {
         using var sink = new SmtpSink();

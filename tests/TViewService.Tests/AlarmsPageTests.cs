@@ -133,6 +133,8 @@ public class AlarmsPageTests
             Assert.Empty(page.FindAll("tr.alarm-row-hidden"));
             Assert.Single(Audit(AuditLog.Action.AlarmUnhidden, "7HIDE1"));
 
+            bool anonymous = TViewServerConfigurationSys.Instance.AllowAnonymousViewing;
+            TViewServerConfigurationSys.Instance.AllowAnonymousViewing = true;
             foreach (var viewer in new[] { Ui.User("7-viewer", "ViewOnly"), null })
             {
                 using var view = Ui.Context(viewer);
@@ -141,6 +143,7 @@ public class AlarmsPageTests
                 Assert.Empty(looked.FindAll("tbody input"));
                 Assert.Empty(looked.FindAll(".form-actions"));
             }
+            TViewServerConfigurationSys.Instance.AllowAnonymousViewing = anonymous;
 
             // Alarms deleted since the page was loaded: nothing is saved and nothing audited.
             using (var conn = SqliteDatabase.Instance.GetConnection())

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Security.Claims;
+using Bunit;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Hosting;
@@ -106,6 +107,26 @@ public class AuthTests : IClassFixture<AuthHost>
         Assert.Contains(login.Headers.GetValues("Set-Cookie"), c => c.StartsWith(".AspNetCore.Cookies="));
         Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync("/api/auth/keepalive")).StatusCode);
         Assert.Equal("auth.login", LastAuthAction());
+    }
+
+    [Fact]
+    public void AnAccountWithNoRoleSignsInAsAUserNotAnAdmin()
+    {
+        _ = Admin;
+        var noRole = new TViewUserEntry { UserId = "norole", Role = null };
+        Assert.True(Users.AddUser(noRole, "norole password"));
+        try
+        {
+            using var ctx = Ui.Context();
+            var page = ctx.Render<Login>();
+            page.Find("#userId").Change("norole");
+            page.Find("#password").Change("norole password");
+            page.Find("form").Submit();
+            string uri = ctx.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri;
+            Assert.True(TViewAuthLogin.TryRedeem(uri.Split("token=")[1], out _, out var role));
+            Assert.Equal("User", role);
+        }
+        finally { Users.RemoveUser(noRole.UniqueID); }
     }
 
     [Fact]

@@ -162,6 +162,10 @@ public class DevicePagesTests : IDisposable
             // The sidebar counts the viewer's devices only.
             var layout = ctx.Render<MainLayout>();
             layout.WaitForAssertion(() => Assert.Contains("1 device online", layout.Find(".sidebar-status").TextContent), TimeSpan.FromSeconds(20));
+
+            // A signed-in user missing from the store (deleted while its page was open) sees none.
+            using var goneCtx = Ui.Context(new TViewUserEntry { UserId = "i5-gone", Role = "User" });
+            Assert.Empty(goneCtx.Render<Devices>().FindAll("tbody tr td:nth-child(2)"));
         }
         finally
         {

@@ -32,16 +32,18 @@ public class MaintenanceTests
             file.Position = 3 * 4096;
             file.Write(Enumerable.Repeat((byte)0xFF, 3 * 4096).ToArray());
         }
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
         try
         {
+            // A comma decimal culture: the mirror's columns stay three.
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
             await using (var host = new WebApplicationFactory<Program>())
             {
                 host.CreateClient();
                 string month = SampleDatabase.Instance.MonthFile("MAINT1", "MAINT1S1", t);
                 PipelineTests.WaitUntil(() => File.Exists(month), 20, "the CSV mirror");
-                Assert.Contains(",0,21.500", File.ReadAllText(month));
+                Assert.Equal(["05/04/2025 03:02:00", "0", "21.500"], File.ReadAllLines(month)[0].Split(','));
             }
-            TViewLog.Initialize(null);
 
             Assert.Single(Directory.GetFiles(Path.GetDirectoryName(corrupt)!, "sensors.db.corrupt-*"), f => !f.EndsWith("-wal") && !f.EndsWith("-shm"));
             var later = new DateTime(2025, 6, 1);
@@ -52,6 +54,8 @@ public class MaintenanceTests
         }
         finally
         {
+            TViewLog.Initialize(null); // the host's logger factory is gone
+            System.Globalization.CultureInfo.CurrentCulture = culture;
             devices.RemoveDevice("MAINT1");
             devices.RemoveDevice("MAINT2");
         }

@@ -158,6 +158,10 @@ public class ReportPagesTests : IDisposable
             Assert.Equal("Pressure (hPa)", pressure.Cell(4, 2).GetString());
             Assert.Equal(Math.Round(SampleStore.Instance.Read("I6EXPT1", "I6EXPT1S2", from, to)[0].Sample * 2.49089, 3), pressure.Cell(5, 2).GetDouble());
             Assert.Contains(AuditLog.Instance.Recent(actionGroup: "export", userId: "i6-admin"), e => e.Target.Contains("I6EXPT1"));
+
+            // Device events alone, with no window given, span every event.
+            var events = ctx.Services.GetRequiredService<DataExportService>().GenerateExcel("I6EXPT1", "Lab", [], TempUnit.C, PressureUnit.inH2O, includeDeviceEvents: true);
+            Assert.Equal("Device Events", new XLWorkbook(new MemoryStream(events)).Worksheets.Single().Name);
         }
         finally
         {

@@ -36,7 +36,7 @@ namespace TViewService.Auth
                     options.Events.OnValidatePrincipal = async context =>
                     {
                         var user = TViewUserDatabase.Instance.GetUserByUserId(context.Principal!.Identity?.Name);
-                        if (user == null || !context.Principal.IsInRole(user.Role ?? "Admin"))
+                        if (user == null || !context.Principal.IsInRole(user.Role ?? "User"))
                         {
                             context.RejectPrincipal();
                             await context.HttpContext.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);

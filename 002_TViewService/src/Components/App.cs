@@ -251,7 +251,8 @@ public class App : ComponentBase
                 return best;
             }
 
-            svg.addEventListener('mousemove', function(e) {
+            // Assigned, not added, so a chart set up again keeps one handler of each kind.
+            svg.onmousemove = function(e) {
                 const svgX = getSvgX(e);
                 if (svgX < plotLeft || svgX > plotRight) {
                     crosshair.style.display = 'none';
@@ -294,13 +295,13 @@ public class App : ComponentBase
                 const flipLeft = pxX > rect.width * 0.7;
                 tooltip.style.left = flipLeft ? (pxX - tooltip.offsetWidth - 12) + 'px' : (pxX + 12) + 'px';
                 tooltip.style.top = '10px';
-            });
+            };
 
-            svg.addEventListener('mouseleave', function() {
+            svg.onmouseleave = function() {
                 crosshair.style.display = 'none';
                 tooltip.style.display = 'none';
                 dots.forEach(d => d.style.display = 'none');
-            });
+            };
         }
     </script>
 """;

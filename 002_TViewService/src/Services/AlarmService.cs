@@ -79,8 +79,8 @@ namespace TViewService.Services
                 foreach (var sa in sl.sensorAlarmList)
                 {
                     // Sensor-level rows carry no comment fields and no CycleId, so they keep the
-                    // AlarmViewItem defaults. Their channel number is fixed at 2, so they share a
-                    // pairing tuple with any channel-2 alarms of the same sensor.
+                    // AlarmViewItem defaults. Their channel number is -1, like the device-level
+                    // rows, so they share no pairing tuple with a channel's alarms.
                     items.Add(new AlarmViewItem
                     {
                         AlarmId = sa.uniqueID,
@@ -89,7 +89,7 @@ namespace TViewService.Services
                         SensorSerial = sa.sensorSerial,
                         SensorName = sa.sensorName,
                         PortNumber = sa.portNumber,
-                        ChannelNumber = 2,
+                        ChannelNumber = -1,
                         ChannelType = null,
                         AlarmTime = sa.alarmTime,
                         AlarmType = sa.alarmType,

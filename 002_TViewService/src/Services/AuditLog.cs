@@ -115,7 +115,7 @@ namespace TViewService.Services
 
                 // The audit trail failing is a compliance problem, so it is raised
                 // straight away rather than only ever appearing in the server log.
-                AdminEventLog.Instance.Record("migration", "error",
+                AdminEventLog.Instance.Record("security", "error",
                     $"Audit trail write failed for {action} by {userId} on {target}: {ex.Message}");
                 // A failed insert skips the retention trim, so trimming only ever follows a
                 // successful write.

@@ -115,10 +115,11 @@ namespace TViewService.Services
             }
             else
             {
-                // The cursor lives only in memory, so after a restart it is empty and an append
-                // would start from 0; the startup full rewrite is what keeps that from duplicating
-                // rows.
+                // The cursor lives only in memory: a sensor with none yet (the mirror switched on
+                // after start, or an earlier rewrite that failed) is rewritten in full, since an
+                // append from 0 would duplicate the rows already in its files.
                 startTicks = MinChannelCursor(deviceSerial, sensorSerial);
+                fullRewrite = startTicks == 0;
             }
 
             // Create truncates each month file it opens, so a full rewrite replaces files only for
@@ -173,7 +174,7 @@ ORDER BY ts, channel";
                                 currentMonth = month;
                             }
 
-                            string line = $"{dt},{channel},{value:0.000}";
+                            string line = FormattableString.Invariant($"{dt},{channel},{value:0.000}");
                             current.WriteLine(line);
                             // The cursor advances per row as it is written, so if a later row
                             // throws, rows already written are not appended again.

@@ -188,9 +188,9 @@ public class DataExportService
         if (includeDeviceEvents)
         {
             // When no explicit event window is given, it spans all sensor requests, from the
-            // earliest start to the latest end. With an empty sensors list, Min and Max throw.
-            var tStart = eventsStart ?? sensors.Min(s => s.StartTime);
-            var tEnd = eventsEnd ?? sensors.Max(s => s.EndTime);
+            // earliest start to the latest end; with no sensors, every event.
+            var tStart = eventsStart ?? sensors.Select(s => s.StartTime).DefaultIfEmpty(DateTime.MinValue).Min();
+            var tEnd = eventsEnd ?? sensors.Select(s => s.EndTime).DefaultIfEmpty(DateTime.MaxValue).Max();
             WriteDeviceEventsSheet(wb, usedSheetNames, deviceSerial, location, tStart, tEnd, userTempUnit, userPressureUnit);
         }
 

@@ -344,7 +344,8 @@ public static class DataPathMigrationService
             return MigrationResult.CopyFailed;
         }
 
-        if (deleteOld)
+        // Not when the new folder lies inside the old one: deleting the old would take the copy with it.
+        if (deleteOld && !newDir.StartsWith(oldDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
         {
             try
             {

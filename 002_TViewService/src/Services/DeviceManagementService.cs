@@ -265,7 +265,7 @@ public class DeviceManagementService
                             // Readings carry a one-character unit suffix, so "23.5C" becomes 23.5;
                             // a one-character reading would leave an empty string for the
                             // conversion.
-                            dbChannel.LastReading = Convert.ToDouble(ns.Substring(0, ns.Length - 1));
+                            dbChannel.LastReading = Convert.ToDouble(ns.Substring(0, ns.Length - 1), System.Globalization.CultureInfo.InvariantCulture);
                         }
                         else
                         {
@@ -523,8 +523,9 @@ public class DeviceManagementService
     public HashSet<string>? GetVisibleDeviceScope(string userUniqueId, bool isAdmin)
     {
         // Null means "no restriction": callers return every device, or true, for it. Admins always
-        // get null.
-        if (isAdmin || string.IsNullOrEmpty(userUniqueId)) return null;
+        // get null, an empty id (an anonymous viewer) only while anonymous viewing is on.
+        if (isAdmin || (string.IsNullOrEmpty(userUniqueId) && TViewServerConfigurationSys.Instance.AllowAnonymousViewing)) return null;
+        if (string.IsNullOrEmpty(userUniqueId)) return new HashSet<string>();
         return TViewUserDatabase.Instance.GetVisibleDevices(userUniqueId);
     }
 

@@ -430,6 +430,9 @@ public class DataExport : ComponentBase
         isExporting = true;
         StateHasChanged();
 
+        // The picker stays live while the workbook is built, so the device and range are taken now.
+        var device = selectedDevice!;
+        var (start, end) = (startTime, endTime);
         try
         {
             var requests = selectedSensors.Select(s => new SensorExportRequest
@@ -437,8 +440,8 @@ public class DataExport : ComponentBase
                 SensorSerial = s.SensorSerial,
                 SensorName = s.SensorName,
                 PortNumber = s.PortNumber,
-                StartTime = startTime,
-                EndTime = endTime
+                StartTime = start,
+                EndTime = end
             }).ToList();
 
             var authState = await AuthState!;
@@ -453,12 +456,12 @@ public class DataExport : ComponentBase
                 ExportedByLogin = login,
                 ExportedByName = exporterName,
                 ExportedAt = DateTimeOffset.Now,
-                DeviceName = selectedDevice!.DeviceName,
-                DeviceSerial = selectedDevice.SerialNumber,
-                DeviceLocation = selectedDevice.Location,
-                RangeStart = startTime,
-                RangeEnd = endTime,
-                DeviceClockOffset = DeviceClock.Offset(selectedDevice.SerialNumber),
+                DeviceName = device.DeviceName,
+                DeviceSerial = device.SerialNumber,
+                DeviceLocation = device.Location,
+                RangeStart = start,
+                RangeEnd = end,
+                DeviceClockOffset = DeviceClock.Offset(device.SerialNumber),
                 TempUnit = UnitLabel(exportTempUnit.ToString()),
                 PressureUnit = UnitLabel(exportPressureUnit.ToString()),
             };
@@ -466,14 +469,14 @@ public class DataExport : ComponentBase
             // The workbook is built on the thread pool rather than inline in the event handler.
             // The handler resumes on the component's context afterwards.
             var excel = await Task.Run(() => ExportSvc.GenerateExcel(
-                selectedDevice.SerialNumber,
-                selectedDevice.DeviceName,
+                device.SerialNumber,
+                device.DeviceName,
                 requests,
                 exportTempUnit,
                 exportPressureUnit,
                 includeDeviceEvents,
-                startTime,
-                endTime,
+                start,
+                end,
                 provenance));
 
             // An empty byte array means there was nothing to export. In that case no file is sent
@@ -482,15 +485,15 @@ public class DataExport : ComponentBase
             {
                 // Only the dates go into the file name, so ranges that differ only in time of day
                 // get the same name.
-                var fileName = $"{selectedDevice.DeviceName} {startTime:dd-MM-yy} to {endTime:dd-MM-yy}.xlsx";
+                var fileName = $"{device.DeviceName} {start:dd-MM-yy} to {end:dd-MM-yy}.xlsx";
                 await DownloadFile(fileName, excel,
                     "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
 
                 // The audit entry is written only after the browser download call returns. If that
                 // call throws, control goes to the catch below and nothing is recorded.
                 AuditLog.Instance.Record(login, "export.excel",
-                    $"{selectedDevice.DeviceName} ({selectedDevice.SerialNumber})",
-                    $"{provenance.ExportId}; {startTime:yyyy-MM-dd HH:mm} to {endTime:yyyy-MM-dd HH:mm} (device clock); {requests.Count} sensor(s){(includeDeviceEvents ? " + Device Events" : "")}");
+                    $"{device.DeviceName} ({device.SerialNumber})",
+                    $"{provenance.ExportId}; {start:yyyy-MM-dd HH:mm} to {end:yyyy-MM-dd HH:mm} (device clock); {requests.Count} sensor(s){(includeDeviceEvents ? " + Device Events" : "")}");
             }
             else
             {

@@ -132,7 +132,7 @@ namespace TViewService.Components.Pages
                 security.RecordPasswordCompliance(entry.UniqueID, model.Password);
 
                 // Hand the token to the sign-in endpoint with a full page load.
-                var token = global::TViewService.Auth.TViewAuthLogin.CreateToken(entry.UserId, entry.Role ?? "Admin");
+                var token = global::TViewService.Auth.TViewAuthLogin.CreateToken(entry.UserId, entry.Role ?? "User");
                 Nav.NavigateTo($"/api/auth/login?token={token}", forceLoad: true);
             }
             else

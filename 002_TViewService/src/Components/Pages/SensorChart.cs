@@ -141,10 +141,12 @@ public class SensorChart : ComponentBase, IDisposable
     private TimeSpan? rollingSpan;
     private PressureUnit userPressureUnit;
     /// <summary>
-    /// Duration, start, end and sensors from the last load joined into one string, so a parameter
-    /// set with the same query does not reload.
+    /// Device, duration, start, end and sensors from the last load joined into one string, so a
+    /// parameter set with the same query does not reload.
     /// </summary>
     private string? _lastQueryKey;
+    /// <summary>A signed-in non-admin's unique id; each parameter pass checks the device against it.</summary>
+    private string? restrictedUid;
 
     // Admin axis-range editing ("back to auto" when the range is cleared)
     private string? axisEditKey;
@@ -731,8 +733,8 @@ public class SensorChart : ComponentBase, IDisposable
         // here too. Admins are never restricted.
         if (state.User?.Identity?.IsAuthenticated == true && !isAdmin)
         {
-            string uid = await provider.GetUniqueIdAsync();
-            if (!DeviceMgr.CanUserSeeDevice(uid, false, DeviceSerial))
+            restrictedUid = await provider.GetUniqueIdAsync();
+            if (!DeviceMgr.CanUserSeeDevice(restrictedUid, false, DeviceSerial))
             {
                 Nav.NavigateTo("/");
                 return;
@@ -746,9 +748,13 @@ public class SensorChart : ComponentBase, IDisposable
     // The query parameters arrive after OnInitializedAsync; reload only when they change.
     protected override async Task OnParametersSetAsync()
     {
+        // This pass also follows a refused check above, and runs for another device's address:
+        // nothing is loaded for a device the user may not see.
+        if (restrictedUid != null && !DeviceMgr.CanUserSeeDevice(restrictedUid, false, DeviceSerial))
+            return;
         // The key covers every query value that shapes the data, so a render-triggered parameter
         // pass with an unchanged URL keeps the loaded charts.
-        string key = $"{DurationStr}|{StartStr}|{EndStr}|{SensorSerials}";
+        string key = $"{DeviceSerial}|{DurationStr}|{StartStr}|{EndStr}|{SensorSerials}";
         if (key == _lastQueryKey)
             return;
         _lastQueryKey = key;

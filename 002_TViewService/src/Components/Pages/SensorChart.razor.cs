@@ -85,8 +85,8 @@ public partial class SensorChart : ComponentBase, IDisposable
 
         if (isAuthenticated && !isAdmin)
         {
-            var employeeId = await authProvider.GetUniqueIdAsync();
-            if (!DeviceMgr.CanUserSeeDevice(employeeId, false, DeviceSerial))
+            restrictedUid = await authProvider.GetUniqueIdAsync();
+            if (!DeviceMgr.CanUserSeeDevice(restrictedUid, false, DeviceSerial))
             {
                 Nav.NavigateTo("/", false);
                 return;
@@ -97,13 +97,19 @@ public partial class SensorChart : ComponentBase, IDisposable
         Monitor.OnSamplesStored += HandleSamplesStored;
     }
 
-    // Reload only when the query text actually changes (auto-refresh
+    // Reload only when the device or the query text actually changes (auto-refresh
     // re-renders with the same query values).
     private string? _lastQueryKey;
+    // A signed-in non-admin's unique id; each parameter pass checks the device against it.
+    private string? restrictedUid;
 
     protected override async Task OnParametersSetAsync()
     {
-        var key = $"{DurationStr}|{StartStr}|{EndStr}|{SensorSerials}";
+        // Nothing is loaded for a device the user may not see (after a refused check above, or
+        // another device's address).
+        if (restrictedUid != null && !DeviceMgr.CanUserSeeDevice(restrictedUid, false, DeviceSerial))
+            return;
+        var key = $"{DeviceSerial}|{DurationStr}|{StartStr}|{EndStr}|{SensorSerials}";
         if (key == _lastQueryKey)
             return;
         _lastQueryKey = key;
