@@ -112,6 +112,7 @@ public class AlarmsPageTests
     {
         using var stub = PipelineTests.Register(_devices, "7HIDE1", TimeSpan.FromMinutes(10));
         using var ctx = Ui.Context(Ui.User("7-admin", "Admin"));
+        bool anonymous = TViewServerConfigurationSys.Instance.AllowAnonymousViewing;
         try
         {
             TViewAlarmDatabase.Instance.AddAlarm(Channel("7HIDE1", "7HIDE1S1", -20));
@@ -133,7 +134,6 @@ public class AlarmsPageTests
             Assert.Empty(page.FindAll("tr.alarm-row-hidden"));
             Assert.Single(Audit(AuditLog.Action.AlarmUnhidden, "7HIDE1"));
 
-            bool anonymous = TViewServerConfigurationSys.Instance.AllowAnonymousViewing;
             TViewServerConfigurationSys.Instance.AllowAnonymousViewing = true;
             foreach (var viewer in new[] { Ui.User("7-viewer", "ViewOnly"), null })
             {
@@ -159,6 +159,7 @@ public class AlarmsPageTests
         }
         finally
         {
+            TViewServerConfigurationSys.Instance.AllowAnonymousViewing = anonymous;
             _devices.DeleteDevice("7HIDE1", removeData: false, "test");
             RemoveUsers("7-admin", "7-viewer");
         }
