@@ -21,9 +21,9 @@ namespace TViewService
 		{
 			// Base description comes first and the channel fields follow on a new line, always
 			// without Fahrenheit conversion.
-			string one = base.ToFullString();
-			string two = "\r\n ChanType: {0}, Sample: {1}, MinAlarm: {2}, MaxAlarm: {3}, MinDuration: {4}, MaxDuration: {5}, Relay: {6}";
-			object[] thr =
+			string baseText = base.ToFullString();
+			string message = "\r\n ChanType: {0}, Sample: {1}, MinAlarm: {2}, MaxAlarm: {3}, MinDuration: {4}, MaxDuration: {5}, Relay: {6}";
+			object[] messageArgs =
 						{
 							channelType.ToString(),
 							FormattedReading(),
@@ -34,7 +34,7 @@ namespace TViewService
 							relayDuration.ToString()
 						};
 
-			return one + String.Format(two, thr);
+			return baseText + String.Format(message, messageArgs);
 		}
 
 		public string ExportString(bool convertToF = false)
@@ -66,21 +66,21 @@ namespace TViewService
 			return message;
 		}
 
-		public string FormattedReading(bool index = false)
+		public string FormattedReading(bool convertToF = false)
 		{
-			// When index is true a TEMPERATURE value is converted and the label switched to
+			// When convertToF is true a TEMPERATURE value is converted and the label switched to
 			// match, so both must take the same flag.
-			return String.Format(GetFormatting(), ConvertCurrentReadingToF(sample, index)) + getDataLabel(index);
+			return String.Format(GetFormatting(), ConvertCurrentReadingToF(sample, convertToF)) + getDataLabel(convertToF);
 		}
 
-		public string FormattedMinAlarm(bool index = false)
+		public string FormattedMinAlarm(bool convertToF = false)
 		{
-			return String.Format(GetFormatting(), ConvertCurrentReadingToF(minAlarm, index)) + getDataLabel(index);
+			return String.Format(GetFormatting(), ConvertCurrentReadingToF(minAlarm, convertToF)) + getDataLabel(convertToF);
 		}
 
-		public string FormattedMaxAlarm(bool index = false)
+		public string FormattedMaxAlarm(bool convertToF = false)
 		{
-			return String.Format(GetFormatting(), ConvertCurrentReadingToF(maxAlarm, index)) + getDataLabel(index);
+			return String.Format(GetFormatting(), ConvertCurrentReadingToF(maxAlarm, convertToF)) + getDataLabel(convertToF);
 		}
 
 		public string GetFormatting()
@@ -90,16 +90,16 @@ namespace TViewService
 			return UnitConversion.GetChannelFormat(this.channelType, 2);
 		}
 
-		public string getDataLabel(bool index)
+		public string getDataLabel(bool convertToF)
 		{
-			return UnitConversion.GetChannelUnitLabel(this.channelType, index);
+			return UnitConversion.GetChannelUnitLabel(this.channelType, convertToF);
 		}
 
-		private double ConvertCurrentReadingToF(double value, bool index = false)
+		private double ConvertCurrentReadingToF(double value, bool convertToF = false)
 		{
 			// Only TEMPERATURE channels are converted; every other type is returned unchanged
-			// even when index is true.
-			if (!index || this.channelType != TViewDeviceChannelType.TEMPERATURE)
+			// even when convertToF is true.
+			if (!convertToF || this.channelType != TViewDeviceChannelType.TEMPERATURE)
 				return value;
 			return UnitConversion.CToF(value, 2);
 		}
@@ -120,14 +120,14 @@ namespace TViewService
 			return string.Format(message, messageArgs);
 		}
 
-		public string AlarmSettings(bool index = false)
+		public string AlarmSettings(bool convertToF = false)
 		{
 			string message = "Alarm levels were set to < {0} and > {1}.";
 
 			object[] messageArgs =
 			{
-					FormattedMinAlarm(index),
-					FormattedMaxAlarm(index)
+					FormattedMinAlarm(convertToF),
+					FormattedMaxAlarm(convertToF)
 				};
 
 			return string.Format(message, messageArgs);

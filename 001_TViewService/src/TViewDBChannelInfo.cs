@@ -179,9 +179,9 @@ namespace TViewService
             return UnitConversion.GetChannelFormat(this.ChannelType, 1);
         }
 
-        public string getDataLabel(bool index = false)
+        public string getDataLabel(bool isFarenheit = false)
         {
-            return UnitConversion.GetChannelUnitLabel(this.ChannelType, index);
+            return UnitConversion.GetChannelUnitLabel(this.ChannelType, isFarenheit);
         }
 
         public double CToF(double value)

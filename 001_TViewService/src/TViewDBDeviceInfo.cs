@@ -140,22 +140,22 @@ namespace TViewService
         /// </summary>
         public void UpdateRegisteredSensors()
         {
-            DateTime Temple = this.LastConfigUpdate;
-            var temp = new List<string>();
+            DateTime latestUpdate = this.LastConfigUpdate;
+            var sensorSerials = new List<string>();
             foreach (var sensor in Sensors)
             {
-                temp.Add(sensor.SerialNumber);
+                sensorSerials.Add(sensor.SerialNumber);
                 if (!RegisteredSensors.Contains(sensor.SerialNumber))
-                    Temple = DateTime.Now;
-                if (Temple < sensor.LastSensorConfigUpdate)
-                    Temple = sensor.LastSensorConfigUpdate;
+                    latestUpdate = DateTime.Now;
+                if (latestUpdate < sensor.LastSensorConfigUpdate)
+                    latestUpdate = sensor.LastSensorConfigUpdate;
             }
             // Catches removed sensors, which the per-sensor Contains check cannot see.
-            if (temp.Count() != RegisteredSensors.Count())
-                Temple = DateTime.Now;
+            if (sensorSerials.Count() != RegisteredSensors.Count())
+                latestUpdate = DateTime.Now;
 
-            if (Temple != this.LastConfigUpdate)
-                this.LastConfigUpdate = Temple;
+            if (latestUpdate != this.LastConfigUpdate)
+                this.LastConfigUpdate = latestUpdate;
         }
     }
 }

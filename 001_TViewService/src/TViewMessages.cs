@@ -73,7 +73,7 @@ namespace TViewService
         {
             // The payload is serialized against the runtime type so that subclass properties are
             // included. Serializing as the base type would keep only SessionId.
-            var wrapper = new JsonDocument_Wrapper
+            var wrapper = new RequestWrapper
             {
                 Type = message.GetType().Name,
                 Payload = JsonSerializer.SerializeToUtf8Bytes(message, message.GetType(), JsonOptions)
@@ -105,7 +105,7 @@ namespace TViewService
         /// </summary>
         public static TViewClientRequest Deserialize(byte[] byteArray, int offset, int count)
         {
-            var wrapper = JsonSerializer.Deserialize<JsonDocument_Wrapper>(new ReadOnlySpan<byte>(byteArray, offset, count), JsonOptions);
+            var wrapper = JsonSerializer.Deserialize<RequestWrapper>(new ReadOnlySpan<byte>(byteArray, offset, count), JsonOptions);
             // A missing or null Type is rejected here. Malformed JSON throws JsonException from
             // the line above instead.
             if (wrapper == null || wrapper.Type == null) throw new InvalidOperationException("Invalid request: missing type discriminator");
@@ -122,7 +122,7 @@ namespace TViewService
     }
 
     // Minimal wrapper for serialization only
-    internal class JsonDocument_Wrapper
+    internal class RequestWrapper
     {
         public string? Type { get; set; }
         public byte[]? Payload { get; set; }
@@ -357,7 +357,7 @@ namespace TViewService
         /// </summary>
         public static byte[] Serialize(TViewServerResponse message)
         {
-            var wrapper = new JsonDocument_ResponseWrapper
+            var wrapper = new ResponseWrapper
             {
                 Type = message.GetType().Name,
                 Payload = JsonSerializer.SerializeToUtf8Bytes(message, message.GetType(), JsonOptions)
@@ -379,7 +379,7 @@ namespace TViewService
         /// </summary>
         public static TViewServerResponse Deserialize(byte[] byteArray, int offset, int count)
         {
-            var wrapper = JsonSerializer.Deserialize<JsonDocument_ResponseWrapper>(new ReadOnlySpan<byte>(byteArray, offset, count), JsonOptions);
+            var wrapper = JsonSerializer.Deserialize<ResponseWrapper>(new ReadOnlySpan<byte>(byteArray, offset, count), JsonOptions);
             if (wrapper == null || wrapper.Type == null) throw new InvalidOperationException("Invalid response: missing type discriminator");
             if (!ResponseTypes.TryGetValue(wrapper.Type, out var type)) throw new InvalidOperationException($"Unknown response type: {wrapper.Type}");
             return (TViewServerResponse)JsonSerializer.Deserialize(wrapper.Payload, type, JsonOptions)!;
@@ -388,7 +388,7 @@ namespace TViewService
         public long SessionId { get; set; } = 0;
     }
     // Minimal wrapper for serialization only
-    internal class JsonDocument_ResponseWrapper
+    internal class ResponseWrapper
     {
         public string? Type { get; set; }
         public byte[]? Payload { get; set; }

@@ -14,14 +14,14 @@ namespace TViewService {
 
         public static TViewSample FromString(string input) {
             TViewSample sample = null;
-            string[] cvs = input.Split(',');
+            string[] fields = input.Split(',');
             int channel;
 
-            if (cvs.Length >= 3 && int.TryParse(cvs[1], out channel)) {
+            if (fields.Length >= 3 && int.TryParse(fields[1], out channel)) {
                 sample = new TViewSample();
-                sample.TViewTimeStamp = Convert.ToDateTime(cvs[0]);
+                sample.TViewTimeStamp = Convert.ToDateTime(fields[0]);
                 sample.Channel = channel;
-                sample.Sample = Convert.ToDouble(cvs[2], CultureInfo.InvariantCulture);
+                sample.Sample = Convert.ToDouble(fields[2], CultureInfo.InvariantCulture);
             }
 
             return sample;
@@ -38,7 +38,7 @@ namespace TViewService {
             if (index == 1) {
                 unit = 'F';
             }
-            return String.Format("{0:0.00}{1}", (object)Sample, (object)unit);
+            return String.Format("{0:0.00}{1}", Sample, unit);
         }
     }
 
@@ -49,7 +49,7 @@ namespace TViewService {
         }
         public string FormattedSample(int index = 0) {
             string unit = " %";
-            return String.Format("{0:0}{1}", (object)Sample, (object)unit);
+            return String.Format("{0:0}{1}", Sample, unit);
         }
     }
 
@@ -60,7 +60,7 @@ namespace TViewService {
 
         public string FormattedSample(int index = 0) {
             string unit = " \"";
-            return String.Format("{0:0.000}{1}", (object)Sample, (object)unit);
+            return String.Format("{0:0.000}{1}", Sample, unit);
         }
     }
 

@@ -118,15 +118,15 @@ public class TViewTV2AlarmSettings
                     // The low line's first number is skipped as with the header, leaving the level
                     // then the duration; a missing or unparsable number leaves the value at 0.
                     match = System.Text.RegularExpressions.Regex.Match(lines[0], @"-?[0-9]*\.?[0-9]+").NextMatch();
-                    System.Text.RegularExpressions.Match match1 = match.NextMatch();
+                    System.Text.RegularExpressions.Match lowDurationMatch = match.NextMatch();
 
                     if (match.Success)
                     {
                         double.TryParse(match.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out MinLevel[port, 0]);
                     }
-                    if (match1.Success)
+                    if (lowDurationMatch.Success)
                     {
-                        int.TryParse(match1.Value, out MinLevelDuration[port, 0]);
+                        int.TryParse(lowDurationMatch.Value, out MinLevelDuration[port, 0]);
                     }
                     lines.RemoveAt(0);  // next line
                     if (lines.Count == 0)
@@ -136,16 +136,16 @@ public class TViewTV2AlarmSettings
                     }
                     // Unlike the low line, the high line starts at the first number, so its level
                     // is the first match and its duration the second.
-                    System.Text.RegularExpressions.Match match2 = System.Text.RegularExpressions.Regex.Match(lines[0], @"-?[0-9]*\.?[0-9]+");
-                    System.Text.RegularExpressions.Match match3 = match2.NextMatch();
+                    System.Text.RegularExpressions.Match highLevelMatch = System.Text.RegularExpressions.Regex.Match(lines[0], @"-?[0-9]*\.?[0-9]+");
+                    System.Text.RegularExpressions.Match highDurationMatch = highLevelMatch.NextMatch();
 
-                    if (match2.Success)
+                    if (highLevelMatch.Success)
                     {
-                        double.TryParse(match2.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out MaxLevel[port, 0]);
+                        double.TryParse(highLevelMatch.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out MaxLevel[port, 0]);
                     }
-                    if (match3.Success)
+                    if (highDurationMatch.Success)
                     {
-                        int.TryParse(match3.Value, out MaxLevelDuration[port, 0]);
+                        int.TryParse(highDurationMatch.Value, out MaxLevelDuration[port, 0]);
                     }
                     lines.RemoveAt(0);  // next line
                     // Running out of lines after channel 0 is treated as a normal end with no
@@ -158,14 +158,14 @@ public class TViewTV2AlarmSettings
                     if (lines[0].Contains("Channel"))
                     {
                         match = System.Text.RegularExpressions.Regex.Match(lines[0], @"-?[0-9]*\.?[0-9]+").NextMatch();
-                        match1 = match.NextMatch();
+                        lowDurationMatch = match.NextMatch();
                         if (match.Success)
                         {
                             double.TryParse(match.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out MinLevel[port, 1]);
                         }
-                        if (match1.Success)
+                        if (lowDurationMatch.Success)
                         {
-                            int.TryParse(match1.Value, out MinLevelDuration[port, 1]);
+                            int.TryParse(lowDurationMatch.Value, out MinLevelDuration[port, 1]);
                         }
                         lines.RemoveAt(0);  // next line
                         if (lines.Count == 0)
@@ -173,15 +173,15 @@ public class TViewTV2AlarmSettings
                             ParseError = $"Alarm settings: unexpected end at sensor {port} channel 1 high";
                             return;
                         }
-                        match2 = System.Text.RegularExpressions.Regex.Match(lines[0], @"-?[0-9]*\.?[0-9]+");
-                        match3 = match2.NextMatch();
-                        if (match2.Success)
+                        highLevelMatch = System.Text.RegularExpressions.Regex.Match(lines[0], @"-?[0-9]*\.?[0-9]+");
+                        highDurationMatch = highLevelMatch.NextMatch();
+                        if (highLevelMatch.Success)
                         {
-                            double.TryParse(match2.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out MaxLevel[port, 1]);
+                            double.TryParse(highLevelMatch.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out MaxLevel[port, 1]);
                         }
-                        if (match3.Success)
+                        if (highDurationMatch.Success)
                         {
-                            int.TryParse(match3.Value, out MaxLevelDuration[port, 1]);
+                            int.TryParse(highDurationMatch.Value, out MaxLevelDuration[port, 1]);
                         }
                         lines.RemoveAt(0);
                     }

@@ -401,28 +401,28 @@ namespace TViewService
                             this._sensorDisconnect = true;
                             // Channels are set through their properties, so each one raises its
                             // own notification and sets its changed flag.
-                            foreach (var sensors in channelNofificationList)
+                            foreach (var channel in channelNofificationList)
                             {
-                                sensors.AlertLow = false;
-                                sensors.AlertHigh = false;
-                                sensors.AlarmLowStart = true;
-                                sensors.AlarmLowStop = true;
-                                sensors.AlarmHighStart = true;
-                                sensors.AlarmHighStop = true;
+                                channel.AlertLow = false;
+                                channel.AlertHigh = false;
+                                channel.AlarmLowStart = true;
+                                channel.AlarmLowStop = true;
+                                channel.AlarmHighStart = true;
+                                channel.AlarmHighStop = true;
                             }
                             break;
                         }
                     case NotificationMode.All:
                         {
                             // turn everything on.
-                            foreach (var sensors in channelNofificationList)
+                            foreach (var channel in channelNofificationList)
                             {
-                                sensors.AlertLow = true;
-                                sensors.AlertHigh = true;
-                                sensors.AlarmLowStart = true;
-                                sensors.AlarmLowStop = true;
-                                sensors.AlarmHighStart = true;
-                                sensors.AlarmHighStop = true;
+                                channel.AlertLow = true;
+                                channel.AlertHigh = true;
+                                channel.AlarmLowStart = true;
+                                channel.AlarmLowStop = true;
+                                channel.AlarmHighStart = true;
+                                channel.AlarmHighStop = true;
                             }
                             this._sensorDisconnect = true;
                             break;
@@ -430,14 +430,14 @@ namespace TViewService
                     case NotificationMode.Off:
                         {
                             // turn everything off!
-                            foreach (var sensors in channelNofificationList)
+                            foreach (var channel in channelNofificationList)
                             {
-                                sensors.AlertLow = false;
-                                sensors.AlertHigh = false;
-                                sensors.AlarmLowStart = false;
-                                sensors.AlarmLowStop = false;
-                                sensors.AlarmHighStart = false;
-                                sensors.AlarmHighStop = false;
+                                channel.AlertLow = false;
+                                channel.AlertHigh = false;
+                                channel.AlarmLowStart = false;
+                                channel.AlarmLowStop = false;
+                                channel.AlarmHighStart = false;
+                                channel.AlarmHighStop = false;
                             }
                             this._sensorDisconnect = false;
                             break;

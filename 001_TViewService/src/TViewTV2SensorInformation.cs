@@ -200,9 +200,9 @@ namespace TViewService {
                             int.TryParse(timeTokens[0], out int hour) &&
                             int.TryParse(timeTokens[1], out int minute) &&
                             int.TryParse(timeTokens[2], out int second)) {
-                            int shortYear = year + 2000;
+                            int fullYear = year + 2000;
                             try {
-                                LastStored = new DateTime(shortYear, month, day, hour, minute, second);
+                                LastStored = new DateTime(fullYear, month, day, hour, minute, second);
                             } catch {
                                 LastStored = new DateTime(1111, 1, 1, 1, 1, 1);
                             }
@@ -232,9 +232,9 @@ namespace TViewService {
                             int.TryParse(timeTokens[0], out int hour) &&
                             int.TryParse(timeTokens[1], out int minute) &&
                             int.TryParse(timeTokens[2], out int second)) {
-                            int shortYear = year + 2000;
+                            int fullYear = year + 2000;
                             try {
-                                FirstStored = new DateTime(shortYear, month, day, hour, minute, second);
+                                FirstStored = new DateTime(fullYear, month, day, hour, minute, second);
                             } catch {
                                 FirstStored = new DateTime(1111, 1, 1, 1, 1, 1);
                             }

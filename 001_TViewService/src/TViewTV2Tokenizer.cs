@@ -63,8 +63,7 @@ namespace TViewService {
                     } else if (byteStream[cursor] >= (byte)'A' && byteStream[cursor] <= (byte)'F') {
                         blockLength += byteStream[cursor] - (byte)'A' + 10;
                     } else {
-                        string c = System.Text.Encoding.UTF8.GetString(byteStream, 0, byteStream.Length);
-                        ParseError = String.Format("Tokenizer error: format error expected token length at {0} in {1}", cursor, c);
+                        ParseError = String.Format("Tokenizer error: format error expected token length at {0} in {1}", cursor, System.Text.Encoding.UTF8.GetString(byteStream, 0, byteStream.Length));
                         return;
                     }
 
@@ -82,10 +81,10 @@ namespace TViewService {
                     byte[] blockBit = new byte[blockLength];
                     System.Array.Copy(byteStream, cursor, blockBit, 0, blockLength);
 
-                    int cursor2 = Block.Length;
-                    System.Array.Resize(ref Block, cursor2 + blockLength);
+                    int blockOffset = Block.Length;
+                    System.Array.Resize(ref Block, blockOffset + blockLength);
 
-                    System.Array.Copy(blockBit, 0, Block, cursor2, blockLength);
+                    System.Array.Copy(blockBit, 0, Block, blockOffset, blockLength);
 
                     char[] chars = new char[utf8.GetCharCount(blockBit, 0, blockLength)];
                     data += new string(chars, 0, utf8.GetChars(blockBit, 0, blockLength, chars, 0));
