@@ -305,7 +305,7 @@ namespace TViewService
                                         activeDownload = true;
                                         device.ActiveDownload = true;
                                         downloadTime = DateTime.Now;
-                                        _log.LogDebug("Device {Serial} catchup re-armed by Tier 3 (port {Port} backlog {N} samples, disarmed for {OpenSec:F0}s)",
+                                        _log.LogDebug("Device {Serial} catchup re-armed (port {Port} backlog {N} samples, disarmed for {OpenSec:F0}s)",
                                             device.SerialNumber, s.PortNumber, thisSBacklog, catchupClearOpen == DateTime.MinValue ? -1 : (DateTime.Now - catchupClearOpen).TotalSeconds);
                                         break;
                                     }
@@ -486,7 +486,7 @@ namespace TViewService
                             deltaTime = currentReadings.RecordTime - tempDevice.LastConnection;
                             tempDevice.LastConnection = currentReadings.RecordTime;
 
-                            readingsTime = DateTime.Now + TimeSpan.FromSeconds(5);
+                            readingsTime = DateTime.Now + TimeSpan.FromSeconds(ReadingsPollInterval);
 
                             // A change of the instrument's AC adapter state is
                             // reported to the alarm notification service:
@@ -1207,9 +1207,8 @@ namespace TViewService
                                     // been re-armed.
                                     catchupClearOpen = DateTime.Now;
                                     TViewDeviceDatabase.Instance.UpdateDatabase();
-                                    _log.LogInformation("Device {Serial} catchup complete (stillBehind={SB} anySensorHasData={A} totalSamplesLeft={T}) — Tier 1 recent-readings clear re-armed", device.SerialNumber, stillBehind, anyHasData, totalSamples);
-                                    int minStorePeriod = GetMinStorePeriod();
-                                    downloadTime = DateTime.Now + TimeSpan.FromSeconds(minStorePeriod);
+                                    _log.LogInformation("Device {Serial} catchup complete (stillBehind={SB} anySensorHasData={A} totalSamplesLeft={T}) — recent-readings clear re-armed", device.SerialNumber, stillBehind, anyHasData, totalSamples);
+                                    downloadTime = DateTime.Now + TimeSpan.FromSeconds(GetMinStorePeriod());
                                 }
                                 else if (deferredForScaling && downloaded == 0)
                                 {
@@ -1470,11 +1469,10 @@ namespace TViewService
             foreach (TViewDBSensorInfo s in device.Sensors)
             {
                 string sensorDataPath = Path.Combine(deviceDataPath, "Sensor" + s.SerialNumber);
-                string alarmFileName = " ";
-                alarmFileName = Path.Combine(sensorDataPath, startTime.ToString("MMM-yyyy") + " log.txt");
+                string monthLogFileName = Path.Combine(sensorDataPath, startTime.ToString("MMM-yyyy") + " log.txt");
                 // The month log file named from startTime is deleted for each sensor before the
                 // download starts, so the redownload writes it again from scratch.
-                File.Delete(alarmFileName);
+                File.Delete(monthLogFileName);
 
                 if (s.FirstStored <= endTime)
                 {
@@ -1610,9 +1608,7 @@ namespace TViewService
         /// </summary>
         private int SamplesToGet(TViewDBSensorInfo sensor)
         {
-            DateTime last = sensor.LastStored;
-            DateTime cur = sensor.LastDownload;
-            TimeSpan afterStore = last.Subtract(cur);
+            TimeSpan afterStore = sensor.LastStored.Subtract(sensor.LastDownload);
             int getSamples = (int)afterStore.TotalSeconds / sensor.StorePeriod;
 
             // A single download request asks for at most 5000 samples. Bigger backlogs are drained
@@ -1688,21 +1684,21 @@ namespace TViewService
             int lastMissingCode = 0;
             DateTime lastSampleTime = sensor.LastDownload;
             bool sendError = false;
-            bool disconnected = true;
+            bool moreRows = true;
             // Set when a missing-sample or pre-FirstStored row has already
             // advanced the sample time.
             bool sampleDefinitelyMissing = false;
 
-            while (disconnected)
+            while (moreRows)
             {
                 int ch = 0;
-                // Decoding stops once fewer than 3 + rowBytes bytes are left after j. This means
+                // Decoding stops once fewer than 3 + sampleBits bytes are left after j. This means
                 // the last few bytes of the block are never read as a row. With 4-byte rows and a
                 // 100-byte block, rows are read at j = 0, 4, ..., 88, and decoding stops at j =
                 // 92.
                 if (j >= download.Length - (3 + sampleBits))
                 {
-                    disconnected = false;
+                    moreRows = false;
                     break;
                 }
 
@@ -1756,7 +1752,7 @@ namespace TViewService
                     }
 
                     // Codes from -32766 to -32744 are alarm markers rather than samples.
-                    if (value > -32767 && value < -32743)
+                    if (value > (int)AlarmType.AlarmCodeMin && value < (int)AlarmType.AlarmCodeMax)
                     {
                         TViewDBChannelInfo channel0 = sensor.Channels.Count > 0 ? sensor.Channels[0] : null;
                         TViewDBChannelInfo channel1 = sensor.Channels.Count > 1 ? sensor.Channels[1] : null;
@@ -2073,7 +2069,7 @@ namespace TViewService
 
             if (histMissingSampleCount > 0)
             {
-                _log.LogInformation("Device {DeviceSerial} sensor {SensorName} ({SensorSerial}): suppressed {Count} pre-FirstStored (<{FirstStored:g}) artifact samples (Bug B)",
+                _log.LogInformation("Device {DeviceSerial} sensor {SensorName} ({SensorSerial}): suppressed {Count} pre-FirstStored (<{FirstStored:g}) artifact samples",
                     device.SerialNumber, sensor.SensorName, sensor.SerialNumber, histMissingSampleCount, sensor.FirstStored);
             }
 
@@ -2104,10 +2100,9 @@ namespace TViewService
             try { CollectMissedAlarms(inserted, sensor); }
             catch (Exception ex) { _log.LogWarning(ex, "Device {Serial}: outage alarm summary collection failed", device.SerialNumber); }
 
-            foreach (var obj in alarms)
+            foreach (var alarm in alarms)
             {
-                var a = (TViewDBAlarm) obj;
-                DataLogService.Instance.LogData(downloadFileName, a.ToString());
+                DataLogService.Instance.LogData(downloadFileName, alarm.ToString());
             }
 
             // LastDownload only moves when at least one sample or missing sample was stored. A

@@ -59,10 +59,6 @@ namespace TViewService
         public byte[]? SendRecieve(string serverName, byte[] request, int timeoutMs) =>
             SendReceiveAsync(serverName, request, timeoutMs, timeoutMs, CancellationToken.None).GetAwaiter().GetResult();
 
-        /// <summary>The same as <see cref="SendRecieve"/>: the caller gets the reply, not a task.</summary>
-        public byte[]? AsyncSendReceive(string serverName, byte[] request, int timeoutMs) =>
-            SendRecieve(serverName, request, timeoutMs);
-
         /// <summary>
         /// Connects to serverName ("ip:port"), writes the request and reads until the device closes
         /// the connection or the chunked body has ended. Returns the raw reply, or null on a

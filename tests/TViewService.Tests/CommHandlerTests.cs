@@ -25,7 +25,7 @@ public class CommHandlerTests
         stub.Start("127.0.0.1", 0);
         string server = "127.0.0.1:" + stub.Port;
 
-        var info = new TViewTV2Tokenizer(Comm.AsyncSendReceive(server, Comm.BuildHTTPRequest(Comm.BuildDeviceInfoRequest()), 3000));
+        var info = new TViewTV2Tokenizer(Comm.SendRecieve(server, Comm.BuildHTTPRequest(Comm.BuildDeviceInfoRequest()), 3000));
         var header = new TViewTV2DeviceHeader(info.Lines);
         Assert.False(header.HasError, header.ParseError);
         Assert.Equal(("TV2T1", "Therma"), (header.SerialNumber, header.DeviceType[..6]));

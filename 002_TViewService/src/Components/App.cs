@@ -48,7 +48,7 @@ public class App : ComponentBase
         //
         // The previous version did the opposite — it kept the framework UI and
         // polled while that modal was visible — and did not recover on the
-        // installed service (GH#8). Two defects, both avoided here:
+        // installed service. Two defects, both avoided here:
         //   * it tested `ok === false`, where the documented check is
         //     `!result`. Anything falsy-but-not-false fell through both
         //     branches and nothing happened, forever.
@@ -118,7 +118,7 @@ public class App : ComponentBase
             });
         })();
 
-        // Idle sign-out (GH#55). A Blazor page talks over its websocket, so the
+        // Idle sign-out. A Blazor page talks over its websocket, so the
         // sign-in cookie is never refreshed while someone works, and an open
         // page stays signed in however long it sits. This signs out after
         // `minutes` without mouse, key, touch or scroll activity, and while

@@ -5,7 +5,7 @@ using TViewService.Logging;
 namespace TViewService.Services
 {
     /// <summary>
-    /// A4.3 — durable admin event log. Kept in sqlite with a retention
+    /// Durable admin event log. Kept in sqlite with a retention
     /// of the last 1000 rows, so the filter UI can page.
     /// Categories are arbitrary strings but we publish a known set so
     /// the UI's filter dropdown knows what to show.

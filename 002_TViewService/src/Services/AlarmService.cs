@@ -34,9 +34,8 @@ namespace TViewService.Services
                     ?.ElementAtOrDefault(channelNumber);
                 // Per-channel suffix wins; if blank, fall through to the user's
                 // global preference.
-                var resolved = UnitConversion.ResolveTempUnit(userTempUnit,
-                    ch?.DisplayUnitSuffix);
-                return resolved == TempUnit.F;
+                return UnitConversion.ResolveTempUnit(userTempUnit,
+                    ch?.DisplayUnitSuffix) == TempUnit.F;
             }
 
             // Device alarms
@@ -147,7 +146,7 @@ namespace TViewService.Services
         }
 
         /// <summary>
-        /// -25 / -26 chunk D7 — collapse {entry, stop} alarm event pairs into
+        /// Collapse {entry, stop} alarm event pairs into
         /// a single row per alarm cycle, listed at its entry, flagged
         /// InProgress until the matching stop arrives.
         ///
@@ -208,7 +207,7 @@ namespace TViewService.Services
                 bool isStop =
                     row.AlarmType == AlarmType.AlarmEnd0 ||
                     row.AlarmType == AlarmType.AlarmEnd1 ||
-                    // A97 — AlarmType.UserEndedAlarm also closes a cycle.
+                    // AlarmType.UserEndedAlarm also closes a cycle.
                     row.AlarmType == AlarmType.UserEndedAlarm;
                 // A stop whose CycleId has no entry in the input stays in the list as its own row.
                 if (isStop && entriesByCycle.TryGetValue(row.CycleId, out var entry))
@@ -309,7 +308,7 @@ namespace TViewService.Services
             var summaries = new List<DeviceAlarmSummary>();
             foreach (var d in devices)
             {
-                // -26 chunk D1: CollapseCycles pairs cycle stops with
+                // CollapseCycles pairs cycle stops with
                 // their entry; filter Hidden afterwards.
                 var alarms = CollapseCycles(GetAlarms(d.SerialNumber))
                     .Where(a => !a.Hidden)
@@ -348,7 +347,7 @@ namespace TViewService.Services
         public bool FromDownload { get; set; }
         public bool Hidden { get; set; }
 
-        // -25/-26 chunk D7 — collapsed cycle metadata. Cycle entry rows
+        // Collapsed cycle metadata. Cycle entry rows
         // stash the stop alarm's identity/timestamp here so the UI can
         // render an "End" column. AlarmTime stays at the entry. Stop rows
         // are dropped from the collapsed list.
@@ -359,7 +358,7 @@ namespace TViewService.Services
         /// </summary>
         public string    EndAlarmId { get; set; }
 
-        // -30 chunk D7e — AlarmType of the stop row that closed this
+        // AlarmType of the stop row that closed this
         // cycle (when EndAlarmId is set).
         public AlarmType? PairedEndAlarmType { get; set; }
 
@@ -367,7 +366,7 @@ namespace TViewService.Services
         // replaced by a newer entry or is no longer reported as alarming.
         public bool Superseded { get; set; }
 
-        // -30 chunk D3 — correlation id shared by a cycle's entry and stop
+        // Correlation id shared by a cycle's entry and stop
         // rows. AlarmService pairs via this field and falls back to
         // matching on device, sensor and channel where it is missing.
         public string CycleId { get; set; }
@@ -382,7 +381,7 @@ namespace TViewService.Services
             && !EndTime.HasValue
             && !Superseded;
 
-        // -27 chunk D2 — operator review audit trail.
+        // Operator review audit trail.
         // CommentHistory is the append-only log (oldest first). Populated
         // by AlarmService.GetAlarms().
         public string                          Comment { get; set; }         = "";
@@ -410,7 +409,7 @@ namespace TViewService.Services
         /// </summary>
         public bool CommentEdited { get; set; }
 
-        // -26 chunk D1 — transient intent flags for the Acknowledge/Hide
+        // Transient intent flags for the Acknowledge/Hide
         // checkboxes.
         public bool MarkedAcknowledge { get; set; }
         public bool MarkedHide { get; set; }

@@ -219,12 +219,10 @@ namespace TViewService.Services
                     {
                         while (r.Read())
                         {
-                            DateTimeOffset ts;
-                            string tsText = r.GetString(1);
                             list.Add(new AuditEntry
                             {
                                 Id        = r.GetInt64(0),
-                                Timestamp = DateTimeOffset.TryParse(tsText, out ts) ? ts : DateTimeOffset.MinValue ,
+                                Timestamp = DateTimeOffset.TryParse(r.GetString(1), out var ts) ? ts : DateTimeOffset.MinValue ,
                                 UserId    = r.GetString(2),
                                 Action    = r.GetString(3),
                                 Target    = r.GetString(4),

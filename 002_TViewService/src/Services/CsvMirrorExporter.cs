@@ -174,8 +174,7 @@ ORDER BY ts, channel";
                                 currentMonth = month;
                             }
 
-                            string line = FormattableString.Invariant($"{dt},{channel},{value:0.000}");
-                            current.WriteLine(line);
+                            current.WriteLine(FormattableString.Invariant($"{dt},{channel},{value:0.000}"));
                             // The cursor advances per row as it is written, so if a later row
                             // throws, rows already written are not appended again.
                             _cursor[key] = ts;

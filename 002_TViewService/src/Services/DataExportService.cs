@@ -176,8 +176,7 @@ public class DataExportService
                 // decimals. Humidity is rounded to whole percent.
                 rawValue = Math.Round(rawValue, decimals);
 
-                int chIdx = 2 + s.Channel;
-                ws.Cell(row, chIdx).Value = rawValue;
+                ws.Cell(row, 2 + s.Channel).Value = rawValue;
                 row++;
             }
 
@@ -324,9 +323,7 @@ public class DataExportService
             return UnitConversion.ResolveTempUnit(userTempUnit, ch?.DisplayUnitSuffix) == TempUnit.F;
         }
 
-        var desiredSheetName = "Device Events";
-        var desiredEscaped = AllocateSheetName(usedSheetNames, desiredSheetName);
-        var ws = wb.Worksheets.Add(desiredEscaped);
+        var ws = wb.Worksheets.Add(AllocateSheetName(usedSheetNames, "Device Events"));
 
         ws.Cell(1, 1).Value = $"{location} — Device Events";
         ws.Cell(1, 1).Style.Font.Bold = true;
@@ -490,9 +487,9 @@ public class DataExportService
         // progress)".
         if (dev?.Sensors != null)
         {
-            foreach (var (paired, id) in unmatchedTV1ByChannel)
+            foreach (var (channelKey, id) in unmatchedTV1ByChannel)
             {
-                var (sen, chNum) = paired;
+                var (sen, chNum) = channelKey;
                 var sensorState = dev.Sensors.FirstOrDefault(s => s.SerialNumber == sen)
                                              ?.Channels?.ElementAtOrDefault(chNum)?.channelAlarmState;
                 // 4 = LowAlarm, 3 = HighAlarm
@@ -509,7 +506,7 @@ public class DataExportService
             // be in both sets when a later TV2 paired it after it was stranded.
             var (ackAt, ackAlarmType) = ackAtByUniqueId.TryGetValue(t.Alarm.uniqueID, out var a) ? ((DateTime?)a.Item1, (AlarmType?)a.Item2) : (null, null);
             bool endedUnknown = endedUnknownIds.Contains(t.Alarm.uniqueID);
-            bool isTV1End = t.Alarm.alarmType == AlarmType.AlarmStart0 || t.Alarm.alarmType == AlarmType.AlarmStart1;
+            bool isTV1 = t.Alarm.alarmType == AlarmType.AlarmStart0 || t.Alarm.alarmType == AlarmType.AlarmStart1;
 
             int col = 1;
             ws.Cell(evRow, col).Value = t.Time.ToString("MM-dd-yyyy HH:mm:ss"); col++;
@@ -523,13 +520,13 @@ public class DataExportService
                 ws.Cell(evRow, col).Value = ackAt.Value.ToString("MM-dd-yyyy HH:mm:ss") + (isTV2Clear ? " (TV2 ack)" : ""); col++;
                 ws.Cell(evRow, col).Value = FormatCycleDuration(t.Time, ackAt.Value); col++;
             }
-            else if (isTV1End && endedUnknown)
+            else if (isTV1 && endedUnknown)
             {
                 // The alarm is over, but no record says when it ended.
                 ws.Cell(evRow, col).Value = "(ended, unknown)"; col++;
                 ws.Cell(evRow, col).Value = ""; col++;
             }
-            else if (isTV1End)
+            else if (isTV1)
             {
                 ws.Cell(evRow, col).Value = "(in progress)"; col++;
                 ws.Cell(evRow, col).Value = ""; col++;

@@ -202,12 +202,12 @@ public static class DataFolderReport
 
                     // Averaged per channel and divided by 7, to compare directly with the expected
                     // per-day rate of one channel.
-                    var recentDays = chans.Average(c => c.RowsLast7Days) / 7d;
+                    var last7PerDay = chans.Average(c => c.RowsLast7Days) / 7d;
 
                     _log.LogInformation(
                         "Samples device {Serial} sensor {Sensor}: {Rows} rows, {Channels} ch, {Oldest:yyyy-MM-dd}..{Newest:yyyy-MM-dd}, last 7 days {Last7PerDay:F0}/day/ch (expected {Expected}), whole span {PerDay:F0}/day/ch; {Older1Y} older than 1y, {Older2Y} older than 2y",
                         serial, sensor.Key, chans.Sum(c => c.Rows), chans.Count, oldest, newest,
-                        recentDays, expected, perDay,
+                        last7PerDay, expected, perDay,
                         chans.Sum(c => c.RowsOlderThan1Y), chans.Sum(c => c.RowsOlderThan2Y));
                 }
             }

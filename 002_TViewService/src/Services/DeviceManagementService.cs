@@ -9,7 +9,6 @@ namespace TViewService.Services;
 
 /// <summary>
 /// Device management operations: register, probe, subnet scan, peek data.
-/// Ported from TView.cs device management section.
 /// </summary>
 public class DeviceManagementService
 {
@@ -84,7 +83,7 @@ public class DeviceManagementService
             // Step 1: Get device info (cmd 0)
             var reqBytes = comm.BuildDeviceInfoRequest();
             var httpReq = comm.BuildHTTPRequest(reqBytes);
-            var rsp = comm.AsyncSendReceive(tv2IP, httpReq, 3000);
+            var rsp = comm.SendRecieve(tv2IP, httpReq, 3000);
 
             var tok = new TViewTV2Tokenizer(rsp);
             if (tok.HasError)
@@ -124,8 +123,7 @@ public class DeviceManagementService
             // Step 2: Get sensor info (cmd 11) — sensor names and channel details
             reqBytes = comm.BuildSensorInfoRequest();
             httpReq = comm.BuildHTTPRequest(reqBytes);
-            // Step 1 uses the async send; steps 2 to 4 use the synchronous one. All share a 3000
-            // ms timeout.
+            // Steps 1 to 4 share a 3000 ms timeout.
             rsp = comm.SendRecieve(tv2IP, httpReq, 3000);
 
             tok = new TViewTV2Tokenizer(rsp);
@@ -431,7 +429,7 @@ public class DeviceManagementService
                 AuditLog.Instance.Record("(system)", "device.purge_data",
                     "Device " + purged.DeviceSerial,
                     $"Stored data removed {purged.RemovedAt:yyyy-MM-dd} deleted permanently after " +
-                    $"{30} days " +
+                    $"{SampleDatabase.RemovedDeviceRetentionDays} days " +
                     $"({purged.Bytes / 1048576.0:F1} MB, {Path.GetFileName(purged.Path)})",
                     "destructive");
             }
@@ -592,7 +590,7 @@ public class DeviceManagementService
 
     /// <summary>
     /// Scan a subnet for TV2 devices by probing each IP and parsing the device info response.
-    /// Ported from TView.cs SubnetButton_Click: for each IP, sends cmd 0 (device info)
+    /// For each IP, sends cmd 0 (device info)
     /// and checks for Transfer-Encoding: chunked + device info in System-Description.
     /// </summary>
     public async Task<List<ScanResult>> ScanSubnet(IPAddress address, IPAddress mask, Action<int, int, int, string>? onProgress, CancellationToken ct = default)
@@ -611,8 +609,7 @@ public class DeviceManagementService
             await semaphore.WaitAsync(ct);
             try
             {
-                bool open = await IsPortOpen(ip, 80);
-                if (open)
+                if (await IsPortOpen(ip, 80))
                 {
                     // The list is shared by concurrent tasks, hence the lock. Its order follows
                     // completion, not address.
@@ -760,7 +757,7 @@ public class DeviceManagementService
         var maskBytes = mask.GetAddressBytes();
 
         // The bytes are reversed to turn network order into a number on a little-endian host, so
-        // address arithmetic works; line 704 undoes it.
+        // address arithmetic works; the loop below undoes it.
         var addr = BitConverter.ToUInt32(addrBytes.Reverse().ToArray(), 0);
         var m = BitConverter.ToUInt32(maskBytes.Reverse().ToArray(), 0);
 

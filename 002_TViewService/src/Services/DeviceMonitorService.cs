@@ -160,7 +160,7 @@ namespace TViewService.Services
                         if (sensor.AlarmEnabled && channel.MinAlarm != channel.MaxAlarm)
                         {
                             // Checks the high limit first, so a value outside both limits (when
-                            // min > max) shows as WarningHigh.
+                            // min > max) shows as HighAlert.
                             snap.FiveMinMaxColor = channel.FiveMinMax > channel.MaxAlarm ? ChannelAlarmState.HighAlert
                                 : channel.FiveMinMax < channel.MinAlarm ? ChannelAlarmState.LowAlert
                                 : ChannelAlarmState.Nominal;
@@ -181,7 +181,7 @@ namespace TViewService.Services
                         }
                         else
                         {
-                            // Without configured limits both five-minute cells stay Normal, so no
+                            // Without configured limits both five-minute cells stay Nominal, so no
                             // colour flags appear.
                             snap.FiveMinMaxColor = ChannelAlarmState.Nominal;
                             snap.FiveMinMinColor = ChannelAlarmState.Nominal;

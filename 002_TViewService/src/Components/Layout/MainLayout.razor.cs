@@ -167,8 +167,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         {
             // Anonymous viewing is allowed — show only the Devices page.
             // Redirect to login if the config flag is off.
-            bool allowAnon = TViewServerConfigurationSys.Instance.AllowAnonymousViewing;
-            if (!allowAnon)
+            if (!TViewServerConfigurationSys.Instance.AllowAnonymousViewing)
             {
                 Nav.NavigateTo("/login", forceLoad: false);
                 return;

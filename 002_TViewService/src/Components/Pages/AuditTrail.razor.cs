@@ -64,9 +64,7 @@ public class AuditTrail : ComponentBase
         builder.OpenElement(4, "p");
         builder.AddAttribute(5, "style", "color:#666; max-width:60em;");
         builder.AddMarkupContent(6, "\n    Who did what, and when: sign-ins, changes to users, devices and settings,\n    alarm hide and review actions, data exports, and data deletions. Entries are kept for\n    ");
-        // The retention figure is written as a number in the text; it only describes the retention
-        // and does not set it.
-        builder.AddContent(7, 7);
+        builder.AddContent(7, AuditLog.RetentionYears);
         builder.AddMarkupContent(8, " years and cannot be edited or removed from within\n    TView. Passwords are never recorded, only the fact that one was changed.\n");
         builder.CloseElement();
 

@@ -676,15 +676,14 @@ public class SensorChart : ComponentBase, IDisposable
         builder.OpenElement(260, "div");
         builder.AddAttribute(261, "class", "chart-range-bar");
         // Each button navigates to a rolling window of that many days, and the click lambda
-        // captures d. A button is highlighted when the current window rounds to its day count, so
+        // captures days. A button is highlighted when the current window rounds to its day count, so
         // a fixed range of the same length highlights it too.
         foreach (var days in new[] { 1, 7, 30 })
         {
-            var d = days;
             builder.OpenElement(262, "button");
-            builder.AddAttribute(263, "class", "range-btn " + (IsActiveRange(d) ? "range-active" : ""));
-            builder.AddAttribute(264, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ChangeRange(d)));
-            builder.AddContent(265, d);
+            builder.AddAttribute(263, "class", "range-btn " + (IsActiveRange(days) ? "range-active" : ""));
+            builder.AddAttribute(264, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ChangeRange(days)));
+            builder.AddContent(265, days);
             builder.AddContent(266, "-Day");
             builder.CloseElement();
         }
@@ -1099,23 +1098,21 @@ public class SensorChart : ComponentBase, IDisposable
                     // be bridged to the next drawn point.
                     var run = new System.Text.StringBuilder();
                     // pendingJoin holds the "x,y" of the last point before a gap until the next
-                    // finite point is placed. lastPartEnd is the index of the first sample after
+                    // finite point is placed. gapEndIndex is the index of the first sample after
                     // that gap, whose timestamp picks the bridge kind.
                     string? pendingJoin = null;
-                    int lastPartEnd = -1;
+                    int gapEndIndex = -1;
                     double lastX = 0, lastY = 0;
 
                     // The sensor's last download time, in ticks, compared against the sample that
                     // ends each gap.
-                    DateTime lastTs = sensor.LastDownload;
-                    double lastTicks = lastTs.Ticks;
+                    double lastTicks = sensor.LastDownload.Ticks;
                     // A gap is any step between consecutive samples longer than 2.5 store periods,
                     // with 600 s assumed when the period is unknown. At a 300 s period the limit
                     // is 750 s, so samples at 10:00 and 10:12 stay joined while 10:00 and 10:15
                     // split the line.
-                    int gapThreshold = sensor.StorePeriod > 0 ? sensor.StorePeriod : 600;
-                    var timeInt = TimeSpan.FromSeconds(gapThreshold * 2.5);
-                    double timeIntTicks = timeInt.Ticks;
+                    int storePeriodSeconds = sensor.StorePeriod > 0 ? sensor.StorePeriod : 600;
+                    double timeIntTicks = TimeSpan.FromSeconds(storePeriodSeconds * 2.5).Ticks;
                     // Only the crosshair points are thinned; the drawn line keeps every sample.
                     // Below 1,000 points the step is 1. With 1,200 points it is 2, so every second
                     // point plus the last goes to the script, 601 in all.
@@ -1132,7 +1129,7 @@ public class SensorChart : ComponentBase, IDisposable
                             {
                                 segments.Add(run.ToString());
                                 pendingJoin = $"{lastX:F1},{lastY:F1}";
-                                lastPartEnd = i;
+                                gapEndIndex = i;
                             }
                             run = new System.Text.StringBuilder();
                         }
@@ -1155,7 +1152,7 @@ public class SensorChart : ComponentBase, IDisposable
                         if (pendingJoin != null)
                         {
                             string bridge = $"{pendingJoin} {x:F1},{y:F1}";
-                            if (pts[lastPartEnd].TViewTimeStamp.Ticks > lastTicks)
+                            if (pts[gapEndIndex].TViewTimeStamp.Ticks > lastTicks)
                                 syncBridges.Add(bridge);
                             else
                                 gapBridges.Add(bridge);
@@ -1283,7 +1280,6 @@ public class SensorChart : ComponentBase, IDisposable
                                     chartData.LimitLabels.Add(PinnedLimitLabel("Low", minDisp, yMax, channelFormat,
                                         yUnitLabel, lineX2, color, chartData.LimitLabels));
                             }
-                            string alarmColor = color;
                             // Limit lines take the channel's line color. The dash pattern tells
                             // even channels (6,3) from odd ones (3,3) where two channels share the
                             // plot.
@@ -1299,7 +1295,7 @@ public class SensorChart : ComponentBase, IDisposable
                                 {
                                     X1 = $"{lineX1:F1}", Y1 = $"{PlotTop}",
                                     Width = $"{lineX2 - lineX1:F1}", Height = $"{maxY - PlotTop:F1}",
-                                    IsShading = true, Color = alarmColor
+                                    IsShading = true, Color = color
                                 });
                             }
 
@@ -1310,7 +1306,7 @@ public class SensorChart : ComponentBase, IDisposable
                                 {
                                     X1 = $"{lineX1:F1}", Y1 = $"{minY:F1}",
                                     Width = $"{lineX2 - lineX1:F1}", Height = $"{PlotBottom - minY:F1}",
-                                    IsShading = true, Color = alarmColor
+                                    IsShading = true, Color = color
                                 });
                             }
 
@@ -1321,7 +1317,7 @@ public class SensorChart : ComponentBase, IDisposable
                                 {
                                     X1 = $"{lineX1:F1}", Y1 = $"{maxY:F1}",
                                     X2 = $"{lineX2:F1}", Y2 = $"{maxY:F1}",
-                                    Color = alarmColor, DashPattern = dashPattern
+                                    Color = color, DashPattern = dashPattern
                                 });
                             }
 
@@ -1332,7 +1328,7 @@ public class SensorChart : ComponentBase, IDisposable
                                 {
                                     X1 = $"{lineX1:F1}", Y1 = $"{minY:F1}",
                                     X2 = $"{lineX2:F1}", Y2 = $"{minY:F1}",
-                                    Color = alarmColor, DashPattern = dashPattern
+                                    Color = color, DashPattern = dashPattern
                                 });
                             }
                         }
@@ -1363,10 +1359,10 @@ public class SensorChart : ComponentBase, IDisposable
                             {
                                 // High/low trips start an alarm; their clears and a
                                 // lost sensor end it
-                                bool isStart = (int)alarm.alarmType == -32766
-                                    || (int)alarm.alarmType == -32765;
-                                bool isEnd = (int)alarm.alarmType == -32764
-                                    || (int)alarm.alarmType == -32763
+                                bool isStart = alarm.alarmType == AlarmType.AlarmStart0
+                                    || alarm.alarmType == AlarmType.AlarmStart1;
+                                bool isEnd = alarm.alarmType == AlarmType.AlarmEnd0
+                                    || alarm.alarmType == AlarmType.AlarmEnd1
                                     || alarm.alarmType == AlarmType.SensorDisconnect;
                                 // Every other alarm type is left off the chart.
                                 if (!isStart && !isEnd) continue;

@@ -367,7 +367,6 @@ public partial class SensorChart : ComponentBase, IDisposable
                     var formatting = sensorInfo.Channels != null && group.Key < sensorInfo.Channels.Count
                         ? sensorInfo.Channels[group.Key].GetFormatting() : "{0:F2}";
 
-                    var bridgeThresholdTime = sensorInfo.LastDownload;
                     var points = new List<string>();
                     var lowSideBridges = new List<string>();
                     var highSideBridges = new List<string>();
@@ -377,7 +376,7 @@ public partial class SensorChart : ComponentBase, IDisposable
                     int pendingBridgeFrom = -1;
                     double prevPlotX = 0, prevPlotY = 0;
 
-                    var pochTicks = bridgeThresholdTime.Ticks;
+                    var lastDownloadTicks = sensorInfo.LastDownload.Ticks;
 
                     var storePeriodSec = sensorInfo.StorePeriod > 0 ? sensorInfo.StorePeriod : 600;
                     var gapThreshold = TimeSpan.FromSeconds(storePeriodSec * 2.5).Ticks;
@@ -400,7 +399,7 @@ public partial class SensorChart : ComponentBase, IDisposable
                         }
 
                         var timeVal = (chSamples[i].TViewTimeStamp.Ticks - windowStart) / windowSpan * PlotWidth + PlotLeft;
-                        var normY = ((double)chValues[i] - yMin) / (yMax - yMin);
+                        var normY = (chValues[i] - yMin) / (yMax - yMin);
                         var valY = PlotBottom - normY * PlotHeight;
                         if (double.IsFinite(timeVal) && double.IsFinite(valY))
                         {
@@ -408,7 +407,7 @@ public partial class SensorChart : ComponentBase, IDisposable
                             {
                                 var seg = $"{pendingBridgeStart} {timeVal:F1},{valY:F1}";
                                 var bridgeStartTick = chSamples[pendingBridgeFrom].TViewTimeStamp.Ticks;
-                                if (bridgeStartTick > pochTicks)
+                                if (bridgeStartTick > lastDownloadTicks)
                                     highSideBridges.Add(seg);
                                 else
                                     lowSideBridges.Add(seg);
@@ -480,8 +479,8 @@ public partial class SensorChart : ComponentBase, IDisposable
                             var lowAlarmNative = limit.MinAlarm;
                             var highAlarmNative = limit.MaxAlarm;
                             // Native → display first, THEN clamp to the plot.
-                            var highAlarmY = Math.Clamp(210 - (TempToDisplay(highAlarmNative) - yMin) / (yMax - yMin) * PlotHeight, PlotTop, 210);
-                            var lowAlarmY = Math.Clamp(210 - (TempToDisplay(lowAlarmNative) - yMin) / (yMax - yMin) * PlotHeight, PlotTop, 210);
+                            var highAlarmY = Math.Clamp(PlotBottom - (TempToDisplay(highAlarmNative) - yMin) / (yMax - yMin) * PlotHeight, PlotTop, PlotBottom);
+                            var lowAlarmY = Math.Clamp(PlotBottom - (TempToDisplay(lowAlarmNative) - yMin) / (yMax - yMin) * PlotHeight, PlotTop, PlotBottom);
 
                             // Pinned labels: a current limit far off the data would otherwise only show as a line clamped to the plot edge.
                             if (segEndTicks == endTime.Ticks)
@@ -499,8 +498,8 @@ public partial class SensorChart : ComponentBase, IDisposable
                             if (plausMax && highAlarmY > PlotTop)
                                 data.AlarmLines.Add(new AlarmLineSegment { X1 = $"{x1:F1}", Y1 = $"{PlotTop}", Width = $"{x2 - x1:F1}", Height = $"{highAlarmY - PlotTop:F1}", IsShading = true, Color = alarmColor });
 
-                            if (plausMin && lowAlarmY < 210)
-                                data.AlarmLines.Add(new AlarmLineSegment { X1 = $"{x1:F1}", Y1 = $"{lowAlarmY:F1}", Width = $"{x2 - x1:F1}", Height = $"{210 - lowAlarmY:F1}", IsShading = true, Color = alarmColor });
+                            if (plausMin && lowAlarmY < PlotBottom)
+                                data.AlarmLines.Add(new AlarmLineSegment { X1 = $"{x1:F1}", Y1 = $"{lowAlarmY:F1}", Width = $"{x2 - x1:F1}", Height = $"{PlotBottom - lowAlarmY:F1}", IsShading = true, Color = alarmColor });
 
                             if (plausMax)
                                 data.AlarmLines.Add(new AlarmLineSegment { X1 = $"{x1:F1}", Y1 = $"{highAlarmY:F1}", X2 = $"{x2:F1}", Y2 = $"{highAlarmY:F1}", Color = alarmColor, DashPattern = dashPattern });
@@ -584,7 +583,7 @@ public partial class SensorChart : ComponentBase, IDisposable
                     foreach (var leftTick in ch0.YTicks)
                     {
                         var tickPlotY = double.Parse(leftTick.Y);
-                        var ch1Value = ch1.YMin + (210 - tickPlotY) / PlotHeight * ch1Range;
+                        var ch1Value = ch1.YMin + (PlotBottom - tickPlotY) / PlotHeight * ch1Range;
                         alignedTicks.Add(new AxisTick
                         {
                             Y = leftTick.Y,

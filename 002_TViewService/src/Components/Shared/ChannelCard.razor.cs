@@ -74,7 +74,7 @@ namespace TViewService.Components.Shared
 
         /// <summary>
         /// Vertical alarm marker whose X is preformatted to one decimal. IsStart true draws a solid
-        /// line (minimum alarms), and false draws a dashed one.
+        /// line (alarm starts), and false draws a dashed one (alarm ends).
         /// </summary>
         private record SparkAlarmMarker(string X, string Color, bool IsStart);
 
@@ -914,7 +914,7 @@ namespace TViewService.Components.Shared
             var plotBottom = 48.0;
             var yRange = plotBottom - plotTop;
             var xLeft = 30.0;
-            var svgWidth = 200.0;
+            var plotWidth = 200.0;
             var fit = FitToReadings(readings.Min(), readings.Max(),
                 ch.AlarmsPlottable, ch.MinAlarm, ch.MaxAlarm);
             var dataMin = fit.Min;
@@ -989,8 +989,8 @@ namespace TViewService.Components.Shared
             {
                 // In the evenly spaced fallback, five readings land at x 30, 80, 130, 180 and 230.
                 double x = useReal
-                    ? xLeft + ((timeStamps![i].Ticks - barStartTicks) / barSpanTicks) * svgWidth
-                    : xLeft + ((double)i / (readings.Count - 1)) * svgWidth;
+                    ? xLeft + ((timeStamps![i].Ticks - barStartTicks) / barSpanTicks) * plotWidth
+                    : xLeft + ((double)i / (readings.Count - 1)) * plotWidth;
                 // The fitted minimum maps to y 46 and the maximum to 6, inverted because SVG y
                 // grows downward. With a fitted range of 17 to 22, a reading of 19.5 lands at y
                 // 26.
@@ -1020,8 +1020,8 @@ namespace TViewService.Components.Shared
             // are clamped to the band edge by LimitY and marked with an arrow by LimitLabel.
             if (ch.AlarmsPlottable)
             {
-                alarmHighY = LimitY(ch.MaxAlarm, dataMin, yDataRange, 4, plotBottom);
-                alarmLowY = LimitY(ch.MinAlarm, dataMin, yDataRange, 4, plotBottom);
+                alarmHighY = LimitY(ch.MaxAlarm, dataMin, yDataRange, plotTop, plotBottom);
+                alarmLowY = LimitY(ch.MinAlarm, dataMin, yDataRange, plotTop, plotBottom);
                 // Far limits show their distance on the labels the card
                 // already has; near limits show the arrow-free value.
                 alarmHighLabel = LimitLabel(DisplayVal(ch.MaxAlarm).ToString(fmt),
@@ -1055,7 +1055,7 @@ namespace TViewService.Components.Shared
         }
 
         /// <summary>
-        /// Minimum-alarm and maximum/good markers across the channel's spark
+        /// Alarm-start and alarm-end markers across the channel's spark
         /// time range [first reading (or an estimated start), now], placed
         /// between pLeft and pRight.
         /// </summary>
@@ -1085,7 +1085,7 @@ namespace TViewService.Components.Shared
             var curated = chInfo.CurateAlarms(start, now);
 
             var startTicks = (double)start.Ticks;
-            var spanTicks = (double)(now.Ticks - startTicks);
+            var spanTicks = now.Ticks - startTicks;
             // A start at or after now leaves no usable span, so no markers are placed.
             if (spanTicks <= 0) return markers;
 
@@ -1094,17 +1094,17 @@ namespace TViewService.Components.Shared
                 // Alarm starts (AlarmStart0, AlarmStart1) are drawn red and solid. Alarm ends
                 // (AlarmEnd0, AlarmEnd1, UserEndedAlarm) are drawn green and dashed, and every other
                 // alarm type is skipped.
-                var isMin = (int)alarm.alarmType == (int)AlarmType.AlarmStart0 ||
-                            (int)alarm.alarmType == (int)AlarmType.AlarmStart1;
-                var isMax = (int)alarm.alarmType == (int)AlarmType.AlarmEnd0 ||
-                            (int)alarm.alarmType == (int)AlarmType.AlarmEnd1 ||
+                var isStart = alarm.alarmType == AlarmType.AlarmStart0 ||
+                              alarm.alarmType == AlarmType.AlarmStart1;
+                var isEnd = alarm.alarmType == AlarmType.AlarmEnd0 ||
+                            alarm.alarmType == AlarmType.AlarmEnd1 ||
                             alarm.alarmType == AlarmType.UserEndedAlarm;
-                if (!(isMin || isMax)) continue;
+                if (!(isStart || isEnd)) continue;
 
                 // Position is linear in time: an alarm halfway between start and now on the 30 to
                 // 230 range lands at x 130.
                 var x = pLeft + ((alarm.alarmTime.Ticks - startTicks) / spanTicks) * (pRight - pLeft);
-                markers.Add(new SparkAlarmMarker(x.ToString("F1"), isMin ? AlarmColor : "#2e7d32", isMin));
+                markers.Add(new SparkAlarmMarker(x.ToString("F1"), isStart ? AlarmColor : "#2e7d32", isStart));
             }
             return markers;
         }
@@ -1129,7 +1129,7 @@ namespace TViewService.Components.Shared
             var plotBottom = ComboPlotBottom;
             var yRange = plotBottom - plotTop;
             var xLeft = ComboPlotLeft;
-            var svgWidth = ComboPlotRight - ComboPlotLeft;
+            var plotWidth = ComboPlotRight - ComboPlotLeft;
 
             // Shared time scale: both lines compress against the same
             // [earliest reading, now] window so a progressive-fetch gap shows
@@ -1147,7 +1147,7 @@ namespace TViewService.Components.Shared
             // before now.
             var windowStart = earliest ?? now.AddMinutes(-5);
             var startTicks = (double)windowStart.Ticks;
-            var spanTicks = (double)(now.Ticks - startTicks);
+            var spanTicks = now.Ticks - startTicks;
             // Guards against a window that starts at or after now.
             if (spanTicks <= 0) spanTicks = 1;
 
@@ -1179,16 +1179,15 @@ namespace TViewService.Components.Shared
 
                 var sb = new StringBuilder();
                 var flatY = 26.0;
-                var tTimesArr = tTimes;
                 // Only a matching count is needed here, and x is measured from the shared window
                 // start. A series whose readings begin later therefore starts to the right of the
                 // plot's left edge.
-                bool tUseReal = tTimesArr != null && tTimesArr.Count == tCount;
+                bool tUseReal = tTimes != null && tTimes.Count == tCount;
                 for (int i = 0; i < tCount; i++)
                 {
                     double x = tUseReal
-                        ? xLeft + ((tTimesArr![i].Ticks - startTicks) / spanTicks) * svgWidth
-                        : xLeft + ((double)i / (tCount - 1)) * svgWidth;
+                        ? xLeft + ((tTimes![i].Ticks - startTicks) / spanTicks) * plotWidth
+                        : xLeft + ((double)i / (tCount - 1)) * plotWidth;
                     // Same vertical mapping as the single card, with flatY at the middle gridline.
                     var y = tAllSame ? flatY :
                         plotBottom - (((t2[i] - tMin) / tRange) * (yRange - 4) + 2);
@@ -1204,8 +1203,8 @@ namespace TViewService.Components.Shared
                 {
                     // Limits use the temperature series' own fitted min and range, so they line up
                     // with the temperature line, not the humidity line.
-                    tAlarmHighY = LimitY(Channel.MaxAlarm, tMin, tRange, 4, plotBottom);
-                    tAlarmLowY = LimitY(Channel.MinAlarm, tMin, tRange, 4, plotBottom);
+                    tAlarmHighY = LimitY(Channel.MaxAlarm, tMin, tRange, plotTop, plotBottom);
+                    tAlarmLowY = LimitY(Channel.MinAlarm, tMin, tRange, plotTop, plotBottom);
                     tAlarmHighLabel = LimitLabel(TempDisplay(Channel.MaxAlarm).ToString("F1"),
                         nearTMaxAlarm, Channel.MaxAlarm, tMax);
                     tAlarmLowLabel = LimitLabel(TempDisplay(Channel.MinAlarm).ToString("F1"),
@@ -1232,13 +1231,12 @@ namespace TViewService.Components.Shared
 
                 var sb = new StringBuilder();
                 var flatY = 26.0;
-                var hTimesArr = hTimes;
-                bool hUseReal = hTimesArr != null && hTimesArr.Count == hCount;
+                bool hUseReal = hTimes != null && hTimes.Count == hCount;
                 for (int i = 0; i < hCount; i++)
                 {
                     double x = hUseReal
-                        ? xLeft + ((hTimesArr![i].Ticks - startTicks) / spanTicks) * svgWidth
-                        : xLeft + ((double)i / (hCount - 1)) * svgWidth;
+                        ? xLeft + ((hTimes![i].Ticks - startTicks) / spanTicks) * plotWidth
+                        : xLeft + ((double)i / (hCount - 1)) * plotWidth;
                     var y = hAllSame ? flatY :
                         plotBottom - (((h[i] - hMin) / hRange) * (yRange - 4) + 2);
                     if (i > 0) sb.Append(' ');
@@ -1250,8 +1248,8 @@ namespace TViewService.Components.Shared
                 hMaxLabel = hAllSame ? "" : hMax.ToString("F0");
                 if (Channel2.AlarmsPlottable)
                 {
-                    hAlarmHighY = LimitY(Channel2.MaxAlarm, hMin, hRange, 4, plotBottom);
-                    hAlarmLowY = LimitY(Channel2.MinAlarm, hMin, hRange, 4, plotBottom);
+                    hAlarmHighY = LimitY(Channel2.MaxAlarm, hMin, hRange, plotTop, plotBottom);
+                    hAlarmLowY = LimitY(Channel2.MinAlarm, hMin, hRange, plotTop, plotBottom);
                     hAlarmHighLabel = LimitLabel(Channel2.MaxAlarm.ToString("F0"),
                         nearHMaxAlarm, Channel2.MaxAlarm, hMax);
                     hAlarmLowLabel = LimitLabel(Channel2.MinAlarm.ToString("F0"),
@@ -1271,10 +1269,10 @@ namespace TViewService.Components.Shared
             }
 
             // Markers for both channels
-            var markers = GetSparkAlarmMarkersInPlot(Channel, xLeft, xLeft + svgWidth);
+            var markers = GetSparkAlarmMarkersInPlot(Channel, xLeft, xLeft + plotWidth);
             // Both marker lists span the same plot x range, and each call returns a fresh list, so
             // extending the first one in place affects nothing else.
-            markers.AddRange(GetSparkAlarmMarkersInPlot(Channel2!, xLeft, xLeft + svgWidth));
+            markers.AddRange(GetSparkAlarmMarkersInPlot(Channel2!, xLeft, xLeft + plotWidth));
 
             // Both series' labels and limits are passed even when one series is empty. Its null
             // limit values make BuildRenderTree fall back to the plain max and min axis on that
